@@ -1,0 +1,142 @@
+using System;
+using System.Text;
+
+using QzDroid.Pages;
+
+namespace QzDroid.L1sParser
+{
+	public class DcNankaiTroughEarthquakeInfo : DcReportInfo
+	{
+		public override string Title { get { return "南海トラフ地震情報"; } }
+
+		public DateTime AnnounceTime = DateTime.MinValue;
+		public int TotalPageNum;
+		public string TextInfo;
+		public string[] TextInfos;
+		public DcNankaiTroughEarthquake[] Reports;
+
+		public override bool IsSupportReport(DcReport report)
+		{
+			return report is DcNankaiTroughEarthquake;
+		}
+
+		public override bool IsTarget(DcReport report)
+		{
+			if (report.Code(10u) == 3) return true;
+			if (AnnounceTime != report.AnnounceTime) return false;
+			if (report.Code(30u) != TotalPageNum) return false;
+			return true;
+		}
+
+		protected override bool UpdateInfo(DcReport report)
+		{
+			if (report.Code(10u) == 3)
+			{
+				Reports = null;
+				TextInfo = null;
+				TextInfos = null;
+				AnnounceTime = DateTime.MinValue;
+				return true;
+			}
+			int index = report.Code(29u) - 1;
+			int totalNum = report.Code(30u);
+			if (totalNum <= 0 || index < 0 || index >= totalNum) return false;
+			if (Reports != null && index >= Reports.Length) return false;
+			if (report.Code(8u) == 2)	// 未受信
+			{
+				if (Reports == null) return false;
+				Reports[index] = null;
+				TextInfos[index] = null;
+				TextInfo = null;
+				return true;
+			}
+			if (Reports == null)
+			{
+				Reports = new DcNankaiTroughEarthquake[totalNum];
+				TextInfos = new string[totalNum];
+				AnnounceTime = report.AnnounceTime;
+				TotalPageNum = report.Code(30u);
+			}
+			bool update = false;
+			if(Reports[index] == null) update = true;
+			else
+			{
+				var report1 = Reports[index];
+				var report2 = report;
+				if(report1.IsDifferentWith(report2, DcNankaiTroughEarthquake.IndexTextInfo[0], DcNankaiTroughEarthquake.IndexTextInfo[DcNankaiTroughEarthquake.IndexTextInfo.Length - 1])) update = true;
+			}
+			Reports[index] = (DcNankaiTroughEarthquake)report;
+			TextInfo = ConvertToString();
+
+			return update;
+		}
+
+		private string ConvertToString()
+		{
+			int totalSize = DcNankaiTroughEarthquake.IndexTextInfo.Length;
+			uint startIndex = DcNankaiTroughEarthquake.IndexTextInfo[0];
+			uint endIndex = DcNankaiTroughEarthquake.IndexTextInfo[DcNankaiTroughEarthquake.IndexTextInfo.Length - 1];
+			byte[] array = new byte[totalSize * TotalPageNum];
+			byte[] stack = new byte[totalSize];
+			int ii = 0;
+			bool isAllExist = true;
+			for (int i = 0; i < TotalPageNum; i++)
+			{
+				DcReport report = Reports[i];
+				if (report == null)
+				{
+					TextInfos[i] = null;
+					isAllExist = false;
+					continue;
+				}
+				
+				for (uint j = startIndex, k = 0; j <= endIndex; j++, ii++, k++)
+				{
+					array[ii] = (byte)report.Code(j);
+					stack[k] = array[ii];
+				}
+				TextInfos[i] = Encoding.UTF8.GetString(stack);
+			}
+			if (!isAllExist) return null;
+			return Encoding.UTF8.GetString(array);
+		}
+
+		#region
+		public override bool IsDelete(ref bool removeMe)
+		{
+			DateTime threshold = GetDeleteThreshold(DcReportInfo.DeleteSeconds);
+			int deleteNum = 0;
+			bool someExist = false;
+			for (int i = Reports.Length - 1; 0 <= i; i--)
+			{
+				if (Reports[i] != null && Reports[i].UpdatedTimeUTC < threshold)
+				{
+					Reports[i] = null;
+					deleteNum++;
+				}
+				if (Reports[i] != null) someExist = true;
+			}
+			removeMe = !someExist;
+			return deleteNum > 0;
+		}
+		#endregion
+
+		#region ReportをListItemsにして返すアクセッサ
+		public override DcReportListItem[] GetListItems()
+		{
+			var item = new DcReportListItem();
+			item.ReportTime = AnnounceTime;
+			item.UniqueCodes = new int[] { AnnounceTime.Year, AnnounceTime.Month, AnnounceTime.Day, AnnounceTime.Hour, AnnounceTime.Minute };
+			string strInfo = "";
+			for (int i = 0; i < TextInfos.Length; i++)
+			{
+				if (TextInfos[i] != null) strInfo += TextInfos[i];
+				else strInfo += "□□□□□□";
+				strInfo += (i + 1) % 3 == 0 ? "\n" : "";
+			}
+			item.Texts = new string[] { item.ReportTimeString, strInfo };
+			return new DcReportListItem[] { item };
+		}
+		#endregion
+	}
+}
