@@ -806,10 +806,12 @@ namespace QzDroid
 			switch (resid)
 			{
 				case Resource.String.Connected:
+				case Resource.String.notify_status_connected:
 					idColor = Resource.Color.connected;
 					idBackgroundColor = Resource.Color.connected_background;
 					break;
 				case Resource.String.Connecting:
+				case Resource.String.notify_status_try_to_connect:
 					idColor = Resource.Color.connecting;
 					idBackgroundColor = Resource.Color.connecting_background;
 					break;

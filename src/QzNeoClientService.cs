@@ -171,7 +171,6 @@ namespace QzDroid
                 {
                     CommThread.Join(3000);
                 }
-                CommThread.Abort();
 
                 RemoveMockLocation();
 
@@ -571,7 +570,7 @@ namespace QzDroid
                 {
                     while (!manager.IsConnected)
                     {
-                        if(manager.OpenResult!=null)
+                        if(manager.OpenResult!=null && manager.OpenResult is not SerialUsbManager.UsbAccessPermissionRequestingException)
                         {
                             throw manager.OpenResult;
                         }

@@ -330,7 +330,7 @@ namespace QzDroid.LocationList
                     Context context = MainActivity.Instance;
                     string appVer = string.Format("v{0}-{1}", Tools.GetVersionName(context), Tools.GetBuildVersion(context));
                     string deviceName = context.GetString(Resource.String.textAppName);
-                    string androidDeviceName = Settings.Secure.GetString(context.ContentResolver, "bluetooth_name");
+                    string androidDeviceName = Android.Provider.Settings.Secure.GetString(context.ContentResolver, "bluetooth_name");
 
                     var phAddrs = Tools.GetPhysicalAddresses();
                     string phAddr = phAddrs.Count == 0 ? androidDeviceName : Tools.GetPhysicalAddressToString(phAddrs[0], "-");

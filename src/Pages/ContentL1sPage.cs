@@ -8,7 +8,6 @@ using Android.Content;
 using Android.OS;
 using Android.Views;
 using Android.Widget;
-using QzDroid.Assistance;
 
 namespace QzDroid.Pages
 {

@@ -322,7 +322,7 @@ namespace QzDroid.Pages
                 if (ListCheckedKeys.Count > 0)
                 {
                     this.IsTracing = false;
-                    this.JumpToLocation(ListCheckedKeys.ToArray(), MapContentBasePage.MaxZoomLevelToMoveCamera);
+                    this.JumpToLocation(ListCheckedKeys.ToArray(), MaxZoomLevelToMoveCamera);
                     if (lastCheckedMarker != null && ListCheckedKeys.Count == 1)
                         lastCheckedMarker.ShowInfoWindow();
                 }

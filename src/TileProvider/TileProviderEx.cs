@@ -476,7 +476,7 @@ namespace QzDroid.TileProvider
 
                                 WrittenCount++;
 
-                                OnProgress?.BeginInvoke(this, WrittenCount, null, null);
+                                OnProgress?.Invoke(this, WrittenCount);
                             }
                         }
                     }
