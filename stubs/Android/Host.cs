@@ -363,7 +363,7 @@ namespace Android.Host
 		{
 			Post(() =>
 			{
-				var dialog = Dialogs.LastOrDefault();
+				var dialog = TopDialog;
 				if (dialog != null)
 				{
 					if (dialog.Cancelable) dialog.Cancel();
@@ -375,6 +375,9 @@ namespace Android.Host
 
 		/// <summary>Dialogs on the screen, the top one last.</summary>
 		public static List<Dialog> Dialogs { get; } = new List<Dialog>();
+
+		/// <summary>The top dialog over the current activity, if any.</summary>
+		public static Dialog TopDialog { get { lock (Dialogs) return Dialogs.LastOrDefault(d => d.Context == CurrentActivity); } }
 
 		#endregion
 

@@ -114,7 +114,7 @@ namespace Launcher
 				case "button":
 					output = Ui(() =>
 					{
-						var dialog = AndroidHost.Dialogs.LastOrDefault() as AndroidX.AppCompat.App.AlertDialog ?? throw new InvalidOperationException("no dialog with buttons");
+						var dialog = AndroidHost.TopDialog as AndroidX.AppCompat.App.AlertDialog ?? throw new InvalidOperationException("no dialog with buttons");
 						var which = Enum.Parse<DialogButtonType>(Arg(1), true);
 						var button = dialog.GetButton((int)which) ?? throw new ArgumentException("the dialog has no " + Arg(1) + " button");
 						return button.Enabled ? (button.PerformClick() ? "" : "") : "disabled";
@@ -203,7 +203,7 @@ namespace Launcher
 		}
 
 		/// <summary>The window a finger reaches: the top dialog, else the activity.</summary>
-		ViewGroup Screen => AndroidHost.Dialogs.LastOrDefault()?.Window.DecorView ?? Activity.Window.DecorView;
+		ViewGroup Screen => AndroidHost.TopDialog?.Window.DecorView ?? Activity.Window.DecorView;
 
 		View Find(string target)
 		{
@@ -296,7 +296,7 @@ namespace Launcher
 				sb.AppendLine("  options menu: " + string.Join(", ", Enumerable.Range(0, activity.OptionsMenu.Size()).Select(i => activity.OptionsMenu.GetItem(i)).Where(i => i.IsVisible).Select(i => i.Title + " " + IdName(i.ItemId))));
 			}
 			DumpView(sb, activity.Window.DecorView, 1);
-			foreach (var dialog in AndroidHost.Dialogs.ToList())
+			foreach (var dialog in AndroidHost.Dialogs.Where(d => d.Context == activity).ToList())
 			{
 				sb.AppendLine("dialog " + dialog.GetType().Name + (dialog.Cancelable ? "" : " (not cancelable)"));
 				DumpView(sb, dialog.Window.DecorView, 1);
