@@ -507,10 +507,7 @@ namespace QzDroid.TileProvider
                 {
                     if (thr.IsAlive)
                     {
-                        if (!thr.Join(3000))
-                        {
-                            thr.Abort();
-                        }
+                        thr.Join(3000);
                     }
                 }
             }
