@@ -105,19 +105,20 @@ namespace QzDroid.L1sParser
             int hour = int.Parse(Value(hourIndex));
             int min = int.Parse(Value(minIndex));
 
-            DateTime target = new DateTime(AnnounceTime.Year, AnnounceTime.Month,
-                day, hour, min, 0, DateTimeKind.Utc);
-            DateTime target1 = target.AddMonths(-1);
+            DateTime month = new DateTime(AnnounceTime.Year, AnnounceTime.Month,
+                1, hour, min, 0, DateTimeKind.Utc);
+            DateTime target = month.AddDays(day - 1);
+            DateTime target1 = month.AddMonths(-1).AddDays(day - 1);
             var diff1 = (target1 - AnnounceTime).Ticks;
             var diff2 = (target - AnnounceTime).Ticks;
 
             if (isFuturePossible == false)
             {
-                if (diff1 < 0)
+                if (diff2 < 0)
                 {
                     return target;
                 }
-                if (diff2 < 0)
+                if (diff1 < 0)
                 {
                     return target1;
                 }
@@ -133,7 +134,7 @@ namespace QzDroid.L1sParser
             }
             else
             {
-                DateTime target2 = target.AddMonths(1);
+                DateTime target2 = month.AddMonths(1).AddDays(day - 1);
 
                 var diff3 = Math.Abs((target2 - AnnounceTime).Ticks);
                 diff1 = Math.Abs(diff1);

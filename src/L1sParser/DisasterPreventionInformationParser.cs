@@ -866,7 +866,7 @@ namespace QzDroid.L1sParser
                             return true;
                         }
 
-                        DateTime TaD1_i_dt = new DateTime(DateTime.Now.Year, (int)AtMo, ((int)AtD) + ((int)TaD1_i), (int)TaH1_i, (int)TaMi_i, 0, DateTimeKind.Utc);
+                        DateTime TaD1_i_dt = new DateTime(DateTime.Now.Year, (int)AtMo, (int)AtD, (int)TaH1_i, (int)TaMi_i, 0, DateTimeKind.Utc).AddDays((int)TaD1_i);
 
                         if (MatchTaD1) {
                             Result = TaD1_i_dt.Day.ToString();
