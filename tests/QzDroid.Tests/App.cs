@@ -16,10 +16,10 @@ namespace QzDroid.Tests
 
 		readonly Launcher.Device device = new Launcher.Device(Data);
 
-		/// <summary>Starts with auto-connect off unless a setting says otherwise.</summary>
+		/// <summary>Starts with auto-connect and the location server off unless a setting says otherwise.</summary>
 		public App(params (string key, string value)[] settings)
 		{
-			var all = new Dictionary<string, string> { ["autoConnectQzNeo"] = "false" };
+			var all = new Dictionary<string, string> { ["autoConnectQzNeo"] = "false", ["useLocationServer"] = "false" };
 			foreach (var (key, value) in settings) all[key] = value;
 			device.Start(all);
 		}
