@@ -278,7 +278,7 @@ namespace AndroidX.Preference
 		}
 
 		/// <summary>android.R.id.edit, the id of the dialog's text field.</summary>
-		public const int EditId = 16908291;
+		public const int EditId = Android.Resource.Id.Edit;
 	}
 
 	public class EditTextPreference : DialogPreference

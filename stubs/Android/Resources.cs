@@ -30,6 +30,7 @@ namespace Android
 		public static class Id
 		{
 			public const int Content = 16908290;
+			public const int Edit = 16908291;
 			public const int Icon = 16908294;
 			public const int Icon1 = 16908295;
 			public const int List = 16908298;

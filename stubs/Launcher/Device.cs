@@ -25,7 +25,7 @@ namespace Launcher
   dump                              print the screen
   tap TARGET | longtap TARGET       TARGET: @id_name, ""text"" or text, with #N for the N-th match
   type TARGET TEXT                  type into a text field
-  back | up                         the back key | the action bar's up arrow
+  back | up                         the back key | the toolbar's up arrow or drawer toggle
   menu @id | drawer @id             pick an options-menu item | a navigation-drawer item
   item @list N | longitem @list N   tap | long-tap row N (from 0) of a list
   button positive|negative|neutral  press a button of the top dialog
@@ -88,7 +88,7 @@ namespace Launcher
 					AndroidHost.PressBack();
 					break;
 				case "up":
-					Ui(() => Activity.OnOptionsItemSelected(new MenuItem(Android.Resource.Id.Home, 0, "up")));
+					output = Ui(() => Views(Activity.Window.DecorView, false).OfType<AndroidX.AppCompat.Widget.Toolbar>().Any(t => t.PerformNavigationClick()) ? "" : "no up arrow or drawer toggle");
 					break;
 				case "menu":
 					Ui(() => Activity.OnOptionsItemSelected(Activity.OptionsMenu.FindItem(Id(Arg(1))) ?? throw new ArgumentException("no menu item " + Arg(1))));

@@ -1,4 +1,6 @@
 using System.IO;
+using System.Linq;
+using Android.Host;
 using Xunit;
 
 namespace QzDroid.Tests
@@ -17,6 +19,28 @@ namespace QzDroid.Tests
 			Assert.DoesNotContain("toast:", screen);
 			Assert.Null(app.Main.QzNeoLocation.L1sInfo.ConfigError);
 			Assert.True(File.Exists(Path.Combine(App.Data, "files", "l1s", "l1s_match.asn")));
+		}
+
+		[Fact]
+		public void EachDrawerItemShowsItsPageAloneWithItsCommercialText()
+		{
+			using var app = new App();
+			var pages = new (string item, System.Type page, string text)[]
+			{
+				("nav_nmea", typeof(Pages.ContentNmeaFragment), "The NMEA stream of QZNEO"),
+				("nav_gps_nmea", typeof(Pages.ContentGpsNmeaFragment), "Compare the phone GPS with QZNEO"),
+				("nav_device_search", typeof(Pages.ContentDeviceSearchPage), "Device search"),
+				("nav_distance", typeof(Pages.ContentDistancePage), "Distance"),
+				("nav_l1s", typeof(Pages.ContentL1sPage), "L1S messages"),
+				("nav_dcreport", typeof(Pages.ContentDcReportPage), "Disaster reports"),
+				("nav_map", typeof(Pages.ContentMapFragment), "Positioning with the QZNEO GNSS receiver"),
+			};
+			foreach (var (item, page, text) in pages)
+			{
+				app.Do("drawer @" + item);
+				Assert.Equal(new[] { page }, AndroidHost.Run(() => app.Main.SupportFragmentManager.Fragments.Where(f => f.IsVisible).Select(f => f.GetType()).ToArray()));
+				Assert.Contains($"@textCommercial \"{text}\\n", app.Dump());
+			}
 		}
 	}
 }
