@@ -57,6 +57,7 @@ namespace Android.Host
 		public static IReadOnlyList<Activity> Activities { get { lock (gate) return activities.ToList(); } }
 		public static Activity CurrentActivity { get { lock (gate) return activities.LastOrDefault(); } }
 		public static IReadOnlyList<Service> RunningServices { get { lock (gate) return services.Values.ToList(); } }
+		public static IReadOnlyList<BroadcastReceiver> Receivers { get { lock (gate) return receivers.Select(r => r.receiver).ToList(); } }
 
 		/// <summary>Boots the process: data directory, manifest, the main looper on its own thread.</summary>
 		public static void Start(string dataDirectory)

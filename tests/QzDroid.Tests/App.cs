@@ -16,6 +16,13 @@ namespace QzDroid.Tests
 
 		readonly Launcher.Device device = new Launcher.Device(Data);
 
+		/// <summary>The phone's paired Bluetooth box and attached USB box (read once a process), served by DeviceTests.</summary>
+		static App()
+		{
+			Environment.SetEnvironmentVariable("QZDROID_BT_DEVICES", "00:11:22:33:44:66=QZNEO-BT@127.0.0.21:5000");
+			Environment.SetEnvironmentVariable("QZDROID_USB_DEVICES", "7936.8210:0=127.0.0.22:5000/QZNEO USB");
+		}
+
 		/// <summary>Starts with auto-connect off unless a setting says otherwise.</summary>
 		public App(params (string key, string value)[] settings)
 		{

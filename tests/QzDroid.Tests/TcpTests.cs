@@ -1,0 +1,64 @@
+using System;
+using System.Linq;
+using System.Text;
+using Android.Content;
+using Android.Host;
+using Android.Locations;
+using QzNeo;
+using Xunit;
+
+namespace QzDroid.Tests
+{
+	public class TcpTests
+	{
+		/// <summary>A box streaming one GGA sentence over and over on port 5000.</summary>
+		internal static QzNeoBox Box(string address, int httpPort = 0, string mac = "00:11:22:33:44:55")
+		{
+			var box = new QzNeoBox(new QzNeoBoxOptions
+			{
+				Capture = Encoding.ASCII.GetBytes("$GNGGA,030000.00,3540.8742,N,13946.0275,E,1,12,0.8,40.5,M,36.7,M,,*4B\r\n"),
+				BindAddress = address,
+				HttpPort = httpPort,
+				WiFiMac = mac,
+			});
+			box.Start();
+			return box;
+		}
+
+		/// <summary>Connects from the connect dialog.</summary>
+		internal static void Connect(App app, string address, bool mock = false)
+		{
+			app.Do("tap @fab1");
+			app.Do("type @edit_qzneo_ip_address " + address);
+			if (mock) app.Do("tap @checkMock");
+			app.Do("button positive");
+		}
+
+		[Fact]
+		public void StreamReachesTheLocationInfoAndTheMockProvidersUntilOffline()
+		{
+			using var box = Box("127.0.0.20", 80);
+			using var app = new App();
+			Connect(app, "127.0.0.20", mock: true);
+
+			var info = app.Main.QzNeoLocation.LocationInfo;
+			Assert.True(App.WaitFor(() => info.Name != null && info.Latitude != null));
+			Assert.Equal((35.681237, 139.767125, 40.5, 1, "QZNEO", "00-11-22-33-44-55"),
+				(Math.Round(info.Latitude.Value, 6), Math.Round(info.Longitude.Value, 6), info.Altitude, info.Quality, info.Name, info.ID));
+			// quality 1 (autonomous) is fed with an accuracy of 3 m
+			var locations = (LocationManager)AndroidHost.GetSystemService(AndroidHost.BaseContext, Context.LocationService);
+			Assert.True(App.WaitFor(() => locations.TestProviders.Count == 2 && locations.TestProviders.Values.All(p => p.LastLocation?.Accuracy == 3)));
+			string screen = app.Dump();
+			Assert.Contains("@textViewStatus \"Connected\" color #FFFFFFFF background status_background #FF2E7D32", screen);
+			Assert.Contains("notification 1000: QZNEO: Connected with the device at 127.0.0.20:5000. (mock location)", screen);
+			Assert.Equal("127.0.0.20", MainActivity.Settings.GetString("LastQzNeoAddress", null));
+
+			app.Do("tap @fab1");
+			app.Do("button neutral");
+			Assert.True(App.WaitFor(() => AndroidHost.RunningServices.Count == 0 && locations.TestProviders.Count == 0));
+			screen = app.Dump();
+			Assert.Contains("@textViewStatus \"Offline\"", screen);
+			Assert.DoesNotContain("notification 1000", screen);
+		}
+	}
+}
