@@ -199,12 +199,12 @@ namespace Android.Runtime
 	/// <summary>Stream of a Java InputStream: reads block, IsDataAvailable tells whether a read would.</summary>
 	public class InputStreamInvoker : Stream
 	{
-		readonly Stream stream;
+		readonly Func<byte[], int, int, int> read;
 		readonly Func<bool> available;
 
-		public InputStreamInvoker(Stream stream, Func<bool> available)
+		public InputStreamInvoker(Func<byte[], int, int, int> read, Func<bool> available)
 		{
-			this.stream = stream;
+			this.read = read;
 			this.available = available;
 		}
 
@@ -215,7 +215,7 @@ namespace Android.Runtime
 		public override long Length => throw new NotSupportedException();
 		public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
 		public override void Flush() { }
-		public override int Read(byte[] buffer, int offset, int count) => stream.Read(buffer, offset, count);
+		public override int Read(byte[] buffer, int offset, int count) => read(buffer, offset, count);
 		public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
 		public override void SetLength(long value) => throw new NotSupportedException();
 		public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
