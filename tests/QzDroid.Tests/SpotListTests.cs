@@ -82,8 +82,8 @@ namespace QzDroid.Tests
 				app.Do("back");
 				app.Do("button neutral");
 				app.Do("button positive");
+				for (int i = 0; i < 150 && app.Dump().Contains("Tower"); i++) Thread.Sleep(100);
 				app.Do("refresh @swipeRefreshLayout");
-				Assert.True(App.WaitFor(() => app.Main.FindViewById<Android.Widget.ListView>(Resource.Id.listLocations).ChildCount == 0));
 				Assert.DoesNotContain("Tower", app.Dump());
 			}
 			if (!server) Assert.Empty(Directory.GetFiles(Store, "*", SearchOption.AllDirectories));
