@@ -42,7 +42,8 @@ namespace QzDroid.Tests
 			Connect(app, "127.0.0.20", mock: true);
 
 			var info = app.Main.QzNeoLocation.LocationInfo;
-			Assert.True(App.WaitFor(() => info.Name != null && info.Latitude != null));
+			// the name comes with the box's answer to GetParameters; its MAC, the ID, is rewritten just after
+			Assert.True(App.WaitFor(() => info.ID == "00-11-22-33-44-55" && info.Latitude != null));
 			Assert.Equal((35.681237, 139.767125, 40.5, 1, "QZNEO", "00-11-22-33-44-55"),
 				(Math.Round(info.Latitude.Value, 6), Math.Round(info.Longitude.Value, 6), info.Altitude, info.Quality, info.Name, info.ID));
 			// quality 1 (autonomous) is fed with an accuracy of 3 m
