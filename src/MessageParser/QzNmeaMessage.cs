@@ -56,21 +56,25 @@ namespace QzDroid.MessageParser
             };
             string F(int i) => i < f.Length ? f[i] : "";
 
-            int? quality;
+            // GGA and GNS: quality, then the position of a valid fix (the geoid height field differs), HDOP
+            void SetFix(int? quality, int geoidField)
+            {
+                data.Quality = quality;
+                if (quality > 0)
+                {
+                    data.Latitude = ToDegree(F(2), F(3), "N", "S");
+                    data.Longitude = ToDegree(F(4), F(5), "E", "W");
+                    data.Altitude = ToDouble(F(9));
+                    data.GeoidHeight = ToDouble(F(geoidField));
+                }
+                data.Hdop = ToDouble(F(8));
+            }
+
             switch (data.MessageID)
             {
                 case "GGA":
-                    quality = ToInt(F(6));
-                    data.Quality = quality;
-                    if (quality > 0)
-                    {
-                        data.Latitude = ToDegree(F(2), F(3), "N", "S");
-                        data.Longitude = ToDegree(F(4), F(5), "E", "W");
-                        data.Altitude = ToDouble(F(9));
-                        data.GeoidHeight = ToDouble(F(11));
-                    }
+                    SetFix(ToInt(F(6)), 11);
                     data.NumberOfSatelliteMax12 = ToInt(F(7));
-                    data.Hdop = ToDouble(F(8));
                     break;
                 case "RMC":
                     if (F(2) == "A")
@@ -93,17 +97,8 @@ namespace QzDroid.MessageParser
                         int i = GnsModes.IndexOf(c);
                         if (i >= 0 && (best < 0 || i < best)) best = i;
                     }
-                    quality = best < 0 ? null : (int)GnsModeQualities[best];
-                    data.Quality = quality;
-                    if (quality > 0)
-                    {
-                        data.Latitude = ToDegree(F(2), F(3), "N", "S");
-                        data.Longitude = ToDegree(F(4), F(5), "E", "W");
-                        data.Altitude = ToDouble(F(9));
-                        data.GeoidHeight = ToDouble(F(10));
-                    }
+                    SetFix(best < 0 ? null : (int)GnsModeQualities[best], 10);
                     data.NumberOfSatellite = ToInt(F(7));
-                    data.Hdop = ToDouble(F(8));
                     break;
                 case "VTG":
                     data.CourseOverGround = ToDouble(F(1));
