@@ -109,6 +109,7 @@ namespace QzDroid.L1sParser
 		#region ReportをListItemsにして返すアクセッサ
 		public override DcReportListItem[] GetListItems()
 		{
+			if (Warning == null && Epicenter == null && Intensity == null) return base.GetListItems();	// cancelled
 			var item = new DcReportListItem();
 			string strOccurTime = OccurTime.ToLocalTime().ToString("yyyy年MM月dd日HH時mm分ごろ");
 			string hypocenter = "不明";

@@ -107,6 +107,7 @@ namespace QzDroid.L1sParser
 			DateTime threshold = GetDeleteThreshold(DcReportInfo.DeleteSeconds);
 			int deleteNum = 0;
 			bool someExist = false;
+			if (Reports == null) { removeMe = true; return false; }	// cleared by information code 3
 			for (int i = Reports.Length - 1; 0 <= i; i--)
 			{
 				if (Reports[i] != null && Reports[i].UpdatedTimeUTC < threshold)
@@ -124,6 +125,7 @@ namespace QzDroid.L1sParser
 		#region ReportをListItemsにして返すアクセッサ
 		public override DcReportListItem[] GetListItems()
 		{
+			if (TextInfos == null) return base.GetListItems();
 			var item = new DcReportListItem();
 			item.ReportTime = AnnounceTime;
 			item.UniqueCodes = new int[] { AnnounceTime.Year, AnnounceTime.Month, AnnounceTime.Day, AnnounceTime.Hour, AnnounceTime.Minute };

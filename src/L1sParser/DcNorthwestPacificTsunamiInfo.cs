@@ -33,7 +33,9 @@ namespace QzDroid.L1sParser
 
 		protected override DcReportListItem[] GetListItems(string regionName, DcReportPerRegion.Info info)
 		{
-			string strTime = info.Report.Date(DcNorthwestPacificTsunami.IndexArrivalTimes[info.Index]).ToString("MM月dd日 HH時mm分");
+			string strTime = "不明";
+			if (info.Report.Value(DcNorthwestPacificTsunami.IndexArrivalTimes[info.Index]) != "--")
+				strTime = info.Report.Date(DcNorthwestPacificTsunami.IndexArrivalTimes[info.Index]).ToLocalTime().ToString("MM月dd日 HH時mm分");
 			string strHeight = info.Report.Value(DcNorthwestPacificTsunami.IndexHeights[info.Index]);
 			var item = new DcReportListItem();
 			item.ReportTime = info.Report.AnnounceTime;

@@ -36,9 +36,13 @@ namespace QzDroid.L1sParser
 
 		protected override DcReportListItem[] GetListItems(string regionName, DcReportPerRegion.Info info)
 		{
-			DateTime arrivalTime = info.Report.Date(DcTsunami.IndexArrivalTimes[info.Index]);
-			arrivalTime = arrivalTime.ToLocalTime();
-			string strTime = arrivalTime.ToString("MM月dd日 HH時mm分");
+			string strTime = "不明";
+			if (info.Report.Value(DcTsunami.IndexArrivalTimes[info.Index]) != "--")
+			{
+				DateTime arrivalTime = info.Report.Date(DcTsunami.IndexArrivalTimes[info.Index]);
+				arrivalTime = arrivalTime.ToLocalTime();
+				strTime = arrivalTime.ToString("MM月dd日 HH時mm分");
+			}
 			string strHeight = info.Report.Value(DcTsunami.IndexHeights[info.Index]);
 			var item = new DcReportListItem();
 			item.ReportTime = info.Report.AnnounceTime;

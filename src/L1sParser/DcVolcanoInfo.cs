@@ -38,7 +38,7 @@ namespace QzDroid.L1sParser
 			foreach(var volcanoList in ConvertToVolcanoList())
 			{
 				if (volcanoList == null || volcanoList.Count == 0) continue;
-				string strTime = volcanoList[0].Report.Date(131082u).ToString("MM月dd日HH時mm分");
+				string strTime = volcanoList[0].Report.Date(131082u).ToLocalTime().ToString("MM月dd日HH時mm分");
 				string strHead = volcanoList[0].Report.Value(14u);
 				string headline = volcanoList[0].Report.Value(13u);
 				string strInfo = "";

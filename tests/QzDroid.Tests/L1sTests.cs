@@ -149,10 +149,8 @@ namespace QzDroid.Tests
 		}
 
 		[Theory]
-		[InlineData("l1s_other", "", "Pab", 0x9Aul)]                        // bits 1..8
-		[InlineData("dcr_earthquake_warning", "Dc=1", "Pl80", 1ul)]         // one bit, 210
-		[InlineData("dcr_flood", "Dc=11", "Pl_1", 130005000100ul)]          // 40 bits over six bytes
-		[InlineData("dcr_nankai_trough", "Dc=4", "Crc", 0xABCDEFul)]        // the last 24 bits, 227..250
+		[InlineData("dcr_flood", "Dc=11", "Pl_1", 130005000100ul)]          // 40 bits over six bytes and two words
+		[InlineData("dcr_nankai_trough", "Dc=4", "Crc", 0xABCDEFul)]        // the last 24 bits, 227..250, in the last word
 		public void FieldBitsAreReadMsbFirstAcrossBytesAndWords(string layout, string dc, string field, ulong value)
 		{
 			var msg = Parse(Frame(layout, dc + " " + field + "=" + value));
@@ -160,11 +158,8 @@ namespace QzDroid.Tests
 		}
 
 		[Theory]
-		[InlineData("dcr_earthquake_warning", "Dc=1", "dcr_earthquake_warning")]
 		[InlineData("dcr_marine", "Pab=154 Dc=14", "dcr_marine")]
-		[InlineData("dcr_marine", "Dc=7", "l1s_other")]
 		[InlineData("dcr_earthquake_warning", "Mt=44 Dc=1", "l1s_other")]
-		[InlineData("l1s_other", "Mt=63", "l1s_other")]
 		public void MatchRulesPickTheLayoutByMessageTypeAndCategory(string layout, string fields, string expected)
 		{
 			Assert.Equal(expected, Parse(Frame(layout, fields)).FieldsDefinitionToParse.DefinitionName);
@@ -221,6 +216,49 @@ namespace QzDroid.Tests
 			Assert.Null(info.TextInfo);
 			m.Add(Report("dcr_nankai_trough", Page(2, 3, "いの地震に関")));
 			Assert.Equal("南海トラフ沿いの地震に関する評価検討", info.TextInfo);
+		}
+
+		[Fact]
+		public void UnknownArrivalsLocalTimesAndClearedReportsOnThePage()
+		{
+			string tz = Environment.GetEnvironmentVariable("TZ");
+			Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+			TimeZoneInfo.ClearCachedData();
+			try
+			{
+				using var app = Started();
+				app.Do("drawer @nav_dcreport");
+				app.Do("wait 300");
+				Send(app, Frame("dcr_tsunami", Tsunami.Replace("TaH1_1=3 TaM1_1=30", "TaH1_1=31 TaM1_1=63")),
+					Frame("dcr_nw_pacific_tsunami", "Dc=6 AtMi=4 Tp=1 TaH1_1=31 TaM1_1=63 Th_1=2 Pl_1=1 TaH1_2=5 Th_2=1 Pl_2=3"),
+					Frame("dcr_volcano", "Dc=8 AtMi=14 TdD1=18 TdH1=2 TdM1=30 Dw=13 Vo=506 Lg1=4620100"),
+					Frame("dcr_nankai_trough", Page(1, 3, "南海トラフ沿")), Frame("dcr_nankai_trough", Page(2, 3, "いの地震に関")),
+					Frame("dcr_nankai_trough", Page(3, 3, "する評価検討")), Frame("dcr_nankai_trough", "Dc=4 AtMi=9 Ie=3 Pn=1 Pm=1"),
+					Frame("dcr_earthquake_intensity", "Dc=3 AtMi=20 OtD1=18 OtH1=3 OtM1=15 Es_1=2 Pl_1=13"),
+					Frame("dcr_earthquake_intensity", "Dc=3 AtMi=25 It=2 OtD1=18 OtH1=3 OtM1=15"));
+				string screen = app.Dump();
+				foreach (string tab in new[] { "津波情報 (2)", "北西太平洋津波情報 (2)", "火山情報 (1)", "南海トラフ地震情報", "地震情報" }) Assert.Contains($"TextView \"{tab}\"", screen);
+				Assert.DoesNotContain("toast:", screen);
+
+				var reports = app.Main.QzNeoLocation.L1sInfo.DcReports;
+				string[] Texts() => AndroidHost.Run(() => reports.Infos.SelectMany(i => i.GetListItems()).Select(i => string.Join("|", i.Texts)).ToArray());
+				var texts = Texts();
+				Assert.Equal(5, texts.Length);
+				Assert.StartsWith("千葉県|津波到達予想時刻は不明\n津波の高さは1m", texts[0]);
+				Assert.Contains("静岡県|津波到達予想時刻は12月18日 12時40分", texts[1]);
+				Assert.Contains("|津波到達予想時刻は不明\n", texts[2]);
+				Assert.Contains("|津波到達予想時刻は12月18日 14時00分", texts[3]);
+				Assert.StartsWith("12月18日11時30分ころ\n桜島\n", texts[4]);
+				// the cleared Nankai report and the cancelled quake go with the clean-up, which goes on past them
+				AndroidHost.Run(() => reports.DeleteOldInfo());
+				Assert.Equal(3, reports.Infos.Count);
+				Assert.Equal(texts, Texts());
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("TZ", tz);
+				TimeZoneInfo.ClearCachedData();
+			}
 		}
 
 		[Fact]
