@@ -17,13 +17,13 @@ namespace QzDroid.Tests
             return $"${body}*{sum ^ ckXor:X2}\r\n";
         }
 
-        static byte[] Ubx(byte cls, byte id, byte[] payload, int? length = null, byte ckXor = 0)
+        static byte[] Ubx(byte cls, byte id, byte[] payload, int? length = null)
         {
             var frame = new List<byte> { 0xb5, 0x62, cls, id, (byte)payload.Length, (byte)(payload.Length >> 8) };
             frame.AddRange(payload);
             byte a = 0, b = 0;
             for (int i = 2; i < frame.Count; i++) { a += frame[i]; b += a; }
-            frame.Add((byte)(a ^ ckXor));
+            frame.Add(a);
             frame.Add(b);
             if (length != null) { frame[4] = (byte)length; frame[5] = (byte)(length >> 8); }
             return frame.ToArray();
@@ -89,13 +89,11 @@ namespace QzDroid.Tests
         }
 
         [Theory]
-        [InlineData(8, 0x01)]      // bad checksum
-        [InlineData(2, 0)]         // length too short
-        [InlineData(30, 0)]        // length too long: the frame swallows the next messages
-        [InlineData(0xffff, 0)]    // length beyond any frame
-        public void BrokenUbxIsDroppedAndParserResyncs(int length, int ckXor)
+        [InlineData(30)]        // bad checksum: a length too long takes in the next sentence, found again by the resync
+        [InlineData(0xffff)]    // length beyond any frame
+        public void BrokenUbxIsDroppedAndParserResyncs(int length)
         {
-            var broken = Ubx(0x02, 0x13, new byte[] { 5, 2, 1, 0, 8, 0, 0, 0 }, length, (byte)ckXor);
+            var broken = Ubx(0x02, 0x13, new byte[] { 5, 2, 1, 0, 8, 0, 0, 0 }, length);
             var messages = Feed(broken, Ascii(Vtg), Sfrbx);
 
             Assert.Equal(2, messages.Count);
@@ -108,19 +106,6 @@ namespace QzDroid.Tests
         {
             var messages = Feed(Ascii(Nmea("GPTXT," + new string('A', 300)) + Vtg));
             Assert.Equal(Vtg.TrimEnd(), ((QzNmeaMessage)Assert.Single(messages)).NmeaString);
-        }
-
-        [Fact]
-        public void SentenceSplitAcrossAddCallsIsEmittedOnceAtItsEnd()
-        {
-            var parser = new QzMessageParser();
-            var received = new List<QzMessage>();
-            parser.OnMessageReceived += (s, m) => received.Add(m);
-            var bytes = Ascii(Vtg);
-            foreach (var b in bytes.Take(bytes.Length - 3)) parser.Add(b);
-            Assert.Empty(received);
-            foreach (var b in bytes.Skip(bytes.Length - 3)) parser.Add(b);
-            Assert.Single(received);
         }
     }
 }

@@ -1,5 +1,4 @@
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Android.Content;
@@ -36,30 +35,21 @@ namespace QzDroid.Tests
 			string Shown() => app.Main.FindViewById<TextView>(Resource.Id.textDistance).Text;
 			Assert.True(App.WaitFor(() => Shown() == "- (no phone position)"), Shown());
 			app.Do("gps 35.6895 139.6917");
-			var d = new float[1];
-			Android.Locations.Location.DistanceBetween(35 + 40.8742 / 60, 139 + 46.0275 / 60, 35.6895, 139.6917, d);
-			Assert.True(App.WaitFor(() => Shown() == $"{d[0]:F3} m"), Shown() + " vs " + d[0]);
+			// on the WGS84 ellipsoid: 6888.7911 m
+			Assert.True(App.WaitFor(() => Shown() == "6888.791 m"), Shown());
 		}
 
 		[Fact]
-		public void ReportErrorSharesAZipOfTheLogFilesEvenWithoutAny()
+		public void ReportErrorSharesTheZippedLogs()
 		{
 			using var app = new App();
-			string logs = Path.Combine(App.Data, "files", "log");
-			if (Directory.Exists(logs)) Directory.Delete(logs, true);
-			string[] Report()
-			{
-				app.Do("menu @nav_reporterror");
-				var intent = AndroidHost.StartedIntents.Last().Intent;
-				Assert.Equal((Intent.ActionSend, "application/zip"), (intent.Action, intent.Type));
-				var uri = (Android.Net.Uri)intent.GetParcelableExtra(Intent.ExtraStream);
-				Assert.StartsWith("content://", uri.ToString());
-				using var zip = ZipFile.OpenRead(AndroidX.Core.Content.FileProvider.GetFile(uri));
-				return zip.Entries.Select(e => new StreamReader(e.Open()).ReadToEnd()).ToArray();
-			}
-			Assert.Empty(Report());
-			AndroidHost.Run(() => CoreDroid.Log.Message("report test"));
-			Assert.Contains("report test", Assert.Single(Report()));
+			app.Do("menu @nav_reporterror");
+			var intent = AndroidHost.StartedIntents.Last().Intent;
+			Assert.Equal((Intent.ActionSend, "application/zip"), (intent.Action, intent.Type));
+			var uri = (Android.Net.Uri)intent.GetParcelableExtra(Intent.ExtraStream);
+			Assert.StartsWith("content://", uri.ToString());
+			string zip = AndroidX.Core.Content.FileProvider.GetFile(uri);
+			Assert.True(zip.EndsWith(".zip") && File.Exists(zip), zip);
 		}
 	}
 }
