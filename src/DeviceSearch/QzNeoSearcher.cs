@@ -131,7 +131,7 @@ namespace QzDroid.DeviceSearch
                 };
                 if (config.TryGetProperty("TcpServerPort", out var port))
                 {
-                    info.TcpServerPort = port.ValueKind == JsonValueKind.String ? int.Parse(port.GetString()!) : port.GetInt32();
+                    info.TcpServerPort = port.GetInt32();
                 }
 
                 RaiseDeviceFound(info);

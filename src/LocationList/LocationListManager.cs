@@ -153,17 +153,7 @@ namespace QzDroid.LocationList
                     var stored = new StoredItem
                     {
                         DateTime = DateTime.UtcNow,
-                        Detail = new ItemInfoDetail
-                        {
-                            Id = item.Id,
-                            Name = item.Name,
-                            Latitude = item.Latitude,
-                            Longitude = item.Longitude,
-                            Altitude = item.Altitude,
-                            Quality = item.Quality,
-                            Description = item.Description,
-                            Images = item.Images,
-                        },
+                        Detail = item,
                     };
                     File.WriteAllText(GetItemFileName(item.Id), JsonSerializer.Serialize(stored));
                 }

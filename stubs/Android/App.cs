@@ -115,8 +115,6 @@ namespace Android.App
 		public override void StartActivity(Intent intent) => AndroidHost.StartActivity(this, intent, -1, null);
 		public void StartActivityForResult(Intent intent, int requestCode) => AndroidHost.StartActivity(this, intent, requestCode, null);
 
-		public void InvalidateOptionsMenu() => CreateOptionsMenu();
-
 		internal void CreateOptionsMenu()
 		{
 			var menu = new Menu();
@@ -153,16 +151,12 @@ namespace Android.App
 
 	public enum StartCommandResult
 	{
-		NotSticky = 2,
 		Sticky = 1,
-		RedeliverIntent = 3,
 	}
 
 	[Flags]
 	public enum StartCommandFlags
 	{
-		Redelivery = 1,
-		Retry = 2,
 	}
 
 	public abstract class Service : ContextWrapper
@@ -187,8 +181,6 @@ namespace Android.App
 			if (removeNotification && ForegroundId != 0) NotificationManager.Instance.Cancel(ForegroundId);
 			ForegroundId = 0;
 		}
-
-		public void StopSelf() => AndroidHost.StopService(new Intent(this, GetType()));
 	}
 
 	public class ActivityManager : Java.Lang.Object

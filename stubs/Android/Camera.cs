@@ -14,11 +14,11 @@ namespace Android.Host
 
 		/// <summary>
 		/// The user takes a photo for the oldest unanswered capture intent: the JPEG file given, else a 640x480 gradient
-		/// (red on the left, blue on the right) whose EXIF says <paramref name="orientation"/>, as a camera held that way writes.
+		/// (red on the left, blue on the right).
 		/// The photo goes to the file behind the intent's EXTRA_OUTPUT and the result is Ok; without a writable output the
 		/// camera gives up (Canceled). False when no capture intent is waiting.
 		/// </summary>
-		public static bool TakePicture(string jpegFile = null, Media.Orientation orientation = Media.Orientation.Normal)
+		public static bool TakePicture(string jpegFile = null)
 		{
 			var started = AndroidHost.StartedIntents.ToList().FirstOrDefault(s => !s.Answered && s.Intent.Action == ActionImageCapture);
 			if (started == null) return false;
@@ -28,15 +28,14 @@ namespace Android.Host
 				AndroidHost.DeliverResult(started, Result.Canceled, null);
 				return true;
 			}
-			File.WriteAllBytes(path, jpegFile != null ? File.ReadAllBytes(jpegFile) : Photo(orientation));
+			File.WriteAllBytes(path, jpegFile != null ? File.ReadAllBytes(jpegFile) : Photo());
 			AndroidHost.Log("Camera", "picture saved to " + path);
 			AndroidHost.DeliverResult(started, Result.Ok, new Intent());
 			return true;
 		}
 
-		static byte[] Photo(Media.Orientation orientation)
+		static byte[] Photo()
 		{
-			byte[] jpeg;
 			using (var bitmap = new SKBitmap(640, 480))
 			{
 				using (var canvas = new SKCanvas(bitmap))
@@ -45,17 +44,8 @@ namespace Android.Host
 					paint.Shader = SKShader.CreateLinearGradient(new SKPoint(0, 0), new SKPoint(640, 0), new[] { SKColors.Red, SKColors.Blue }, SKShaderTileMode.Clamp);
 					canvas.DrawRect(0, 0, 640, 480, paint);
 				}
-				using (var data = bitmap.Encode(SKEncodedImageFormat.Jpeg, 90)) jpeg = data.ToArray();
+				using (var data = bitmap.Encode(SKEncodedImageFormat.Jpeg, 90)) return data.ToArray();
 			}
-			// APP1 "Exif" right after SOI: a big-endian TIFF header and one IFD holding the Orientation (0x0112, SHORT).
-			byte[] app1 =
-			{
-				0xFF, 0xE1, 0x00, 0x22, (byte)'E', (byte)'x', (byte)'i', (byte)'f', 0, 0,
-				(byte)'M', (byte)'M', 0x00, 0x2A, 0x00, 0x00, 0x00, 0x08,
-				0x00, 0x01, 0x01, 0x12, 0x00, 0x03, 0x00, 0x00, 0x00, 0x01, 0x00, (byte)orientation, 0x00, 0x00,
-				0x00, 0x00, 0x00, 0x00,
-			};
-			return jpeg.Take(2).Concat(app1).Concat(jpeg.Skip(2)).ToArray();
 		}
 	}
 }

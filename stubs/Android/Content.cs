@@ -197,14 +197,11 @@ namespace Android.Content
 			return this;
 		}
 
-		public bool HasExtra(string name) => extras != null && extras.ContainsKey(name);
 		public string GetStringExtra(string name) => extras?.GetString(name);
 		public bool GetBooleanExtra(string name, bool defaultValue) => extras == null ? defaultValue : extras.GetBoolean(name, defaultValue);
 		public int GetIntExtra(string name, int defaultValue) => extras == null ? defaultValue : extras.GetInt(name, defaultValue);
 		public long GetLongExtra(string name, long defaultValue) => extras == null ? defaultValue : extras.GetLong(name, defaultValue);
-		public double GetDoubleExtra(string name, double defaultValue) => extras == null ? defaultValue : extras.GetDouble(name, defaultValue);
 		public byte[] GetByteArrayExtra(string name) => extras?.GetByteArray(name);
-		public string[] GetStringArrayExtra(string name) => extras?.GetStringArray(name);
 		public Java.Lang.Object GetParcelableExtra(string name) => extras?.GetParcelable(name) as Java.Lang.Object;
 
 		/// <summary>Explicit intents and the actions a stand-in app handles (browser, share, camera) resolve.</summary>
@@ -268,20 +265,16 @@ namespace Android.Content
 	{
 		bool Contains(string key);
 		int GetInt(string key, int defValue);
-		long GetLong(string key, long defValue);
 		bool GetBoolean(string key, bool defValue);
 		string GetString(string key, string defValue);
-		IDictionary<string, object> All { get; }
 		ISharedPreferencesEditor Edit();
 	}
 
 	public interface ISharedPreferencesEditor
 	{
 		ISharedPreferencesEditor PutInt(string key, int value);
-		ISharedPreferencesEditor PutLong(string key, long value);
 		ISharedPreferencesEditor PutBoolean(string key, bool value);
 		ISharedPreferencesEditor PutString(string key, string value);
-		ISharedPreferencesEditor Remove(string key);
 		void Apply();
 		bool Commit();
 	}
@@ -340,10 +333,8 @@ namespace Android.Content
 
 		public bool Contains(string key) { lock (values) return values.ContainsKey(key); }
 		public int GetInt(string key, int defValue) => Read(key, defValue);
-		public long GetLong(string key, long defValue) => Read(key, defValue);
 		public bool GetBoolean(string key, bool defValue) => Read(key, defValue);
 		public string GetString(string key, string defValue) => Read(key, defValue);
-		public IDictionary<string, object> All { get { lock (values) return new Dictionary<string, object>(values); } }
 		public ISharedPreferencesEditor Edit() => new Editor(this);
 
 		void Write(Dictionary<string, object> changes)
@@ -381,10 +372,8 @@ namespace Android.Content
 			}
 
 			public ISharedPreferencesEditor PutInt(string key, int value) => Put(key, value);
-			public ISharedPreferencesEditor PutLong(string key, long value) => Put(key, value);
 			public ISharedPreferencesEditor PutBoolean(string key, bool value) => Put(key, value);
 			public ISharedPreferencesEditor PutString(string key, string value) => Put(key, value);
-			public ISharedPreferencesEditor Remove(string key) => Put(key, null);
 			public void Apply() => Commit();
 
 			public bool Commit()

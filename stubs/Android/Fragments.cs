@@ -41,7 +41,6 @@ namespace AndroidX.Fragment.App
 		public bool IsResumed => State == 4;
 
 		public Context RequireContext() => Context ?? throw new Java.Lang.IllegalStateException("Fragment " + this + " not attached to a context.");
-		public FragmentActivity RequireActivity() => Activity ?? throw new Java.Lang.IllegalStateException("Fragment " + this + " not attached to an activity.");
 
 		public string GetString(int resId) => Resources.GetString(resId);
 		public string GetString(int resId, params object[] formatArgs) => Resources.GetString(resId, formatArgs);
@@ -95,9 +94,6 @@ namespace AndroidX.Fragment.App
 		public FragmentTransaction BeginTransaction() => new FragmentTransaction(this);
 
 		public Fragment FindFragmentById(int id) => fragments.LastOrDefault(f => f.Id == id && !f.Removing);
-		public Fragment FindFragmentByTag(string tag) => fragments.LastOrDefault(f => f.Tag == tag && !f.Removing);
-
-		public bool ExecutePendingTransactions() => true;
 
 		internal void Add(Fragment f, int containerId, string tag)
 		{
@@ -238,12 +234,6 @@ namespace AndroidX.Fragment.App
 			return this;
 		}
 
-		public FragmentTransaction Remove(Fragment fragment)
-		{
-			ops.Add(() => manager.Remove(fragment));
-			return this;
-		}
-
 		public FragmentTransaction Hide(Fragment fragment)
 		{
 			ops.Add(() => manager.SetHidden(fragment, true));
@@ -261,8 +251,6 @@ namespace AndroidX.Fragment.App
 			AndroidHost.Post(CommitNow);
 			return 0;
 		}
-
-		public int CommitAllowingStateLoss() => Commit();
 
 		public void CommitNow()
 		{

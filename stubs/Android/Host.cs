@@ -51,13 +51,9 @@ namespace Android.Host
 		public static List<StartedIntent> StartedIntents { get; } = new List<StartedIntent>();
 		public static List<Exception> Crashes { get; } = new List<Exception>();
 
-		/// <summary>Lines the system logs (logcat), also written to standard error.</summary>
-		public static List<string> LogLines { get; } = new List<string>();
-
 		public static IReadOnlyList<Activity> Activities { get { lock (gate) return activities.ToList(); } }
 		public static Activity CurrentActivity { get { lock (gate) return activities.LastOrDefault(); } }
 		public static IReadOnlyList<Service> RunningServices { get { lock (gate) return services.Values.ToList(); } }
-		public static IReadOnlyList<BroadcastReceiver> Receivers { get { lock (gate) return receivers.Select(r => r.receiver).ToList(); } }
 
 		/// <summary>Boots the process: data directory, manifest, the main looper on its own thread.</summary>
 		public static void Start(string dataDirectory)
@@ -88,9 +84,9 @@ namespace Android.Host
 			Application.Attach(BaseContext);
 		}
 
+		/// <summary>The system log (logcat), written to standard error.</summary>
 		public static void Log(string tag, string message)
 		{
-			lock (gate) LogLines.Add(tag + ": " + message);
 			Console.Error.WriteLine(tag + ": " + message);
 		}
 

@@ -12,14 +12,6 @@ namespace Java.IO
 
 		public string Path { get; }
 		public string AbsolutePath => System.IO.Path.GetFullPath(Path);
-		public string Name => System.IO.Path.GetFileName(Path);
-		public bool Exists() => System.IO.File.Exists(Path) || Directory.Exists(Path);
-		public bool Delete()
-		{
-			if (!System.IO.File.Exists(Path)) return false;
-			System.IO.File.Delete(Path);
-			return true;
-		}
 
 		public static File CreateTempFile(string prefix, string suffix, File directory)
 		{
@@ -91,8 +83,6 @@ namespace Android.Net
 		Uri(string value) { this.value = value; }
 
 		public static Uri Parse(string uriString) => new Uri(uriString);
-		public string Scheme => value.Contains(':') ? value.Substring(0, value.IndexOf(':')) : null;
-		public string Path => System.Uri.TryCreate(value, UriKind.Absolute, out var u) ? u.AbsolutePath : value;
 		public override string ToString() => value;
 		public override bool Equals(object obj) => obj is Uri u && u.value == value;
 		public override int GetHashCode() => value.GetHashCode();

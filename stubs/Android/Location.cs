@@ -10,11 +10,7 @@ namespace Android.Hardware
 {
 	public enum SensorStatus
 	{
-		NoContact = -1,
-		Unreliable = 0,
-		AccuracyLow = 1,
 		AccuracyMedium = 2,
-		AccuracyHigh = 3,
 	}
 }
 
@@ -29,9 +25,7 @@ namespace Android.Locations
 
 	public enum Power
 	{
-		Low = 1,
 		Medium = 2,
-		High = 3,
 	}
 
 	public interface ILocationListener
@@ -118,16 +112,8 @@ namespace Android.Locations
 		/// <summary>What a provider must carry before it may report the location.</summary>
 		internal bool IsComplete => Provider != null && HasAccuracy && Time != 0 && ElapsedRealtimeNanos != 0;
 
-		public float DistanceTo(Location dest)
-		{
-			var results = new float[1];
-			DistanceBetween(Latitude, Longitude, dest.Latitude, dest.Longitude, results);
-			return results[0];
-		}
-
 		/// <summary>
-		/// Geodesic distance on the WGS84 ellipsoid by Vincenty's inverse formula: results[0] metres,
-		/// results[1] initial bearing and results[2] final bearing in degrees when the array has room.
+		/// Geodesic distance on the WGS84 ellipsoid by Vincenty's inverse formula, in metres in results[0].
 		/// </summary>
 		public static void DistanceBetween(double startLatitude, double startLongitude, double endLatitude, double endLongitude, float[] results)
 		{
@@ -151,13 +137,13 @@ namespace Android.Locations
 			double cosU1cosU2 = cosU1 * cosU2;
 			double sinU1sinU2 = sinU1 * sinU2;
 
-			double A = 0, sigma = 0, deltaSigma = 0, sinLambda = 0, cosLambda = 0;
+			double A = 0, sigma = 0, deltaSigma = 0;
 			double lambda = L;
 			for (int i = 0; i < MaxIterations; i++)
 			{
 				double lambdaOrig = lambda;
-				cosLambda = Math.Cos(lambda);
-				sinLambda = Math.Sin(lambda);
+				double cosLambda = Math.Cos(lambda);
+				double sinLambda = Math.Sin(lambda);
 				double t1 = cosU2 * sinLambda;
 				double t2 = cosU1 * sinU2 - sinU1 * cosU2 * cosLambda;
 				double sinSigma = Math.Sqrt(t1 * t1 + t2 * t2);
@@ -180,14 +166,6 @@ namespace Android.Locations
 			}
 
 			results[0] = (float)(b * A * (sigma - deltaSigma));
-			if (results.Length > 1)
-			{
-				results[1] = (float)(Math.Atan2(cosU2 * sinLambda, cosU1 * sinU2 - sinU1 * cosU2 * cosLambda) * 180.0 / Math.PI);
-			}
-			if (results.Length > 2)
-			{
-				results[2] = (float)(Math.Atan2(cosU1 * sinLambda, -sinU1 * cosU2 + cosU1 * sinU2 * cosLambda) * 180.0 / Math.PI);
-			}
 		}
 
 		public override string ToString() => "Location[" + Provider + " " + Latitude.ToString("F6") + "," + Longitude.ToString("F6")
@@ -196,25 +174,12 @@ namespace Android.Locations
 	}
 
 	/// <summary>A test provider added by AddTestProvider; while it exists it replaces the real provider of its name.</summary>
-	public sealed class TestProvider
+	sealed class TestProvider
 	{
-		internal TestProvider(string name, Power power, Hardware.SensorStatus accuracy)
-		{
-			Name = name;
-			Power = power;
-			Accuracy = accuracy;
-		}
-
-		public string Name { get; }
-		public Power Power { get; }
-		public Hardware.SensorStatus Accuracy { get; }
-		public bool Enabled { get; internal set; }
+		public bool Enabled { get; set; }
 
 		/// <summary>The last location set by SetTestProviderLocation (as reported, marked mock), or null.</summary>
-		public Location LastLocation { get; internal set; }
-
-		/// <summary>How many locations were set.</summary>
-		public int LocationCount { get; internal set; }
+		public Location LastLocation { get; set; }
 	}
 
 	/// <summary>
@@ -242,9 +207,6 @@ namespace Android.Locations
 		readonly Dictionary<string, Location> lastReal = new Dictionary<string, Location>();
 		readonly Dictionary<string, TestProvider> testProviders = new Dictionary<string, TestProvider>();
 
-		/// <summary>The test providers that exist now, by name.</summary>
-		public IReadOnlyDictionary<string, TestProvider> TestProviders { get { lock (gate) return new Dictionary<string, TestProvider>(testProviders); } }
-
 		bool Exists(string provider) => realProviders.Contains(provider) || testProviders.ContainsKey(provider);
 		bool EnabledLocked(string provider) => testProviders.TryGetValue(provider, out var t) ? t.Enabled : realProviders.Contains(provider);
 
@@ -259,11 +221,6 @@ namespace Android.Locations
 		TestProvider GetTestProviderLocked(string provider)
 		{
 			return testProviders.TryGetValue(provider ?? "", out var t) ? t : throw new Java.Lang.IllegalArgumentException("Provider \"" + provider + "\" unknown");
-		}
-
-		public bool IsProviderEnabled(string provider)
-		{
-			lock (gate) return EnabledLocked(provider);
 		}
 
 		public Location GetLastKnownLocation(string provider)
@@ -312,16 +269,11 @@ namespace Android.Locations
 			return true;
 		}
 
-		public void RemoveNmeaListener(IOnNmeaMessageListener listener)
-		{
-			lock (gate) nmeaListeners.RemoveAll(n => n.listener == listener);
-		}
-
 		public void AddTestProvider(string name, bool requiresNetwork, bool requiresSatellite, bool requiresCell, bool hasMonetaryCost,
 			bool supportsAltitude, bool supportsSpeed, bool supportsBearing, Power powerRequirement, Hardware.SensorStatus accuracy)
 		{
 			if (name == null) throw new Java.Lang.IllegalArgumentException("invalid null provider");
-			ChangeProviders(name, () => testProviders[name] = new TestProvider(name, powerRequirement, accuracy));
+			ChangeProviders(name, () => testProviders[name] = new TestProvider());
 		}
 
 		public void SetTestProviderEnabled(string provider, bool enabled)
@@ -349,7 +301,6 @@ namespace Android.Locations
 			{
 				var test = GetTestProviderLocked(provider);
 				test.LastLocation = reported;
-				test.LocationCount++;
 				if (!test.Enabled) return;
 			}
 			Deliver(provider, reported);
@@ -451,8 +402,6 @@ namespace Android.Locations
 	{
 		public Geocoder(Context context, Java.Util.Locale locale) { }
 
-		public static bool IsPresent => false;
-
 		public IList<Address> GetFromLocationName(string locationName, int maxResults)
 		{
 			if (locationName == null) throw new Java.Lang.IllegalArgumentException("locationName == null");
@@ -509,8 +458,6 @@ namespace Android.Gms.Location
 		public long Interval { get; private set; } = 3600000;
 		public long FastestInterval { get; private set; } = 600000;
 
-		public static LocationRequest Create() => new LocationRequest();
-
 		public LocationRequest SetPriority(int priority)
 		{
 			Priority = priority;
@@ -535,7 +482,6 @@ namespace Android.Gms.Location
 		LocationResult(IList<Location> locations) { Locations = locations; }
 
 		public IList<Location> Locations { get; }
-		public Location LastLocation => Locations.LastOrDefault();
 
 		public static LocationResult Create(IList<Location> locations) => new LocationResult(locations);
 	}

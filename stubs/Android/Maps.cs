@@ -46,9 +46,7 @@ namespace Android.Gms.Maps
 
 	public static class CameraUpdateFactory
 	{
-		public static CameraUpdate NewLatLng(LatLng latLng) => new CameraUpdate(m => new CameraPosition(latLng, m.CameraPosition.Zoom, 0, 0));
 		public static CameraUpdate NewLatLngZoom(LatLng latLng, float zoom) => new CameraUpdate(m => new CameraPosition(latLng, zoom, 0, 0));
-		public static CameraUpdate ZoomTo(float zoom) => new CameraUpdate(m => new CameraPosition(m.CameraPosition.Target, zoom, 0, 0));
 
 		/// <summary>The largest zoom at which the bounds fit the viewport less the padding on each side, centred on them.</summary>
 		public static CameraUpdate NewLatLngBounds(LatLngBounds bounds, int padding) => new CameraUpdate(m => m.Fit(bounds, padding));
@@ -74,14 +72,6 @@ namespace Android.Gms.Maps
 
 		public LatLng FromScreenLocation(Android.Graphics.Point point)
 			=> GoogleMap.FromMercator(centerX + (point.X - width / 2.0) / world, centerY + (point.Y - height / 2.0) / world);
-
-		public Android.Graphics.Point ToScreenLocation(LatLng location)
-		{
-			double x = GoogleMap.MercatorX(location.Longitude) - centerX;
-			x -= Math.Round(x); // the copy of the world nearest to the centre
-			double y = GoogleMap.MercatorY(location.Latitude) - centerY;
-			return new Android.Graphics.Point((int)Math.Round(x * world + width / 2.0), (int)Math.Round(y * world + height / 2.0));
-		}
 
 		public VisibleRegion VisibleRegion
 		{
@@ -181,7 +171,6 @@ namespace Android.Gms.Maps
 		Marker infoWindowMarker;
 		Action animation;
 		ICancelableCallback animationCallback;
-		List<(int Zoom, int X, int Y, int Bytes)> lastRenderedTiles = new List<(int, int, int, int)>();
 
 		internal GoogleMap() { }
 
@@ -212,9 +201,6 @@ namespace Android.Gms.Maps
 
 		/// <summary>The marker whose info window is open, or null.</summary>
 		public Marker InfoWindowMarker { get { lock (gate) return infoWindowMarker; } }
-
-		/// <summary>The tiles the last RenderTiles drew.</summary>
-		public IReadOnlyList<(int Zoom, int X, int Y, int Bytes)> LastRenderedTiles { get { lock (gate) return lastRenderedTiles; } }
 
 		public void SetInfoWindowAdapter(IInfoWindowAdapter adapter) => infoWindowAdapter = adapter;
 
@@ -286,16 +272,6 @@ namespace Android.Gms.Maps
 				if (infoWindowMarker != null) infoWindowMarker.InfoWindow = null;
 				infoWindowMarker = marker;
 				marker.InfoWindow = view;
-			}
-		}
-
-		internal void HideInfoWindow(Marker marker)
-		{
-			lock (gate)
-			{
-				if (infoWindowMarker != marker) return;
-				infoWindowMarker = null;
-				marker.InfoWindow = null;
 			}
 		}
 
@@ -448,9 +424,7 @@ namespace Android.Gms.Maps
 					if (!tiles.Contains((((x % n) + n) % n, y))) tiles.Add((((x % n) + n) % n, y));
 				}
 			}
-			var rendered = Task.Run(() => targets.SelectMany(o => tiles.Select(t => (z, t.x, t.y, o.Render(z, t.x, t.y)))).ToList()).GetAwaiter().GetResult();
-			lock (gate) lastRenderedTiles = rendered;
-			return rendered;
+			return Task.Run(() => targets.SelectMany(o => tiles.Select(t => (z, t.x, t.y, o.Render(z, t.x, t.y)))).ToList()).GetAwaiter().GetResult();
 		}
 
 		#endregion
@@ -471,8 +445,6 @@ namespace Android.Gms.Maps
 	{
 		readonly List<IOnMapReadyCallback> pending = new List<IOnMapReadyCallback>();
 		MapView mapView;
-
-		public static SupportMapFragment NewInstance() => new SupportMapFragment();
 
 		public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
 		{
@@ -540,9 +512,6 @@ namespace Android.Gms.Maps.Model
 			}
 		}
 
-		public bool Contains(LatLng point) => Southwest.Latitude <= point.Latitude && point.Latitude <= Northeast.Latitude
-			&& ContainsLongitude(Southwest.Longitude, Northeast.Longitude, point.Longitude);
-
 		static bool ContainsLongitude(double west, double east, double longitude) => west <= east ? west <= longitude && longitude <= east : west <= longitude || longitude <= east;
 
 		public override string ToString() => "LatLngBounds{southwest=" + Southwest + ", northeast=" + Northeast + "}";
@@ -595,8 +564,6 @@ namespace Android.Gms.Maps.Model
 		public float Tilt { get; }
 		public float Bearing { get; }
 
-		public static CameraPosition FromLatLngZoom(LatLng target, float zoom) => new CameraPosition(target, zoom, 0, 0);
-
 		public override string ToString() => "CameraPosition{target=" + Target + ", zoom=" + Zoom + "}";
 	}
 
@@ -636,16 +603,8 @@ namespace Android.Gms.Maps.Model
 
 	public static class BitmapDescriptorFactory
 	{
-		public const float HueRed = 0f;
-		public const float HueOrange = 30f;
-		public const float HueYellow = 60f;
 		public const float HueGreen = 120f;
-		public const float HueCyan = 180f;
-		public const float HueAzure = 210f;
 		public const float HueBlue = 240f;
-		public const float HueViolet = 270f;
-		public const float HueMagenta = 300f;
-		public const float HueRose = 330f;
 
 		public static BitmapDescriptor DefaultMarker(float hue)
 		{
@@ -743,9 +702,7 @@ namespace Android.Gms.Maps.Model
 			set => position = value ?? throw new Java.Lang.IllegalArgumentException("latlng cannot be null - a position is required.");
 		}
 
-		public void SetIcon(BitmapDescriptor icon) => Icon = icon;
 		public void ShowInfoWindow() => map.ShowInfoWindow(this);
-		public void HideInfoWindow() => map.HideInfoWindow(this);
 
 		public void Remove()
 		{
@@ -771,12 +728,6 @@ namespace Android.Gms.Maps.Model
 		public int Color { get; private set; } = unchecked((int)0xFF000000);
 		public float Width { get; private set; } = 10f;
 		public int JointType { get; private set; } = Model.JointType.Default;
-
-		public PolylineOptions Add(LatLng point)
-		{
-			Points.Add(point);
-			return this;
-		}
 
 		public PolylineOptions InvokeColor(int color)
 		{
@@ -843,13 +794,9 @@ namespace Android.Gms.Maps.Model
 	{
 		public Tile(int width, int height, byte[] data)
 		{
-			Width = width;
-			Height = height;
 			Data = data;
 		}
 
-		public int Width { get; }
-		public int Height { get; }
 		public byte[] Data { get; }
 	}
 

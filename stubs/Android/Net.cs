@@ -2,7 +2,6 @@
 using System;
 using System.IO;
 using System.Net.Http;
-using System.Threading.Tasks;
 
 namespace Java.Net
 {
@@ -14,40 +13,6 @@ namespace Java.Net
 	public enum HttpStatus
 	{
 		Ok = 200,
-		Created = 201,
-		Accepted = 202,
-		NotAuthoritative = 203,
-		NoContent = 204,
-		Reset = 205,
-		Partial = 206,
-		MultChoice = 300,
-		MovedPerm = 301,
-		MovedTemp = 302,
-		SeeOther = 303,
-		NotModified = 304,
-		UseProxy = 305,
-		BadRequest = 400,
-		Unauthorized = 401,
-		PaymentRequired = 402,
-		Forbidden = 403,
-		NotFound = 404,
-		BadMethod = 405,
-		NotAcceptable = 406,
-		ProxyAuth = 407,
-		ClientTimeout = 408,
-		Conflict = 409,
-		Gone = 410,
-		LengthRequired = 411,
-		Precon = 412,
-		EntityTooLarge = 413,
-		ReqTooLong = 414,
-		UnsupportedType = 415,
-		InternalError = 500,
-		NotImplemented = 501,
-		BadGateway = 502,
-		Unavailable = 503,
-		GatewayTimeout = 504,
-		Version = 505,
 	}
 
 	public sealed class URL : Java.Lang.Object
@@ -73,14 +38,12 @@ namespace Java.Net
 	public abstract class URLConnection : Java.Lang.Object
 	{
 		public bool AllowUserInteraction { get; set; }
-		public int ConnectTimeout { get; set; }
-		public int ReadTimeout { get; set; }
 
 		public abstract void Connect();
 		public abstract Stream InputStream { get; }
 	}
 
-	/// <summary>One request, sent on Connect (or on the first look at the response); timeouts in milliseconds, 0 for none.</summary>
+	/// <summary>One request, sent on Connect (or on the first look at the response).</summary>
 	public class HttpURLConnection : URLConnection
 	{
 		readonly Uri uri;
@@ -96,9 +59,7 @@ namespace Java.Net
 		{
 			if (response != null) return;
 			var handler = new SocketsHttpHandler { AllowAutoRedirect = InstanceFollowRedirects };
-			if (ConnectTimeout > 0) handler.ConnectTimeout = TimeSpan.FromMilliseconds(ConnectTimeout);
-			client = new HttpClient(handler);
-			client.Timeout = ReadTimeout > 0 ? TimeSpan.FromMilliseconds(ConnectTimeout + ReadTimeout) : System.Threading.Timeout.InfiniteTimeSpan;
+			client = new HttpClient(handler) { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
 			var request = new HttpRequestMessage(new HttpMethod(RequestMethod), uri);
 			request.Headers.ConnectionClose = true; // each connection object has its own client: pool nothing
 			request.Headers.UserAgent.ParseAdd("Dalvik/2.1.0 (Linux; U; Android " + Android.OS.Build.VERSION.Release + "; " + Android.OS.Build.Model + ")");
@@ -110,11 +71,6 @@ namespace Java.Net
 			{
 				Disconnect();
 				throw new Java.IO.IOException("failed to connect to " + uri.Host + " (port " + uri.Port + "): " + e.Message);
-			}
-			catch (TaskCanceledException)
-			{
-				Disconnect();
-				throw new Java.IO.IOException("timeout");
 			}
 		}
 

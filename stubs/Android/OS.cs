@@ -19,7 +19,6 @@ namespace Android.OS
 
 		readonly List<Message> queue = new List<Message>();
 		long order;
-		bool quit;
 		int running;
 
 		[ThreadStatic] static Looper current;
@@ -32,26 +31,16 @@ namespace Android.OS
 
 		public static Looper MyLooper() => current;
 
-		public static void Prepare()
+		public static void PrepareMainLooper()
 		{
 			current = new Looper { Thread = Thread.CurrentThread };
 			SynchronizationContext.SetSynchronizationContext(new LooperSynchronizationContext(current));
-		}
-
-		public static void PrepareMainLooper()
-		{
-			Prepare();
 			MainLooper = current;
 		}
 
 		public static void Loop() => current.Run();
 
 		public bool IsCurrentThread => Thread == Thread.CurrentThread;
-
-		public void Quit()
-		{
-			Post(() => quit = true, 0, null);
-		}
 
 		internal void Post(Action action, long delayMillis, object token)
 		{
@@ -86,7 +75,7 @@ namespace Android.OS
 
 		void Run()
 		{
-			while (!quit)
+			while (true)
 			{
 				Message next;
 				lock (queue)
@@ -189,7 +178,6 @@ namespace Android.OS
 	public static class Process
 	{
 		public static int MyUid() => 10100;
-		public static int MyPid() => System.Environment.ProcessId;
 	}
 
 	public static class Environment
@@ -201,8 +189,6 @@ namespace Android.OS
 	public interface IParcelable { }
 
 	public interface IBinder { }
-
-	public class Binder : Java.Lang.Object, IBinder { }
 
 	/// <summary>Keyed values of any type; Get returns them boxed as they were put.</summary>
 	public class Bundle : Java.Lang.Object
@@ -218,34 +204,20 @@ namespace Android.OS
 			}
 		}
 
-		public int Size() => values.Count;
 		public bool IsEmpty => values.Count == 0;
-		public bool ContainsKey(string key) => values.ContainsKey(key);
 		public ICollection<string> KeySet() => values.Keys.ToList();
 		public object Get(string key) => values.TryGetValue(key, out var v) ? v : null;
-		public void Remove(string key) => values.Remove(key);
 		public void PutAll(Bundle bundle) { foreach (var kv in bundle.values) values[kv.Key] = kv.Value; }
 
 		internal void Put(string key, object value) => values[key] = value;
 		internal T Get<T>(string key, T defaultValue) => values.TryGetValue(key, out var v) && v is T t ? t : defaultValue;
 
-		public void PutString(string key, string value) => Put(key, value);
-		public void PutInt(string key, int value) => Put(key, value);
-		public void PutLong(string key, long value) => Put(key, value);
-		public void PutDouble(string key, double value) => Put(key, value);
-		public void PutBoolean(string key, bool value) => Put(key, value);
-		public void PutByteArray(string key, byte[] value) => Put(key, value);
-		public void PutStringArray(string key, string[] value) => Put(key, value);
-		public void PutParcelable(string key, IParcelable value) => Put(key, value);
-
 		public string GetString(string key) => Get<string>(key, null);
 		public string GetString(string key, string defaultValue) => Get(key, defaultValue);
 		public int GetInt(string key, int defaultValue = 0) => Get(key, defaultValue);
 		public long GetLong(string key, long defaultValue = 0) => Get(key, defaultValue);
-		public double GetDouble(string key, double defaultValue = 0) => Get(key, defaultValue);
 		public bool GetBoolean(string key, bool defaultValue = false) => Get(key, defaultValue);
 		public byte[] GetByteArray(string key) => Get<byte[]>(key, null);
-		public string[] GetStringArray(string key) => Get<string[]>(key, null);
 		public IParcelable GetParcelable(string key) => Get<IParcelable>(key, null);
 	}
 }

@@ -244,16 +244,6 @@ namespace AndroidX.Preference
 		public CheckBoxPreference(Context context) : base(context) { }
 	}
 
-	public class SwitchPreference : TwoStatePreference
-	{
-		public SwitchPreference(Context context) : base(context) { }
-	}
-
-	public class SwitchPreferenceCompat : TwoStatePreference
-	{
-		public SwitchPreferenceCompat(Context context) : base(context) { }
-	}
-
 	/// <summary>Preferences whose tap opens a dialog with a text field; OK offers the typed text.</summary>
 	public abstract class DialogPreference : Preference
 	{
@@ -399,8 +389,6 @@ namespace AndroidX.Preference
 				"PreferenceScreen" => new PreferenceScreen(context),
 				"PreferenceCategory" => new PreferenceCategory(context),
 				"CheckBoxPreference" => new CheckBoxPreference(context),
-				"SwitchPreference" => new SwitchPreference(context),
-				"SwitchPreferenceCompat" => new SwitchPreferenceCompat(context),
 				"EditTextPreference" => new EditTextPreference(context),
 				"SeekBarPreference" => new SeekBarPreference(context),
 				"Preference" => new Preference(context),

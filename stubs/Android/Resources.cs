@@ -109,19 +109,11 @@ namespace Android.Content.Res
 		/// <summary>Java's String.format over the resource text (%s, %d, %1$s, %.2f).</summary>
 		public string GetString(int id, params object[] formatArgs) => ResourceTable.JavaFormat(GetString(id), formatArgs);
 
-		public string GetText(int id) => GetString(id);
-
 		public int GetColor(int id) => ResourceTable.Value(id, "color") is int c ? c : throw new NotFoundException("Color resource ID #0x" + id.ToString("x"));
 		public int GetColor(int id, object theme) => GetColor(id);
 
-		public string[] GetStringArray(int id) => ResourceTable.Value(id, "array") as string[] ?? throw new NotFoundException("Array resource ID #0x" + id.ToString("x"));
-
 		public Drawable GetDrawable(int id) => ResourceTable.LoadDrawable(id);
 		public Drawable GetDrawable(int id, object theme) => GetDrawable(id);
-
-		public string GetResourceEntryName(int id) => ResourceTable.Name(id)?.name ?? throw new NotFoundException("Unable to find resource ID #0x" + id.ToString("x"));
-		public string GetResourceTypeName(int id) => ResourceTable.Name(id)?.type ?? throw new NotFoundException("Unable to find resource ID #0x" + id.ToString("x"));
-		public int GetIdentifier(string name, string defType, string defPackage) => ResourceTable.Find(defType, name);
 	}
 
 	/// <summary>The app's resources: names and ids from its Resource class, values from Resources/values*/.</summary>
@@ -398,10 +390,6 @@ namespace Android.Graphics
 
 		readonly int ToArgb_;
 
-		public byte A => (byte)(ToArgb_ >> 24);
-		public byte R => (byte)(ToArgb_ >> 16);
-		public byte G => (byte)(ToArgb_ >> 8);
-		public byte B => (byte)ToArgb_;
 		public int ToArgb() => ToArgb_;
 
 		public static implicit operator int(Color color) => color.ToArgb_;
@@ -413,9 +401,6 @@ namespace Android.Graphics
 		public static Color WhiteSmoke => new Color(unchecked((int)0xFFF5F5F5));
 		public static Color Blue => new Color(unchecked((int)0xFF0000FF));
 		public static Color Green => new Color(unchecked((int)0xFF008000));
-		public static Color Red => new Color(unchecked((int)0xFFFF0000));
-		public static Color Gray => new Color(unchecked((int)0xFF808080));
-		public static Color Transparent => new Color(0);
 
 		public override string ToString() => "#" + ((uint)ToArgb_).ToString("X8");
 	}
@@ -431,10 +416,7 @@ namespace Android.Graphics.Drawables
 		/// <summary>Colour filter or tint laid over it, if any.</summary>
 		public Color? Tint { get; private set; }
 
-		public void SetTint(int color) => Tint = new Color(color);
 		public void SetColorFilter(Color color, PorterDuff.Mode mode) => Tint = color;
-		public void ClearColorFilter() => Tint = null;
-		public Drawable Mutate() => this;
 
 		public override string ToString() => (ResourceName ?? GetType().Name) + (Tint == null ? "" : " tint " + Tint);
 	}

@@ -154,6 +154,7 @@ namespace Java.Util.Concurrent
 	}
 }
 
+// Kept so that the namespace the app's usings name exists.
 namespace Java.Interop
 {
 	[AttributeUsage(AttributeTargets.Method)]

@@ -40,7 +40,7 @@ namespace AndroidX.AppCompat.Widget
 				return true;
 			}
 			if (!ShowsUp || Activity == null) return false;
-			return Activity.OnOptionsItemSelected(new MenuItem(Android.Resource.Id.Home, 0, Title));
+			return Activity.OnOptionsItemSelected(new MenuItem(Android.Resource.Id.Home, Title));
 		}
 	}
 }

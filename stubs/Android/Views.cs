@@ -16,13 +16,7 @@ using AndroidX.Fragment.App;
 
 namespace Android.Util
 {
-	public interface IAttributeSet
-	{
-		int AttributeCount { get; }
-		string GetAttributeName(int index);
-		string GetAttributeValue(int index);
-		string GetAttributeValue(string namespaceUri, string name);
-	}
+	public interface IAttributeSet { }
 
 	/// <summary>The attributes of one element of a layout file.</summary>
 	public sealed class XmlAttributeSet : Java.Lang.Object, IAttributeSet
@@ -30,18 +24,9 @@ namespace Android.Util
 		public const string AndroidNs = "http://schemas.android.com/apk/res/android";
 		public const string AppNs = "http://schemas.android.com/apk/res-auto";
 
-		readonly XAttribute[] attributes;
-
-		public XmlAttributeSet(XElement element)
-		{
-			Element = element;
-			attributes = element.Attributes().Where(a => !a.IsNamespaceDeclaration).ToArray();
-		}
+		public XmlAttributeSet(XElement element) { Element = element; }
 
 		public XElement Element { get; }
-		public int AttributeCount => attributes.Length;
-		public string GetAttributeName(int index) => attributes[index].Name.LocalName;
-		public string GetAttributeValue(int index) => attributes[index].Value;
 		public string GetAttributeValue(string namespaceUri, string name) => (string)Element.Attribute(XName.Get(name, namespaceUri ?? ""));
 
 		/// <summary>An android: attribute with its @-reference resolved (string, colour int, id), or null.</summary>
@@ -96,7 +81,7 @@ namespace Android.Views
 		public View(Context context, IAttributeSet attrs, int defStyleAttr, int defStyleRes) : this(context, attrs) { }
 		protected View(IntPtr javaReference, Android.Runtime.JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
-		public Context Context { get; private set; }
+		public Context Context { get; }
 		public int Id { get; set; } = -1;
 		public Java.Lang.Object Tag { get; set; }
 		public ViewGroup.LayoutParams LayoutParameters { get; set; }
@@ -166,8 +151,6 @@ namespace Android.Views
 		/// <summary>The framework's own click listener, replaced once the app adds a Click handler (as a Java listener would be).</summary>
 		internal Action SystemClick { get; set; }
 
-		public void SetOnClickListener(IOnClickListener listener) => SystemClick = listener == null ? null : () => listener.OnClick(this);
-
 		public virtual bool PerformClick()
 		{
 			if (click != null)
@@ -200,7 +183,6 @@ namespace Android.Views
 		internal virtual View FindViewTraversal(int id) => id == Id ? this : null;
 
 		public void SetBackgroundColor(Color color) => Background = new ColorDrawable(color);
-		public void SetBackgroundResource(int resid) => Background = resid == 0 ? null : Context.GetDrawable(resid);
 
 		public void SetPadding(int left, int top, int right, int bottom)
 		{
@@ -212,8 +194,6 @@ namespace Android.Views
 
 		public void RequestLayout() => AttachedWindow?.ScheduleLayout();
 		public void Invalidate() => RequestLayout();
-		public bool Post(Action action) => new Handler(Looper.MainLooper).Post(action);
-		public bool RequestFocus() => true;
 
 		public static View Inflate(Context context, int resource, ViewGroup root) => LayoutInflater.From(context).Inflate(resource, root);
 
@@ -243,13 +223,6 @@ namespace Android.Views
 			{
 				LayoutParameters = new ViewGroup.MarginLayoutParams(ViewGroup.LayoutParams.Size(width), ViewGroup.LayoutParams.Size(height));
 			}
-		}
-
-		internal void SetContext(Context context) => Context = context;
-
-		public interface IOnClickListener
-		{
-			void OnClick(View v);
 		}
 
 		public class LongClickEventArgs : EventArgs
@@ -301,8 +274,6 @@ namespace Android.Views
 				child.Parent = null;
 			}
 		}
-
-		public void RemoveViewAt(int index) => RemoveView(children[index]);
 
 		public virtual void RemoveAllViews()
 		{
@@ -378,7 +349,6 @@ namespace Android.Views
 		}
 
 		public void AddOnGlobalLayoutListener(IOnGlobalLayoutListener listener) => listeners.Add(listener);
-		public void RemoveOnGlobalLayoutListener(IOnGlobalLayoutListener listener) => listeners.Remove(listener);
 
 		internal void DispatchOnGlobalLayout()
 		{
@@ -409,8 +379,6 @@ namespace Android.Views
 
 		/// <summary>True while the window is on the screen.</summary>
 		public bool IsShown { get; internal set; }
-
-		public void SetSoftInputMode(SoftInput mode) { }
 
 		internal void ScheduleLayout()
 		{
@@ -444,12 +412,6 @@ namespace Android.Views
 			public DecorFrame(Context context, Window window) : base(context) { this.window = window; }
 			internal override Window AttachedWindow => window.IsShown ? window : null;
 		}
-	}
-
-	public enum SoftInput
-	{
-		StateHidden = 2,
-		AdjustResize = 16,
 	}
 
 	public class LayoutInflater : Java.Lang.Object
@@ -577,15 +539,10 @@ namespace Android.Views
 	public interface IMenuItem
 	{
 		int ItemId { get; }
-		int GroupId { get; }
 		string Title { get; }
 		bool IsChecked { get; }
 		bool IsVisible { get; }
 		bool IsEnabled { get; }
-		IMenuItem SetChecked(bool isChecked);
-		IMenuItem SetVisible(bool visible);
-		IMenuItem SetEnabled(bool enabled);
-		IMenuItem SetTitle(string title);
 	}
 
 	public interface IMenu
@@ -594,30 +551,25 @@ namespace Android.Views
 		IMenuItem GetItem(int index);
 		IMenuItem FindItem(int id);
 		IMenuItem Add(int groupId, int itemId, int order, string title);
-		void Clear();
 	}
 
 	public sealed class MenuItem : Java.Lang.Object, IMenuItem
 	{
-		public MenuItem(int itemId, int groupId, string title)
+		public MenuItem(int itemId, string title)
 		{
 			ItemId = itemId;
-			GroupId = groupId;
 			Title = title;
 		}
 
 		public int ItemId { get; }
-		public int GroupId { get; }
-		public string Title { get; private set; }
+		public string Title { get; }
 		public bool IsCheckable { get; set; }
 		public bool IsChecked { get; private set; }
 		public bool IsVisible { get; private set; } = true;
-		public bool IsEnabled { get; private set; } = true;
+		public bool IsEnabled => true;
 
 		public IMenuItem SetChecked(bool isChecked) { IsChecked = isChecked; return this; }
 		public IMenuItem SetVisible(bool visible) { IsVisible = visible; return this; }
-		public IMenuItem SetEnabled(bool enabled) { IsEnabled = enabled; return this; }
-		public IMenuItem SetTitle(string title) { Title = title; return this; }
 		public override string ToString() => Title;
 	}
 
@@ -628,11 +580,10 @@ namespace Android.Views
 		public int Size() => items.Count;
 		public IMenuItem GetItem(int index) => items[index];
 		public IMenuItem FindItem(int id) => items.FirstOrDefault(i => i.ItemId == id);
-		public void Clear() => items.Clear();
 
 		public IMenuItem Add(int groupId, int itemId, int order, string title)
 		{
-			var item = new MenuItem(itemId, groupId, title);
+			var item = new MenuItem(itemId, title);
 			items.Add(item);
 			return item;
 		}

@@ -85,12 +85,6 @@ namespace Android.Widget
 		}
 	}
 
-	public class RelativeLayout : ViewGroup
-	{
-		public RelativeLayout(Context context) : base(context) { }
-		public RelativeLayout(Context context, IAttributeSet attrs) : base(context, attrs) { }
-	}
-
 	public class TableLayout : LinearLayout
 	{
 		public TableLayout(Context context) : base(context) { Orientation = Orientation.Vertical; }
@@ -140,16 +134,8 @@ namespace Android.Widget
 		public GravityFlags Gravity { get; set; }
 		public InputTypes InputType { get; set; } = InputTypes.ClassText;
 
-		public void SetText(int resid) => Text = Context.GetString(resid);
-		public void SetText(string value, BufferType type) => Text = value;
 		public void SetTextColor(Color color) => CurrentTextColor = color;
 		public void SetTextAppearance(int resId) => TextAppearance = resId;
-		public void SetTextAppearance(Context context, int resId) => TextAppearance = resId;
-
-		public enum BufferType
-		{
-			Normal = 0,
-		}
 
 		protected internal override void ApplyAttributes(XmlAttributeSet attrs)
 		{
@@ -260,7 +246,6 @@ namespace Android.Widget
 		}
 
 		public void SetImageResource(int resId) => Image = resId == 0 ? null : ResourceTable.Name(resId)?.name ?? "#" + resId;
-		public void SetImageDrawable(Drawable drawable) => Image = drawable?.ToString();
 
 		protected internal override void ApplyAttributes(XmlAttributeSet attrs)
 		{
@@ -294,28 +279,12 @@ namespace Android.Widget
 		void UnregisterDataSetObserver(Android.Database.DataSetObserver observer);
 	}
 
-	public abstract class BaseAdapter : Java.Lang.Object, IListAdapter
-	{
-		readonly List<Android.Database.DataSetObserver> observers = new List<Android.Database.DataSetObserver>();
-
-		public abstract int Count { get; }
-		public abstract Java.Lang.Object GetItem(int position);
-		public abstract long GetItemId(int position);
-		public abstract View GetView(int position, View convertView, ViewGroup parent);
-		public virtual bool IsEnabled(int position) => true;
-
-		public void RegisterDataSetObserver(Android.Database.DataSetObserver observer) => observers.Add(observer);
-		public void UnregisterDataSetObserver(Android.Database.DataSetObserver observer) => observers.Remove(observer);
-		public virtual void NotifyDataSetChanged() { foreach (var o in observers.ToArray()) o.OnChanged(); }
-	}
-
 	public class ArrayAdapter<T> : Java.Lang.Object, IListAdapter
 	{
 		readonly List<T> items;
 		readonly List<Android.Database.DataSetObserver> observers = new List<Android.Database.DataSetObserver>();
 		readonly int resource;
 		readonly int textViewResourceId;
-		bool notifyOnChange = true;
 
 		public ArrayAdapter(Context context, int resource) : this(context, resource, 0, new List<T>()) { }
 		public ArrayAdapter(Context context, int resource, IList<T> objects) : this(context, resource, 0, objects) { }
@@ -331,27 +300,21 @@ namespace Android.Widget
 		public Context Context { get; }
 		public int Count { get { lock (items) return items.Count; } }
 		public T GetItem(int position) { lock (items) return items[position]; }
-		public long GetItemId(int position) => position;
 		public int GetPosition(T item) { lock (items) return items.IndexOf(item); }
 
 		public void Add(T item) => Change(() => items.Add(item));
-		public void AddAll(IEnumerable<T> collection) => Change(() => items.AddRange(collection));
 		public void Insert(T item, int index) => Change(() => items.Insert(index, item));
 		public void Remove(T item) => Change(() => items.Remove(item));
 		public virtual void Clear() => Change(() => items.Clear());
-		public void Sort(IComparer<T> comparer) => Change(() => items.Sort(comparer));
 
 		void Change(Action change)
 		{
 			lock (items) change();
-			if (notifyOnChange) NotifyDataSetChanged();
+			NotifyDataSetChanged();
 		}
-
-		public void SetNotifyOnChange(bool notifyOnChange) => this.notifyOnChange = notifyOnChange;
 
 		public virtual void NotifyDataSetChanged()
 		{
-			notifyOnChange = true;
 			foreach (var o in observers.ToArray()) o.OnChanged();
 		}
 

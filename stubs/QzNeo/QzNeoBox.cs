@@ -40,7 +40,6 @@ namespace QzNeo
 
         public int TcpPort { get; private set; }
         public int HttpPort { get; private set; }
-        public int ClientCount { get { lock (Clients) return Clients.Count; } }
 
         public QzNeoBox(QzNeoBoxOptions options)
         {

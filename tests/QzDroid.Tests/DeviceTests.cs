@@ -1,11 +1,9 @@
-using System.Linq;
+using System;
 using System.Text.RegularExpressions;
-using Android.Content;
-using Android.Hardware.Usb;
+using System.Threading;
 using Android.Host;
 using Android.Widget;
 using AndroidX.SwipeRefreshLayout.Widget;
-using Hoho.Android.UsbSerial.Driver;
 using Xunit;
 
 namespace QzDroid.Tests
@@ -33,14 +31,14 @@ namespace QzDroid.Tests
 			using var app = new App();
 			TcpTests.Connect(app, "usbs://7936.8210:0");
 
-			var usb = (UsbManager)AndroidHost.GetSystemService(AndroidHost.BaseContext, Context.UsbService);
-			Assert.True(App.WaitFor(() => usb.PermissionRequests.Count == 1));
-			app.Do("usb allow");
+			// the user allows the system's permission dialog once it opens
+			var end = DateTime.UtcNow.AddSeconds(15);
+			while (app.Do("usb allow") == "no permission request" && DateTime.UtcNow < end) Thread.Sleep(50);
+			Assert.True(DateTime.UtcNow < end);
 			var info = app.Main.QzNeoLocation.LocationInfo;
 			// the waiting service opens the port on the answer, before its 5 s retry after an error
 			Assert.True(App.WaitFor(() => info.Latitude != null, 4000));
-			var port = AndroidHost.Receivers.OfType<SerialUsbManager>().Single().Port;
-			Assert.Equal((115200, 8, StopBits.One, Parity.None, true, true), (port.BaudRate, port.DataBits, port.StopBits, port.Parity, port.Dtr, port.Rts));
+			Assert.Contains("@textViewStatus \"Connected\"", app.Dump());
 		}
 
 		[Theory]

@@ -1,9 +1,6 @@
 using System;
-using System.Linq;
 using System.Text;
-using Android.Content;
 using Android.Host;
-using Android.Locations;
 using QzNeo;
 using Xunit;
 
@@ -34,11 +31,21 @@ namespace QzDroid.Tests
 			app.Do("button positive");
 		}
 
+		/// <summary>Waits until the screen dump shows the text.</summary>
+		internal static bool Shows(App app, string text)
+		{
+			for (var end = DateTime.UtcNow.AddSeconds(15); DateTime.UtcNow < end; System.Threading.Thread.Sleep(100))
+			{
+				if (app.Dump().Contains(text)) return true;
+			}
+			return false;
+		}
+
 		[Fact]
-		public void StreamReachesTheLocationInfoAndTheMockProvidersUntilOffline()
+		public void StreamReachesTheLocationInfoAndThePhonePositionIsMockedUntilOffline()
 		{
 			using var box = Box("127.0.0.20", 80);
-			using var app = new App();
+			using var app = new App(("useInternalGps", "true"), ("useFusedLocation", "false"));
 			Connect(app, "127.0.0.20", mock: true);
 
 			var info = app.Main.QzNeoLocation.LocationInfo;
@@ -46,20 +53,24 @@ namespace QzDroid.Tests
 			Assert.True(App.WaitFor(() => info.ID == "00-11-22-33-44-55" && info.Latitude != null));
 			Assert.Equal((35.681237, 139.767125, 40.5, 1, "QZNEO", "00-11-22-33-44-55"),
 				(Math.Round(info.Latitude.Value, 6), Math.Round(info.Longitude.Value, 6), info.Altitude, info.Quality, info.Name, info.ID));
-			// quality 1 (autonomous) is fed with an accuracy of 3 m
-			var locations = (LocationManager)AndroidHost.GetSystemService(AndroidHost.BaseContext, Context.LocationService);
-			Assert.True(App.WaitFor(() => locations.TestProviders.Count == 2 && locations.TestProviders.Values.All(p => p.LastLocation?.Accuracy == 3)));
+			// the phone's GPS gives the mocked fix, so the map names the QZNEO marker for both; the real GPS is shut out
+			app.Do("gps 35.0 139.0");
+			Assert.True(Shows(app, "\"QZNEO+GPS\" 35.68123667,139.76712500"), app.Dump());
 			string screen = app.Dump();
+			Assert.DoesNotContain("\"GPS\"", screen);
 			Assert.Contains("@textViewStatus \"Connected\" color #FFFFFFFF background status_background #FF2E7D32", screen);
 			Assert.Contains("notification 1000: QZNEO: Connected with the device at 127.0.0.20:5000. (mock location)", screen);
 			Assert.Equal("127.0.0.20", MainActivity.Settings.GetString("LastQzNeoAddress", null));
 
 			app.Do("tap @fab1");
 			app.Do("button neutral");
-			Assert.True(App.WaitFor(() => AndroidHost.RunningServices.Count == 0 && locations.TestProviders.Count == 0));
+			Assert.True(App.WaitFor(() => AndroidHost.RunningServices.Count == 0));
 			screen = app.Dump();
 			Assert.Contains("@textViewStatus \"Offline\"", screen);
 			Assert.DoesNotContain("notification 1000", screen);
+			// the mock is gone: the phone's own GPS reaches the map again
+			app.Do("gps 35.0 139.0");
+			Assert.True(Shows(app, "\"GPS\" 35.00000000,139.00000000"), app.Dump());
 		}
 	}
 }
