@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -8,6 +9,7 @@ using Android.Host;
 using Android.Views;
 using LocationServer;
 using QzDroid.LocationList;
+using QzNeo;
 using Xunit;
 
 namespace QzDroid.Tests
@@ -37,7 +39,7 @@ namespace QzDroid.Tests
 		};
 
 		/// <summary>Polls the screen until the pattern shows.</summary>
-		static Match Shown(App app, string pattern)
+		internal static Match Shown(App app, string pattern)
 		{
 			for (int i = 0; i < 150; i++)
 			{
@@ -151,6 +153,50 @@ namespace QzDroid.Tests
 			using var app = new App(Settings(true, "secret", "true"));
 			app.Do("gps 35.1 139.2 5");
 			Assert.True(App.WaitFor(() => host.GetPositions().Values.Any(p => p["lat"] == "35.10000000" && p["lng"] == "139.20000000" && p["interval"] == "1")));
+		}
+
+		[Fact]
+		public void BackClosesTheDrawerThenLeavesSelectionModeThenFinishes()
+		{
+			using var app = new App(Settings(false, "secret"));
+			app.Do("map longpress 35.6 139.7");
+			Shown(app, @"text1 ""\d{8}_\d{6}""");
+			app.Do("longitem @listLocations 0");
+			app.Do("up");
+			Assert.Contains("NavigationView @nav_view\n", app.Dump());
+			app.Do("back");
+			string screen = app.Dump();
+			Assert.Contains("NavigationView @nav_view (gone)", screen);
+			Assert.Contains("CheckBox \"\" [x]", screen);
+			app.Do("back");
+			screen = app.Dump();
+			Assert.StartsWith("activity MainActivity", screen);
+			Assert.DoesNotContain("CheckBox \"\" [x]", screen);
+			app.Do("back");
+			Assert.Equal("(no activity: the app is closed)", app.Dump());
+		}
+
+		[Fact]
+		public void MeasureInDetailAveragesTheBoxFixesIntoTheSpot()
+		{
+			using var app = new App(Settings(false, "secret"));
+			TcpTests.Connect(app, "127.0.0.35");
+			app.Do("tap @fabAdd");
+			app.Do("tap @btnGetFromNmeaEdit");
+			// the box comes up while the dialog is open, with two fixes sent once
+			using var box = new QzNeoBox(new QzNeoBoxOptions
+			{
+				Capture = Encoding.ASCII.GetBytes("$GNGGA,010000.00,3540.0000,N,13946.0000,E,1,10,0.9,10.0,M,36.7,M,,*43\r\n$GNGGA,010001.00,3541.2000,N,13947.2000,E,1,10,0.9,20.0,M,36.7,M,,*41\r\n"),
+				BindAddress = "127.0.0.35",
+				HttpPort = 0,
+				Once = true,
+			});
+			box.Start();
+			Shown(app, @"@textMeasureCount ""2""");
+			app.Do("button positive");
+			Shown(app, @"@txtLatitudeEdit ""35\.67666667""[\s\S]*@txtLongitudeEdit ""139\.77666667""[\s\S]*@txtAltitudeEdit ""15\.000""");
+			app.Do("button positive");
+			Shown(app, @"marker m\d+ ""\d{8}_\d{6}"" 35\.67666667,139\.77666667");
 		}
 	}
 }

@@ -1,5 +1,7 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using Android.Host;
 using Xunit;
 
@@ -41,6 +43,34 @@ namespace QzDroid.Tests
 				Assert.Equal(new[] { page }, AndroidHost.Run(() => app.Main.SupportFragmentManager.Fragments.Where(f => f.IsVisible).Select(f => f.GetType()).ToArray()));
 				Assert.Contains($"@textCommercial \"{text}\\n", app.Dump());
 			}
+		}
+
+		[Fact]
+		public void StartConnectsToTheSavedAddressWhenAutoConnectIsOn()
+		{
+			using var box = TcpTests.Box("127.0.0.31");
+			using var app = new App(("autoConnectQzNeo", "true"), ("LastQzNeoAddress", "127.0.0.31"));
+			SpotListTests.Shown(app, "@textViewStatus \"Connected\"");
+			Assert.Contains("notification 1000: QZNEO: Connected with the device at 127.0.0.31:5000.", app.Dump());
+		}
+
+		[Fact]
+		public void VersionPageShowsTheManifestVersionAndWhatIsPageOpens()
+		{
+			var manifest = XDocument.Load(Path.Combine(AppContext.BaseDirectory, "Properties", "AndroidManifest.xml")).Root;
+			XNamespace android = "http://schemas.android.com/apk/res/android";
+			using var app = new App();
+			app.Do("menu @nav_version");
+			string screen = app.Dump();
+			Assert.StartsWith("activity VersionPageActivity \"Version\"", screen);
+			Assert.Contains($"@textVersion \"Version {manifest.Attribute(android + "versionName").Value} (build {manifest.Attribute(android + "versionCode").Value})\"", screen);
+			app.Do("up");
+			app.Do("menu @nav_what_qzneo");
+			screen = app.Dump();
+			Assert.StartsWith("activity ContentWhatIsQzNeoActivity \"What is QZNEO\"", screen);
+			Assert.Contains("\"QZNEO is a GNSS receiver box.", screen);
+			app.Do("back");
+			Assert.StartsWith("activity MainActivity", app.Dump());
 		}
 	}
 }
