@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Text.RegularExpressions;
 using Android.Host;
 using QzNeo;
 using Xunit;
@@ -31,16 +32,6 @@ namespace QzDroid.Tests
 			app.Do("button positive");
 		}
 
-		/// <summary>Waits until the screen dump shows the text.</summary>
-		internal static bool Shows(App app, string text)
-		{
-			for (var end = DateTime.UtcNow.AddSeconds(15); DateTime.UtcNow < end; System.Threading.Thread.Sleep(100))
-			{
-				if (app.Dump().Contains(text)) return true;
-			}
-			return false;
-		}
-
 		[Fact]
 		public void StreamReachesTheLocationInfoAndThePhonePositionIsMockedUntilOffline()
 		{
@@ -55,7 +46,7 @@ namespace QzDroid.Tests
 				(Math.Round(info.Latitude.Value, 6), Math.Round(info.Longitude.Value, 6), info.Altitude, info.Quality, info.Name, info.ID));
 			// the phone's GPS gives the mocked fix, so the map names the QZNEO marker for both; the real GPS is shut out
 			app.Do("gps 35.0 139.0");
-			Assert.True(Shows(app, "\"QZNEO+GPS\" 35.68123667,139.76712500"), app.Dump());
+			SpotListTests.Shown(app, Regex.Escape("\"QZNEO+GPS\" 35.68123667,139.76712500"));
 			string screen = app.Dump();
 			Assert.DoesNotContain("\"GPS\"", screen);
 			Assert.Contains("@textViewStatus \"Connected\" color #FFFFFFFF background status_background #FF2E7D32", screen);
@@ -70,7 +61,7 @@ namespace QzDroid.Tests
 			Assert.DoesNotContain("notification 1000", screen);
 			// the mock is gone: the phone's own GPS reaches the map again
 			app.Do("gps 35.0 139.0");
-			Assert.True(Shows(app, "\"GPS\" 35.00000000,139.00000000"), app.Dump());
+			SpotListTests.Shown(app, Regex.Escape("\"GPS\" 35.00000000,139.00000000"));
 		}
 	}
 }
