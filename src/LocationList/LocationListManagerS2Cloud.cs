@@ -123,6 +123,7 @@ namespace QzDroid.LocationList
                     Password = editPass.Text;
                     result = 1;
                 }).Create();
+            dialog.CancelEvent += (s, e) => result = -1;
             dialog.Show();
 
             return await Task.Run(() =>
@@ -157,9 +158,8 @@ namespace QzDroid.LocationList
 
             if (message == null)
             {
-                Span<byte> buf = default;
-                response.Content.ReadAsStreamAsync().Result.Read(buf);
-                message = System.Text.Encoding.ASCII.GetString(buf.ToArray());
+                byte[] buf = response.Content.ReadAsByteArrayAsync().Result;
+                message = System.Text.Encoding.ASCII.GetString(buf);
             }
             throw new ApplicationException(message);
         }

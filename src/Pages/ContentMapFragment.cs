@@ -47,7 +47,7 @@ namespace QzDroid.Pages
         private LocationListManager LocationListManager;
         private FloatingActionButton fabAdd;
         private FloatingActionButton fabEdit, fabDelete, fabSelectAll, fabExport;
-        private int LastLocationSendTime = 0;
+        private long LastLocationSendTime = 0;
         private TableLayout tableDetailInfo;
         private FloatingActionButton fabShowDetail;
 
@@ -143,7 +143,7 @@ namespace QzDroid.Pages
 
         public bool OnBackKeyPressed()
         {
-            if (this.adapterLocations.IsSelectableMode)
+            if (this.adapterLocations?.IsSelectableMode == true)
             {
                 this.adapterLocations.IsSelectableMode = false;
                 return true;
@@ -1015,13 +1015,8 @@ namespace QzDroid.Pages
 
                 using (var sw = new System.IO.StreamWriter(FileName, false, Encoding.UTF8))
                 {
-                    var count = this.adapterLocations.Count;
-                    for (int i = 0; i < count; i++)
+                    foreach (var data in this.GetSelectedDataInList())
                     {
-                        var data = this.adapterLocations.GetItem(i);
-                        if (data.Checked == false)
-                            continue;
-
                         var loc = (LocationData)data.Tag;
 
                         if (loc.IsDetailDownloaded == false)
@@ -1081,7 +1076,7 @@ namespace QzDroid.Pages
                 var sendMyLocation = MainActivity.Settings.GetBoolean("sendPhoneLocation", false);
                 var IntervalSeconds = int.Parse(MainActivity.Settings.GetString("sendLocationInterval", "5"));
 
-                var CurrentTicks = System.Environment.TickCount;
+                var CurrentTicks = System.Environment.TickCount64;
                 if (CurrentTicks < LastLocationSendTime + IntervalSeconds * 1000)
                     return;
 

@@ -92,6 +92,7 @@ namespace QzDroid.Pages
 				viewCopyright = view.FindViewById<TextView>(Resource.Id.viewCopyright);
 				viewCopyright.Click += ViewCopyright_Click;
 
+				LocationUpdateTimer?.Dispose();
 				LocationUpdateTimer = new Timer(new TimerCallback(OnLocationUpdate), DateTime.Now.Ticks, 0, 1000);
 			}
 			catch (Exception ex)
@@ -227,7 +228,7 @@ namespace QzDroid.Pages
 
 				var intent = new Intent(Intent.ActionView, Android.Net.Uri.Parse((string)viewCopyright.Tag));
 				intent.SetFlags(ActivityFlags.ClearTop);
-				intent.SetFlags(ActivityFlags.NoHistory);
+				intent.AddFlags(ActivityFlags.NoHistory);
 				StartActivity(intent);
 			}
 			catch (Exception ex)
@@ -504,6 +505,8 @@ namespace QzDroid.Pages
 					point.Dispose();
 				}
 				options.Points.Clear();
+				polyline?.Remove();
+				polyline = null;
 				return;
 			}
 

@@ -206,7 +206,7 @@ namespace QzDroid.Pages
 				}
 
 				var data = (LocationData)item.Tag;
-				if (data.Marker.Id == MarkerID)
+				if (data.Marker?.Id == MarkerID)
 				{
 					return data;
 				}

@@ -73,6 +73,10 @@ namespace QzDroid.Tests
 				app.Do("camera");
 				app.Do("button positive");
 				Shown(app, @"marker m\d+ ""Tower"" 35\.60000000,139\.70000000");
+				// a tapped row is what the export mails
+				app.Do("item @listLocations 0");
+				app.Do("tap @fabExport");
+				Assert.Contains(",Tower,", File.ReadAllText(Directory.GetFiles(Path.Combine(App.Data, "files", "ExportTemp")).Single()));
 			}
 			// After a restart the list and the details come from the store
 			using (var app = new App(Settings(server, "secret")))
@@ -113,13 +117,15 @@ namespace QzDroid.Tests
 			Assert.Equal(new[] { taken[1] }, Photos());
 		}
 
-		[Fact]
-		public void WrongPasswordBringsTheLoginDialogAndTheRightOneIsSaved()
+		[Theory]
+		[InlineData("button negative")]
+		[InlineData("back")]
+		public void WrongPasswordBringsTheLoginDialogAndTheRightOneIsSaved(string dismiss)
 		{
 			using var host = Server();
 			using var app = new App(Settings(true, "wrong"));
 			Shown(app, "EditText @editPassword \"wrong\"");
-			app.Do("button negative");
+			app.Do(dismiss);
 			Shown(app, "toast: Invalid user name or password.");
 			app.Do("refresh @swipeRefreshLayout");
 			Shown(app, "@editPassword");
