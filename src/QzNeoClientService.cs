@@ -27,7 +27,7 @@ using Environment = System.Environment;
 
 namespace QzDroid
 {
-    [Service(Name = "jp.co.core.qzdroid.services.QzNeoClientService", IsolatedProcess =true)]
+    [Service(Name = "jp.co.core.qzdroid.services.QzNeoClientService", IsolatedProcess =false)]
     public class QzNeoClientService : Service
     {
         public enum ConnectTypes
@@ -58,7 +58,7 @@ namespace QzDroid
         public const string PrefixUsbSerialConnection     = "usbs://";
 
         Thread CommThread;
-        bool   RequestToStopToCommThread;
+        volatile bool RequestToStopToCommThread;
 
         string  QzNeoAddress = "";
         int     QzNeoPortNo;
@@ -80,7 +80,7 @@ namespace QzDroid
         List<byte> ReceiveBuffer = new List<byte>();
         readonly byte[] ReadBuffer = new byte[1024];
 
-        bool IsRequestChangeConnection;
+        volatile bool IsRequestChangeConnection;
 
         QzMessageParser Parser;
 
@@ -501,6 +501,7 @@ namespace QzDroid
             }catch(Exception err)
             {
                 Tools.WriteLine(err.Message);
+                throw;
             }finally
             {
                 if (socket != null)
@@ -570,6 +571,10 @@ namespace QzDroid
                 {
                     while (!manager.IsConnected)
                     {
+                        if (RequestToStopToCommThread)
+                        {
+                            return;
+                        }
                         if(manager.OpenResult!=null && manager.OpenResult is not SerialUsbManager.UsbAccessPermissionRequestingException)
                         {
                             throw manager.OpenResult;
@@ -729,7 +734,7 @@ namespace QzDroid
             PutExtra(intent, "_id", this.QzNeoLocationInfo.ID);
             PutExtra(intent, "_name", this.QzNeoLocationInfo.Name);
             PutExtra(intent, "_ver", this.QzNeoLocationInfo.Version);
-            PutExtra(intent, "_record_datetime", DateTime.Now);
+            PutExtra(intent, "_record_datetime", DateTime.UtcNow);
 
 
             intent.SetAction(ActionSendLocation);
@@ -767,7 +772,7 @@ namespace QzDroid
                     }
 
                     // ここからセットしてあげる
-                    Location loc = new Location(provider) { Latitude = this.QzNeoLocationInfo.Latitude ?? 0, Longitude = this.QzNeoLocationInfo.Longitude ?? 0, Altitude = this.QzNeoLocationInfo.Altitude ?? 0, Time = DateTime.Now.Ticks };
+                    Location loc = new Location(provider) { Latitude = this.QzNeoLocationInfo.Latitude ?? 0, Longitude = this.QzNeoLocationInfo.Longitude ?? 0, Altitude = this.QzNeoLocationInfo.Altitude ?? 0, Time = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() };
                     if (this.QzNeoLocationInfo.CourseOverGround >=0)
                     {
                         loc.Bearing = (float)this.QzNeoLocationInfo.CourseOverGround;
@@ -788,7 +793,7 @@ namespace QzDroid
                             loc.Accuracy = 0.02f;
                             break;
                         default:
-                            return;
+                            continue;
                     }
 
                     if ((int)Android.OS.Build.VERSION.SdkInt > 16)

@@ -63,8 +63,8 @@ namespace QzDroid
 
         protected override void Dispose(bool disposing)
         {
-            base.Dispose(disposing);
             Context.UnregisterReceiver(this);
+            base.Dispose(disposing);
         }
 
         #region ブロードキャストレシーバー
@@ -209,7 +209,8 @@ namespace QzDroid
 
         /// <summary>
         /// Lowers DTR and RTS, then closes the port before the connection; exceptions are caught so
-        /// the state event and the IsConnected reset always happen, even when nothing was open.
+        /// the port and connection are released and the state event and the IsConnected reset always
+        /// happen, even when nothing was open.
         /// </summary>
         public void Close()
         {
@@ -220,8 +221,14 @@ namespace QzDroid
                     this.Port.SetDTR(false);
                     this.Port.SetRTS(false);
                     this.Port.Close();
-                    this.Port = null;
                 }
+            }
+            catch (Exception)
+            {
+            }
+            finally
+            {
+                this.Port = null;
 
                 if (Connection != null)
                 {
@@ -229,9 +236,6 @@ namespace QzDroid
                     Connection.Dispose();
                     Connection = null;
                 }
-            }
-            catch (Exception)
-            {
             }
 
             // 接続状態を更新
