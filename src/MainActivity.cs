@@ -139,6 +139,7 @@ namespace QzDroid
 			{
 				base.OnDestroy();
 				QzNeoLocation.StopReceiver();
+				System.AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
 			}
 			catch (Exception e)
 			{
@@ -324,7 +325,7 @@ namespace QzDroid
 		{
 			Intent intent = new Intent(Intent.ActionView, Android.Net.Uri.Parse("http://" + ip + "/"));
 			intent.SetFlags(ActivityFlags.ClearTop);
-			intent.SetFlags(ActivityFlags.NoHistory);
+			intent.AddFlags(ActivityFlags.NoHistory);
 			StartActivity(intent);
 		}
 

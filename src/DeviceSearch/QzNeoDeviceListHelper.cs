@@ -122,7 +122,7 @@ namespace QzDroid.DeviceSearch
                     for (int i = adapter.Count - 1; i >= 0; i--)
                     {
                         DeviceSearchInfo item = adapter.GetItem(i)!;
-                        if (!item.IsBluetooth) NetworkIndex = i;
+                        if (!item.IsBluetooth && NetworkIndex < i) NetworkIndex = i;
 
                         if (item.MacAddress == e.MacAddress)
                         {

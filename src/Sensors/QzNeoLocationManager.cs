@@ -255,7 +255,6 @@ namespace QzDroid.Sensors
 
                     case "SendLocation":
                         ParseLocationValues(intent);
-                        LocationUpdated?.Invoke(this, new EventArgs());
                         MainActivity.Instance!.animeFab.Start();
                         MainActivity.Instance!.layoutCommercial.Visibility = Android.Views.ViewStates.Gone;
                         break;
@@ -353,10 +352,11 @@ namespace QzDroid.Sensors
             int TickCount = Environment.TickCount - deleteMilisec;
             var properties = LocationInfo.GetType().GetProperties();
 
-            foreach (string key in LocationInfoItemUpdatedTime.Keys)
+            foreach (string key in new List<string>(LocationInfoItemUpdatedTime.Keys))
             {
                 if(LocationInfoItemUpdatedTime[key] < TickCount)
                 {
+                    LocationInfoItemUpdatedTime.Remove(key);
                     foreach(PropertyInfo prop in properties)
                     {
                         if (prop.Name != key) continue;
