@@ -113,6 +113,8 @@ namespace QzDroid.L1sParser
 				if (Reports[i] != null && Reports[i].UpdatedTimeUTC < threshold)
 				{
 					Reports[i] = null;
+					TextInfos[i] = null;
+					TextInfo = null;
 					deleteNum++;
 				}
 				if (Reports[i] != null) someExist = true;

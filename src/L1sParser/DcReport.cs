@@ -164,7 +164,7 @@ namespace QzDroid.L1sParser
             int min = int.Parse(Value(minIndex));
             var updatedTime = this.UpdatedTimeUTC;
             var refYear = updatedTime.Year;
-            var target1 = new DateTime(refYear - 1, mon, day, hour, min, 0, DateTimeKind.Utc);
+            var target1 = new DateTime(refYear - 1, mon, 1, hour, min, 0, DateTimeKind.Utc).AddDays(day - 1);
             var target = new DateTime(refYear, mon, day, hour, min, 0, DateTimeKind.Utc);
 
             var diff1 = Math.Abs((updatedTime - target1).Ticks);

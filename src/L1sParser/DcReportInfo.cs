@@ -105,7 +105,7 @@ namespace QzDroid.L1sParser
 			{
 				if (marker.Location == null)
 				{
-					if (marker.Label != null) except += (marker.Label = marker.Label + ", ");
+					if (marker.Label != null) except += marker.Label + ", ";
 					continue;
 				}
 				if (marker.Object != null) marker.Object.Remove();

@@ -39,6 +39,8 @@ namespace QzDroid.L1sParser
             DcReportInfo info2 = DcReportInfo.Create(report);
             if (info2 == null)
             {
+                // a supported report that changes nothing, e.g. a cancel with no stored info
+                if (DummyReportInfos.Exists(i => i.IsSupportReport(report))) return false;
                 throw new NotSupportedException();
             }
             Infos.Add(info2);

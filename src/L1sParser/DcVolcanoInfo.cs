@@ -38,7 +38,8 @@ namespace QzDroid.L1sParser
 			foreach(var volcanoList in ConvertToVolcanoList())
 			{
 				if (volcanoList == null || volcanoList.Count == 0) continue;
-				string strTime = volcanoList[0].Report.Date(131082u).ToLocalTime().ToString("MM月dd日HH時mm分");
+				string strTime = "不明";
+				if (volcanoList[0].Report.Value(131082u) != "--") strTime = volcanoList[0].Report.Date(131082u).ToLocalTime().ToString("MM月dd日HH時mm分ころ");
 				string strHead = volcanoList[0].Report.Value(14u);
 				string headline = volcanoList[0].Report.Value(13u);
 				string strInfo = "";
@@ -53,7 +54,7 @@ namespace QzDroid.L1sParser
 				var item = new DcReportListItem();
 				item.ReportTime = volcanoList[0].Report.AnnounceTime;
 				item.UniqueCodes = new int[] { volcanoList[0].Report.Code(14u) };
-				item.Texts = new string[] { strTime + "ころ\n" + strHead + "\n", headline + "\n" + strInfo.TrimEnd() + "\n" + item.ReportTimeString };
+				item.Texts = new string[] { strTime + "\n" + strHead + "\n", headline + "\n" + strInfo.TrimEnd() + "\n" + item.ReportTimeString };
 				item.Markers = new DcReportGeoInfo<Marker>[] { new DcReportGeoInfo<Marker> { Label = strHead, Location = PlaceToLatLng.Find(strHead) } };
 				list.Add(item);
 			}
@@ -74,7 +75,7 @@ namespace QzDroid.L1sParser
 					byte month = (byte)info.Report.Code(131083u);
 					byte day = (byte)info.Report.Code(131084u);
 					ushort code = (ushort)info.Report.Code(14u);
-					ulong u = (((ulong)year) << 4) + (((ulong)month) << 24) + (((ulong)day) << 16) + code;
+					ulong u = (((ulong)year) << 32) + (((ulong)month) << 24) + (((ulong)day) << 16) + code;
 					if (vl.ContainsKey(u)) vl[u].Add(info);
 					else vl.Add(u, new List<Info>() { info });
 				}

@@ -917,7 +917,7 @@ namespace QzDroid.L1sParser
                 ulong TyD = this.GetFieldValue("TdD1");
                 ulong TyH = this.GetFieldValue("TdH1");
                 ulong TyM = this.GetFieldValue("TdM1");
-                if ((TyD == 0) && (TyD == 31) && (TyD == 63)) {
+                if ((TyD == 0) || (TyH == 31) || (TyM == 63)) {
                     Result = "--";
                     return true;
                 }

@@ -51,6 +51,7 @@ namespace QzDroid.L1sParser
             if (IsInitialized > 0) return;
             IsInitialized = 1;
 
+            MainActivity.Instance.QzNeoLocation.UbxReceived -= QzNeoServiceReceiver_UbxReceived; // once only, also after a failed start
             MainActivity.Instance.QzNeoLocation.UbxReceived += QzNeoServiceReceiver_UbxReceived;
             InitializeAsync();
         }

@@ -1,4 +1,5 @@
 using Android.Gms.Maps.Model;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Text;
@@ -22,8 +23,8 @@ namespace QzDroid.L1sParser
                 if(cols.Length != 3) continue;
                 if (PlaceName != cols[2]) continue;
 
-                if(!double.TryParse(cols[0], out double lat)) return null;
-                if(!double.TryParse(cols[1], out double lon)) return null;
+                if(!double.TryParse(cols[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double lat)) return null;
+                if(!double.TryParse(cols[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double lon)) return null;
 
                 return new LatLng(lat, lon);
             }

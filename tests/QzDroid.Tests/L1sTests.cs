@@ -183,11 +183,17 @@ namespace QzDroid.Tests
 		public void PerRegionReportsAreUpdatedInPlaceAndCancelledByRegion()
 		{
 			var m = new DcReportManager();
+			Assert.False(m.Add(Report("dcr_tsunami", "Dc=5 AtMi=4 It=2 Pl_1=481")));	// a cancel for nothing stored
+			Assert.Empty(m.Infos);
 			Assert.True(m.Add(Report("dcr_tsunami", Tsunami)));
 			Assert.False(m.Add(Report("dcr_tsunami", Tsunami)));
 			Assert.True(m.Add(Report("dcr_tsunami", Tsunami.Replace("Th_1=2", "Th_1=3"))));
 			Assert.Equal(new[] { "千葉県", "静岡県" }, Regions(m));
 			Assert.Contains("津波の高さは3m", m.Infos[0].GetListItems()[0].Texts[1]);
+			var culture = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+			try { Assert.Equal(35.6047, m.Infos[0].GetListItems()[0].Markers[0].Location.Latitude); }
+			finally { CultureInfo.CurrentCulture = culture; }
 			Assert.True(m.Add(Report("dcr_tsunami", "Dc=5 AtMi=4 It=2 Pl_1=481")));
 			Assert.Equal(new[] { "静岡県" }, Regions(m));
 		}
@@ -232,23 +238,27 @@ namespace QzDroid.Tests
 				Send(app, Frame("dcr_tsunami", Tsunami.Replace("TaH1_1=3 TaM1_1=30", "TaH1_1=31 TaM1_1=63")),
 					Frame("dcr_nw_pacific_tsunami", "Dc=6 AtMi=4 Tp=1 TaH1_1=31 TaM1_1=63 Th_1=2 Pl_1=1 TaH1_2=5 Th_2=1 Pl_2=3"),
 					Frame("dcr_volcano", "Dc=8 AtMi=14 TdD1=18 TdH1=2 TdM1=30 Dw=13 Vo=506 Lg1=4620100"),
+					Frame("dcr_volcano", "Dc=8 AtMi=15 TdD1=12 TdH1=2 TdM1=30 Dw=13 Vo=602 Lg1=4620100"),
+					Frame("dcr_volcano", "Dc=8 AtMi=16 TdD1=18 TdH1=31 TdM1=63 Dw=13 Vo=503 Lg1=4620100"),
 					Frame("dcr_nankai_trough", Page(1, 3, "南海トラフ沿")), Frame("dcr_nankai_trough", Page(2, 3, "いの地震に関")),
 					Frame("dcr_nankai_trough", Page(3, 3, "する評価検討")), Frame("dcr_nankai_trough", "Dc=4 AtMi=9 Ie=3 Pn=1 Pm=1"),
 					Frame("dcr_earthquake_intensity", "Dc=3 AtMi=20 OtD1=18 OtH1=3 OtM1=15 Es_1=2 Pl_1=13"),
 					Frame("dcr_earthquake_intensity", "Dc=3 AtMi=25 It=2 OtD1=18 OtH1=3 OtM1=15"));
 				string screen = app.Dump();
-				foreach (string tab in new[] { "津波情報 (2)", "北西太平洋津波情報 (2)", "火山情報 (1)", "南海トラフ地震情報", "地震情報" }) Assert.Contains($"TextView \"{tab}\"", screen);
+				foreach (string tab in new[] { "津波情報 (2)", "北西太平洋津波情報 (2)", "火山情報 (3)", "南海トラフ地震情報", "地震情報" }) Assert.Contains($"TextView \"{tab}\"", screen);
 				Assert.DoesNotContain("toast:", screen);
 
 				var reports = app.Main.QzNeoLocation.L1sInfo.DcReports;
 				string[] Texts() => AndroidHost.Run(() => reports.Infos.SelectMany(i => i.GetListItems()).Select(i => string.Join("|", i.Texts)).ToArray());
 				var texts = Texts();
-				Assert.Equal(5, texts.Length);
+				Assert.Equal(7, texts.Length);
 				Assert.StartsWith("千葉県|津波到達予想時刻は不明\n津波の高さは1m", texts[0]);
 				Assert.Contains("静岡県|津波到達予想時刻は12月18日 12時40分", texts[1]);
 				Assert.Contains("|津波到達予想時刻は不明\n", texts[2]);
 				Assert.Contains("|津波到達予想時刻は12月18日 14時00分", texts[3]);
 				Assert.StartsWith("12月18日11時30分ころ\n桜島\n", texts[4]);
+				Assert.StartsWith("12月12日11時30分ころ\n西表島北北東海底火山\n", texts[5]);
+				Assert.StartsWith("不明\n阿蘇山\n", texts[6]);
 				// the cleared Nankai report and the cancelled quake go with the clean-up, which goes on past them
 				AndroidHost.Run(() => reports.DeleteOldInfo());
 				Assert.Equal(3, reports.Infos.Count);
