@@ -3,7 +3,7 @@
  * doubles as the drag handle of a sliding panel over the map. OnViewCreated wires things in a
  * fixed order: pager and tabs first, then the panel, which needs the tab view, then report
  * handling, which fills the fragments and raises title events that touch the tabs. Lists are
- * refreshed from three sources: an initial background fill, the report-updated event, and a
+ * refreshed on the UI thread from three sources: an initial fill, the report-updated event, and a
  * one-minute timer that prunes old reports. Clicking a row or a tab draws the matching areas on
  * Map and moves the camera there, while selecting another tab clears the other tabs' areas.
  */
@@ -27,6 +27,7 @@ using SOThree.SlidingUpPanelLib;
 using System.IO;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Java.Util;
 using System.Reflection;
 using CoreDroid;
@@ -42,7 +43,8 @@ namespace QzDroid.Pages
         public DcReportItemPagerAdapter Adapter;
         /// <summary>
         /// Repeating pruning timer; with no synchronizing object it raises Elapsed on a thread-pool
-        /// thread, so its handler relies on UpdateList posting view changes to the UI thread.
+        /// thread, so its handler posts the pruning and the list updates to the UI thread, where
+        /// reports are added and UpdateList reads and changes the rows.
         /// </summary>
         private System.Timers.Timer DeleteTimer = new System.Timers.Timer();
 
@@ -73,6 +75,22 @@ namespace QzDroid.Pages
                 InitializePager();
                 InitializeSlideUpPanel();
                 InitializeDcReport();
+            }
+            catch (Exception ex)
+            {
+                Log.Message(ex);
+            }
+        }
+
+        public override void OnDestroyView()
+        {
+            try
+            {
+                // Undoes InitializeDcReport; OnViewCreated subscribes and starts again.
+                L1sInfo.DcReportUpdated -= L1sInfo_DcReportUpdated;
+                DeleteTimer.Elapsed -= DeleteTimer_Elapsed;
+                DeleteTimer.Stop();
+                base.OnDestroyView();
             }
             catch (Exception ex)
             {
@@ -113,9 +131,9 @@ namespace QzDroid.Pages
             {
                 // Anchored: the list gets the space from the bottom of the tab strip to the bottom
                 // of the page; e.g. Pager.Top 400, Tab.Height 120 and Bottom 1600 give top 520 and
-                // a height of 1081.
+                // a height of 1080.
                 int top = Pager.Top + Tab.Height;
-                listHeight = viewThis.Bottom - top + 1;
+                listHeight = viewThis.Bottom - top;
             }
 
             // Off-screen fragments without a view also get the height; they store it and apply it
@@ -139,9 +157,9 @@ namespace QzDroid.Pages
             DeleteTimer.AutoReset = true;
             DeleteTimer.Start();
 
-            // The first fill runs off the UI thread; fragments without a view only count their
+            // The first fill runs on the UI thread; fragments without a view only count their
             // items, which still sets their tab titles.
-            Task.Run(() => {
+            ((Android.App.Activity)Activity).RunOnUiThread(() => {
                 foreach (DcReportFragment fragment in Adapter.Fragments)
                 {
                     fragment.UpdateList(L1sInfo.DcReports);
@@ -151,22 +169,25 @@ namespace QzDroid.Pages
 
         private void DeleteTimer_Elapsed(object? sender, ElapsedEventArgs e)
         {
-            try
+            (Activity as Android.App.Activity)?.RunOnUiThread(() =>
             {
-                // Lists are rebuilt only when DeleteOldInfo reports a removal; all fragments are
-                // refreshed because a pruned report may belong to any type.
-                if (L1sInfo.DcReports.DeleteOldInfo())
+                try
                 {
-                    foreach (DcReportFragment fragment in Adapter.Fragments)
+                    // Lists are rebuilt only when DeleteOldInfo reports a removal; all fragments are
+                    // refreshed because a pruned report may belong to any type.
+                    if (L1sInfo.DcReports.DeleteOldInfo())
                     {
-                        fragment.UpdateList(L1sInfo.DcReports);
+                        foreach (DcReportFragment fragment in Adapter.Fragments)
+                        {
+                            fragment.UpdateList(L1sInfo.DcReports);
+                        }
                     }
                 }
-            }
-            catch (Exception ex)
-            {
-                Log.Message(ex);
-            }
+                catch (Exception ex)
+                {
+                    Log.Message(ex);
+                }
+            });
         }
 
         private async void GetPlaceLocationAsync()
@@ -210,8 +231,8 @@ namespace QzDroid.Pages
                             var results = geo.GetFromLocationName(Line, 1);
                             if (results.Count > 0)
                             {
-                                lat = results[0].Latitude.ToString("F8");
-                                lon = results[0].Longitude.ToString("F8");
+                                lat = results[0].Latitude.ToString("F8", CultureInfo.InvariantCulture);
+                                lon = results[0].Longitude.ToString("F8", CultureInfo.InvariantCulture);
                             }
                         }
                         catch (Exception ex)

@@ -105,6 +105,18 @@ namespace QzDroid.Pages
             }
         }
 
+        public override void OnDestroyView()
+        {
+            try
+            {
+                L1sInfo.L1sMessageReceived -= L1sInfo_OnL1sMessage;
+                base.OnDestroyView();
+            } catch(Exception ex)
+            {
+                CoreDroid.Log.Message(ex);
+            }
+        }
+
         private void L1sInfo_OnL1sMessage(object sender, L1sMessage e)
         {
             (this.Activity as Android.App.Activity)?.RunOnUiThread(() =>

@@ -2,8 +2,8 @@
  * Shows the list items of one report type as table rows and passes row clicks to the page.
  * UpdateList rebuilds the rows from a DcReportManager, keeping only infos of exactly the runtime
  * type of DummyReport, restores the highlighted row by matching unique codes, and raises
- * TabTitleChanged when the item count changes. View changes are posted to the UI thread, so
- * UpdateList can be called from background threads, and without a view it only counts items.
+ * TabTitleChanged when the item count changes. UpdateList reads and changes the rows, so it runs
+ * on the UI thread; without a view it only counts items.
  * ListHeight is stored even without a view and applied once the view exists.
  */
 using Android.Widget;
@@ -75,9 +75,25 @@ namespace QzDroid.Pages
             get; private set;
         }
 
+        /// <summary>
+        /// For the system, which re-creates fragments with this constructor; OnCreate then takes
+        /// DummyReport back from the arguments.
+        /// </summary>
+        public DcReportFragment()
+        {
+        }
+
         public DcReportFragment(DcReportInfo info)
         {
             DummyReport = info;
+            Arguments = new Bundle();
+            Arguments.PutString("DummyReport", info.GetType().FullName);
+        }
+
+        public override void OnCreate(Bundle? savedInstanceState)
+        {
+            base.OnCreate(savedInstanceState);
+            DummyReport ??= DcReportManager.DummyReportInfos.Find(i => i.GetType().FullName == Arguments?.GetString("DummyReport"));
         }
 
         public override View? OnCreateView(LayoutInflater? inflater, ViewGroup? container, Bundle? savedInstanceState)

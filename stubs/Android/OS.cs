@@ -212,6 +212,7 @@ namespace Android.OS
 		internal void Put(string key, object value) => values[key] = value;
 		internal T Get<T>(string key, T defaultValue) => values.TryGetValue(key, out var v) && v is T t ? t : defaultValue;
 
+		public void PutString(string key, string value) => Put(key, value);
 		public string GetString(string key) => Get<string>(key, null);
 		public string GetString(string key, string defaultValue) => Get(key, defaultValue);
 		public int GetInt(string key, int defaultValue = 0) => Get(key, defaultValue);
