@@ -112,7 +112,7 @@ namespace QzDroid
                 {
                     IsRequestChangeConnection = true;
 
-                    UseLockMocation = intent.GetBooleanExtra(ActionExtra_UseMock, false);
+                    UseMockLocation = intent.GetBooleanExtra(ActionExtra_UseMock, false);
                     ParseConnectionString(
                         intent.GetStringExtra(ActionExtra_ConnectionStrings),
                         out QzNeoAddress, out QzNeoPortNo, out QzNeoConnectType
@@ -685,7 +685,7 @@ namespace QzDroid
 
         #region Location and Mock
 
-        public bool UseLockMocation { get; set; } = false;
+        public bool UseMockLocation { get; set; } = false;
 
         void PutExtra(Intent intent, string name, object value)
         {
@@ -752,7 +752,7 @@ namespace QzDroid
 
         void SetMockLocation()
         {
-            if (UseLockMocation == false)
+            if (UseMockLocation == false)
             {
                 return;
             }
@@ -808,7 +808,7 @@ namespace QzDroid
             catch (Exception err)
             {
                 SendMessage(this.GetString(Resource.String.status_message_location_mock_faculed)+ err.Message);
-                UseLockMocation = false;
+                UseMockLocation = false;
             }
             finally
             {
