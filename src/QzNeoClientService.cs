@@ -337,10 +337,10 @@ namespace QzDroid
                         {
                             continue;
                         }
-                        int g_lastTickCount2 = Environment.TickCount + 5000;
+                        int waitEndTickCount = Environment.TickCount + 5000;
                         while (RequestToStopToCommThread == false)
                         {
-                            if (Environment.TickCount > g_lastTickCount2)
+                            if (Environment.TickCount > waitEndTickCount)
                             {
                                 break;
                             }
