@@ -321,7 +321,7 @@ namespace QzDroid
                     QzNeoLocationInfo.ID = null;
                     QzNeoLocationInfo.Name = null;
                     QzNeoLocationInfo.Version = null;
-                    SendLocationMessage(new NmeaData() { Quality = 0 });
+                    SendLocationMessage(new NmeaData() { Quality = (int)Quality.NoFix });
 
                     SetConnectionStatus( GetString(Resource.String.status_disconnected));
                 }
@@ -331,7 +331,7 @@ namespace QzDroid
                     {
                         this.SetConnectionStatus(string.Format(GetString(Resource.String.status_message_raise_an_error_when_commuticating), err.Message));
                         SetSendStatus(Resource.String.notify_status_error);
-                        SendLocationMessage(new NmeaData() { Quality = 0 });
+                        SendLocationMessage(new NmeaData() { Quality = (int)Quality.NoFix });
 
                         if (Environment.TickCount- lastReceiveTickCount>5000)
                         {
@@ -780,16 +780,16 @@ namespace QzDroid
                     }
 
                     switch (this.QzNeoLocationInfo.Quality) {
-                        case 1:
+                        case (int)Quality.Autonomous:
                             loc.Accuracy = 3;
                             break;
-                        case 2:
+                        case (int)Quality.Differential:
                             loc.Accuracy = 0.4f;
                             break;
-                        case 5:
+                        case (int)Quality.RtkFloat:
                             loc.Accuracy = 0.2f;
                             break;
-                        case 4:
+                        case (int)Quality.RtkFixed:
                             loc.Accuracy = 0.02f;
                             break;
                         default:
