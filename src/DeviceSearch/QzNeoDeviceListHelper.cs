@@ -195,30 +195,30 @@ namespace QzDroid.DeviceSearch
                 convertView = inflater!.Inflate(resId, null)!;
             }
 
-            string text0, text1;
+            string textName, textDetail;
             int resIcon;
             if (info.IsBluetooth)
             {
-                text0 = info.DeviceName + "(" + info.MacAddress + ")";
-                text1 = context.GetString(Resource.String.DeviceType) + context.GetString(Resource.String.DeviceType_Bluetooth);
+                textName = info.DeviceName + "(" + info.MacAddress + ")";
+                textDetail = context.GetString(Resource.String.DeviceType) + context.GetString(Resource.String.DeviceType_Bluetooth);
                 resIcon = Resource.Drawable.ic_bluetooth_24px;
             }
             else if (info.IsUsbDevice)
             {
-                text0 = info.ProductName ?? "";
-                text1 = context.GetString(Resource.String.DeviceType) + context.GetString(Resource.String.DeviceType_UsbDevice);
+                textName = info.ProductName ?? "";
+                textDetail = context.GetString(Resource.String.DeviceType) + context.GetString(Resource.String.DeviceType_UsbDevice);
                 resIcon = Resource.Drawable.ic_usbmemory_24px;
             }
             else
             {
-                text0 = info.DeviceName + "(" + info.MacAddress + ")";
-                text1 = context.GetString(Resource.String.DeviceType) + context.GetString(Resource.String.DeviceType_Network);
-                text1 += " / " + info.IP + ":" + info.TcpServerPort;
+                textName = info.DeviceName + "(" + info.MacAddress + ")";
+                textDetail = context.GetString(Resource.String.DeviceType) + context.GetString(Resource.String.DeviceType_Network);
+                textDetail += " / " + info.IP + ":" + info.TcpServerPort;
                 resIcon = Resource.Drawable.ic_router_24px;
             }
 
-            convertView.FindViewById<TextView>(Android.Resource.Id.Text1)!.Text = text0;
-            convertView.FindViewById<TextView>(Android.Resource.Id.Text2)!.Text = text1;
+            convertView.FindViewById<TextView>(Android.Resource.Id.Text1)!.Text = textName;
+            convertView.FindViewById<TextView>(Android.Resource.Id.Text2)!.Text = textDetail;
             convertView.FindViewById<ImageView>(Android.Resource.Id.Icon1)!.SetImageResource(resIcon);
 
             return convertView;
