@@ -277,10 +277,10 @@ namespace QzDroid
 				var list = view.FindViewById<ListView>(Resource.Id.listView_search_devices);
 				DeviceSearch.QzNeoDeviceListHelper listDevice = new DeviceSearch.QzNeoDeviceListHelper(list, swipe, false, false);
 
-				string str = MainActivity.Settings.GetString("LastQzNeoAddress", "192.168.100.1");
+				string lastAddress = MainActivity.Settings.GetString("LastQzNeoAddress", "192.168.100.1");
 				try
 				{
-					QzNeoClientService.ParseConnectionString(str, out var ip, out var port, out var type);
+					QzNeoClientService.ParseConnectionString(lastAddress, out var ip, out var port, out var type);
 
 					if (type == QzNeoClientService.ConnectTypes.Tcp)
 					{
@@ -774,12 +774,12 @@ namespace QzDroid
 			layoutConnectStatus = FindViewById<LinearLayout>(Resource.Id.layoutConnectStatus);
 
 
-			ObjectAnimator anime1 = ObjectAnimator.OfFloat(textConnectStatus, "alpha", 1f, 0f);
-			ObjectAnimator anime2 = ObjectAnimator.OfFloat(beakConnectStatus, "alpha", 1f, 0f);
+			ObjectAnimator animeText = ObjectAnimator.OfFloat(textConnectStatus, "alpha", 1f, 0f);
+			ObjectAnimator animeBeak = ObjectAnimator.OfFloat(beakConnectStatus, "alpha", 1f, 0f);
 
 			animeConnectMessage = new AnimatorSet();
 			animeConnectMessage.SetDuration(1000);
-			animeConnectMessage.PlayTogether(anime1, anime2);
+			animeConnectMessage.PlayTogether(animeText, animeBeak);
 			animeConnectMessage.StartDelay = 3000;
 		}
 
