@@ -349,12 +349,12 @@ namespace QzDroid.Sensors
             int NumberOfQualityDetailUpdated = 0;
             int NumberOfDateTimeUpdated = 0;
 
-            int TickCount = Environment.TickCount - deleteMilisec;
+            int deleteBeforeTickCount = Environment.TickCount - deleteMilisec;
             var properties = LocationInfo.GetType().GetProperties();
 
             foreach (string key in new List<string>(LocationInfoItemUpdatedTime.Keys))
             {
-                if(LocationInfoItemUpdatedTime[key] < TickCount)
+                if(LocationInfoItemUpdatedTime[key] < deleteBeforeTickCount)
                 {
                     LocationInfoItemUpdatedTime.Remove(key);
                     foreach(PropertyInfo prop in properties)
