@@ -153,12 +153,12 @@ namespace QzDroid.Pages
                 L1sParser.L1sMessage msg = Adapter.GetItem(e.Position);
                 TableLayout layout = dialog.FindViewById<TableLayout>(Resource.Id.tsunamiPopup);
                 int fieldCount = msg.FieldsDefinitionToParse.Count;
-                for (int lp1 = 0; lp1 < fieldCount; lp1++)
+                for (int index = 0; index < fieldCount; index++)
                 {
-                    string key1 = msg.GetFieldDescription1(lp1);
-                    string key2 = msg.GetFieldDescription2(lp1);
-                    string val1 = msg.GetFieldString(lp1);
-                    AddInfoRow(layout, key1 + (key2.Length > 0 ? ("(" + key2 + ")") : ""), val1);
+                    string description1 = msg.GetFieldDescription1(index);
+                    string description2 = msg.GetFieldDescription2(index);
+                    string valueText = msg.GetFieldString(index);
+                    AddInfoRow(layout, description1 + (description2.Length > 0 ? ("(" + description2 + ")") : ""), valueText);
                 }
             } catch (Exception ex)
             {
