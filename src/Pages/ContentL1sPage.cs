@@ -167,13 +167,13 @@ namespace QzDroid.Pages
         }
         private void AddInfoRow(TableLayout layout, string name, string value)
         {
-            TableLayout viewEj = (TableLayout)LayoutInflater.Inflate(Resource.Layout.DcReportTableRowItem, layout);
-            TableRow rowEj = (TableRow)viewEj.GetChildAt(viewEj.ChildCount - 1);
+            TableLayout table = (TableLayout)LayoutInflater.Inflate(Resource.Layout.DcReportTableRowItem, layout);
+            TableRow row = (TableRow)table.GetChildAt(table.ChildCount - 1);
 
-            TextView nameEj = (TextView)rowEj.GetChildAt(0);
-            nameEj.Text = name;
-            TextView valueEj = (TextView)rowEj.GetChildAt(1);
-            valueEj.Text = value;
+            TextView nameView = (TextView)row.GetChildAt(0);
+            nameView.Text = name;
+            TextView valueView = (TextView)row.GetChildAt(1);
+            valueView.Text = value;
         }
 
         protected class MyListAdapter : ArrayAdapter<L1sMessage>
