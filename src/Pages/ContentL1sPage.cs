@@ -199,13 +199,13 @@ namespace QzDroid.Pages
 
                     string sIndex = "";
 
-                    ulong type = item.GetFieldValue(1);
+                    ulong type = item.GetFieldValue((int)DcReport.IndexMessageType);
                     if(type != 0) {
 
                         switch (type) 
                         {
                             case 0x2b:
-                                sIndex = item.GetFieldString(3);
+                                sIndex = item.GetFieldString((int)DcReport.IndexDisasterCategory);
                                 break;
                             case 0x2c:
                             case 0x2d:
@@ -223,7 +223,7 @@ namespace QzDroid.Pages
                     }
                     SetText(convertView, Resource.Id.received_time, item.Subframe.ReceiveTime.ToString("yyyy/MM/dd HH:mm:ss"));
                     SetText(convertView, Resource.Id.type, item.Subframe.GnssName);
-                    SetText(convertView, Resource.Id.message, item.GetFieldString(1));
+                    SetText(convertView, Resource.Id.message, item.GetFieldString((int)DcReport.IndexMessageType));
                     SetText(convertView, Resource.Id.sIndex, sIndex);
                 } catch (Exception ex)
                 {
