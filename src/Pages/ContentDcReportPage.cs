@@ -159,7 +159,7 @@ namespace QzDroid.Pages
 
             // The first fill runs on the UI thread; fragments without a view only count their
             // items, which still sets their tab titles.
-            ((Android.App.Activity)Activity).RunOnUiThread(() => {
+            Activity.RunOnUiThread(() => {
                 foreach (DcReportFragment fragment in Adapter.Fragments)
                 {
                     fragment.UpdateList(L1sInfo.DcReports);
@@ -169,7 +169,7 @@ namespace QzDroid.Pages
 
         private void DeleteTimer_Elapsed(object? sender, ElapsedEventArgs e)
         {
-            (Activity as Android.App.Activity)?.RunOnUiThread(() =>
+            Activity?.RunOnUiThread(() =>
             {
                 try
                 {
@@ -346,7 +346,7 @@ namespace QzDroid.Pages
 
         private void TabView_Click(object? sender, EventArgs e)
         {
-            ((Android.App.Activity)Activity).RunOnUiThread(() =>
+            Activity.RunOnUiThread(() =>
             {
                 try
                 {
@@ -398,7 +398,7 @@ namespace QzDroid.Pages
                     return;
                 }
 
-                ((Android.App.Activity)Activity).RunOnUiThread(() => {
+                Activity.RunOnUiThread(() => {
                     // TabTitleChanged comes from UpdateList, which may run on a background thread,
                     // so the tab view is changed here on the UI thread.
                     TabLayout.Tab tab = Tab.GetTabAt(index);

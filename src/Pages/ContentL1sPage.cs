@@ -80,7 +80,7 @@ namespace QzDroid.Pages
         {
             try
             {
-                return (ViewGroup)inflater.Inflate(Resource.Layout.Cv0ReportDesktop, null);
+                return inflater.Inflate(Resource.Layout.Cv0ReportDesktop, null);
             } catch(Exception ex)
             {
                 CoreDroid.Log.Message(ex);
@@ -119,7 +119,7 @@ namespace QzDroid.Pages
 
         private void L1sInfo_OnL1sMessage(object sender, L1sMessage e)
         {
-            (this.Activity as Android.App.Activity)?.RunOnUiThread(() =>
+            this.Activity?.RunOnUiThread(() =>
             {
                 try
                 {

@@ -172,7 +172,7 @@ namespace QzDroid.Pages
 
             if (isShowReport)
             {
-                ((Android.App.Activity)Activity).RunOnUiThread(() => {
+                Activity.RunOnUiThread(() => {
                     // Posted before the row additions below, so the clear runs before the new rows
                     // are added.
                     tableLayout.RemoveAllViews();
@@ -205,7 +205,7 @@ namespace QzDroid.Pages
                             SelectedRow = row;
                         }
 
-                        ((Android.App.Activity)Activity).RunOnUiThread(() => {
+                        Activity.RunOnUiThread(() => {
                             tableLayout.AddView(row);
                             RowItems.Add(row, Item);
                         });
@@ -217,7 +217,7 @@ namespace QzDroid.Pages
 
             if (isShowReport)
             {
-                ((Android.App.Activity)Activity).RunOnUiThread(() => {
+                Activity.RunOnUiThread(() => {
                     tableLayout.RequestLayout();
                 });
             }
