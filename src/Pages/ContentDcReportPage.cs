@@ -126,7 +126,7 @@ namespace QzDroid.Pages
 
             // -1, the value of ViewGroup.LayoutParams.MatchParent, is used for every state except
             // Anchored.
-            int listHeight = -1;
+            int listHeight = ViewGroup.LayoutParams.MatchParent;
             if (NewState == SlidingUpPanelLayout.PanelState.Anchored)
             {
                 // Anchored: the list gets the space from the bottom of the tab strip to the bottom

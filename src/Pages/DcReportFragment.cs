@@ -58,7 +58,7 @@ namespace QzDroid.Pages
                 }
             }
         }
-        int _ListHeight = -1;
+        int _ListHeight = ViewGroup.LayoutParams.MatchParent;
 
         public string Title
         {
