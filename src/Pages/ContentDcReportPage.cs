@@ -212,13 +212,13 @@ namespace QzDroid.Pages
                 Geocoder geo = new Geocoder(Context, Locale.Default);
                 using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(input_path))
                 using (StreamReader reader = new StreamReader(stream, Encoding.UTF8))
-                using (Stream stream2 = new FileStream(output_path, FileMode.Create, FileAccess.Write, FileShare.Read))
-                using (StreamWriter writer = new StreamWriter(stream2, Encoding.UTF8))
+                using (Stream outputStream = new FileStream(output_path, FileMode.Create, FileAccess.Write, FileShare.Read))
+                using (StreamWriter writer = new StreamWriter(outputStream, Encoding.UTF8))
                 {
-                    string Line1;
-                    while ((Line1 = reader.ReadLine()) != null)
+                    string RawLine;
+                    while ((RawLine = reader.ReadLine()) != null)
                     {
-                        string Line = Line1.Trim();
+                        string Line = RawLine.Trim();
                         if (Line.Length == 0)
                         {
                             continue;
@@ -241,11 +241,11 @@ namespace QzDroid.Pages
                         }
 
                         string[] col = [lat, lon, Line];
-                        string Line2 = string.Join(",", col);
-                        writer.WriteLine(Line2);
+                        string CsvLine = string.Join(",", col);
+                        writer.WriteLine(CsvLine);
                         writer.Flush();
 
-                        AddToList(Line2);
+                        AddToList(CsvLine);
                     }
                 }
             }
