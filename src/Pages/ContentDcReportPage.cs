@@ -265,7 +265,7 @@ namespace QzDroid.Pages
             {
                 // Only the fragment whose report type supports e is refreshed; a report no tab
                 // supports is ignored.
-                int index = Adapter.GetFragment(e);
+                int index = Adapter.GetFragmentIndex(e);
                 if (index == -1)
                 {
                     return;
@@ -392,7 +392,7 @@ namespace QzDroid.Pages
             {
                 // Tabs were created from Adapter.Fragments in order, so the fragment's index is
                 // also its tab index.
-                int index = Adapter.GetFragment((DcReportFragment)sender);
+                int index = Adapter.GetFragmentIndex((DcReportFragment)sender);
                 if (index == -1)
                 {
                     return;

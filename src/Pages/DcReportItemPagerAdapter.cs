@@ -1,7 +1,7 @@
 /*
  * Keeps a fixed list of DcReportFragment instances, one for each entry of
  * DcReportManager.DummyReportInfos that has a Title, in that order, and serves them to the
- * ViewPager as pages and page titles. The two GetFragment overloads map a report or a fragment
+ * ViewPager as pages and page titles. The two GetFragmentIndex overloads map a report or a fragment
  * back to its position, which is also its tab index.
  */
 using AndroidX.Fragment.App;
@@ -55,7 +55,7 @@ namespace QzDroid.Pages
         /// <summary>
         /// The first fragment whose report type supports the report wins; -1 when none does.
         /// </summary>
-        public int GetFragment(L1sParser.DcReport report)
+        public int GetFragmentIndex(L1sParser.DcReport report)
         {
             var Count = Fragments.Count;
             for (int j = 0; j < Count; j++)
@@ -71,7 +71,7 @@ namespace QzDroid.Pages
         /// <summary>
         /// Compares references; -1 when the fragment is not in the list.
         /// </summary>
-        public int GetFragment(DcReportFragment fragment)
+        public int GetFragmentIndex(DcReportFragment fragment)
         {
             for (int i = Fragments.Count - 1; i >= 0; i--)
             {
