@@ -57,7 +57,6 @@ namespace QzDroid.Pages
         /// </summary>
         public int GetFragmentIndex(L1sParser.DcReport report)
         {
-            var Count = Fragments.Count;
             for (int j = 0; j < Count; j++)
             {
                 if (Fragments[j].DummyReport.IsSupportReport(report))
