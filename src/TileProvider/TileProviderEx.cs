@@ -47,9 +47,7 @@ namespace QzDroid.TileProvider
             }
             set
             {
-                TileProviderInfo p = value;
-
-                if (p.MapType != GoogleMap.MapTypeNone)
+                if (value.MapType != GoogleMap.MapTypeNone)
                 {
                     if (Overlay != null)
                     {
@@ -57,7 +55,7 @@ namespace QzDroid.TileProvider
                         Overlay = null;
                     }
 
-                    Map.MapType = p.MapType;
+                    Map.MapType = value.MapType;
                 }
                 else
                 {
@@ -72,12 +70,12 @@ namespace QzDroid.TileProvider
                         Overlay.ClearTileCache();
                     }
 
-                    Map.MapType = p.MapType;
+                    Map.MapType = value.MapType;
                 }
 
-                _SelectedProvider = p;
+                _SelectedProvider = value;
 
-                OnTileProviderChanged?.Invoke(this, p);
+                OnTileProviderChanged?.Invoke(this, value);
             }
         }
 
