@@ -463,9 +463,9 @@ namespace QzDroid.TileProvider
                                     else
                                     {
                                         using (FileStream fs = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read))
-                                        using (BinaryWriter sr = new BinaryWriter(fs))
+                                        using (BinaryWriter writer = new BinaryWriter(fs))
                                         {
-                                            sr.Write(buffer);
+                                            writer.Write(buffer);
                                         }
                                         Tools.WriteLine(string.Format("Donwloading Lv.{0:D2} x:{1} y:{2}...",
                                             tileArea.zoom, x, y));
