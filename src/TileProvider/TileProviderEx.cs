@@ -296,7 +296,7 @@ namespace QzDroid.TileProvider
             byte[] baseImage = GetTileImage(x2, y2, baseZoom);
             using (Bitmap basetile = BitmapFactory.DecodeByteArray(baseImage, 0, baseImage.Length))
             {
-                double TileWidth = 256 / Scale;
+                double TileWidth = Width / Scale;
                 double LocalX = (x - (x2 * Scale)) * TileWidth;
                 double LocalY = (y - (y2 * Scale)) * TileWidth;
 
