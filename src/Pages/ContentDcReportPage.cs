@@ -126,7 +126,7 @@ namespace QzDroid.Pages
 
             // -1, the value of ViewGroup.LayoutParams.MatchParent, is used for every state except
             // Anchored.
-            int listHeight = -1;
+            int listHeight = ViewGroup.LayoutParams.MatchParent;
             if (NewState == SlidingUpPanelLayout.PanelState.Anchored)
             {
                 // Anchored: the list gets the space from the bottom of the tab strip to the bottom
@@ -159,7 +159,7 @@ namespace QzDroid.Pages
 
             // The first fill runs on the UI thread; fragments without a view only count their
             // items, which still sets their tab titles.
-            ((Android.App.Activity)Activity).RunOnUiThread(() => {
+            Activity.RunOnUiThread(() => {
                 foreach (DcReportFragment fragment in Adapter.Fragments)
                 {
                     fragment.UpdateList(L1sInfo.DcReports);
@@ -169,7 +169,7 @@ namespace QzDroid.Pages
 
         private void DeleteTimer_Elapsed(object? sender, ElapsedEventArgs e)
         {
-            (Activity as Android.App.Activity)?.RunOnUiThread(() =>
+            Activity?.RunOnUiThread(() =>
             {
                 try
                 {
@@ -212,13 +212,13 @@ namespace QzDroid.Pages
                 Geocoder geo = new Geocoder(Context, Locale.Default);
                 using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(input_path))
                 using (StreamReader reader = new StreamReader(stream, Encoding.UTF8))
-                using (Stream stream2 = new FileStream(output_path, FileMode.Create, FileAccess.Write, FileShare.Read))
-                using (StreamWriter writer = new StreamWriter(stream2, Encoding.UTF8))
+                using (Stream outputStream = new FileStream(output_path, FileMode.Create, FileAccess.Write, FileShare.Read))
+                using (StreamWriter writer = new StreamWriter(outputStream, Encoding.UTF8))
                 {
-                    string Line1;
-                    while ((Line1 = reader.ReadLine()) != null)
+                    string RawLine;
+                    while ((RawLine = reader.ReadLine()) != null)
                     {
-                        string Line = Line1.Trim();
+                        string Line = RawLine.Trim();
                         if (Line.Length == 0)
                         {
                             continue;
@@ -241,11 +241,11 @@ namespace QzDroid.Pages
                         }
 
                         string[] col = [lat, lon, Line];
-                        string Line2 = string.Join(",", col);
-                        writer.WriteLine(Line2);
+                        string CsvLine = string.Join(",", col);
+                        writer.WriteLine(CsvLine);
                         writer.Flush();
 
-                        AddToList(Line2);
+                        AddToList(CsvLine);
                     }
                 }
             }
@@ -265,7 +265,7 @@ namespace QzDroid.Pages
             {
                 // Only the fragment whose report type supports e is refreshed; a report no tab
                 // supports is ignored.
-                int index = Adapter.GetFragment(e);
+                int index = Adapter.GetFragmentIndex(e);
                 if (index == -1)
                 {
                     return;
@@ -346,7 +346,7 @@ namespace QzDroid.Pages
 
         private void TabView_Click(object? sender, EventArgs e)
         {
-            ((Android.App.Activity)Activity).RunOnUiThread(() =>
+            Activity.RunOnUiThread(() =>
             {
                 try
                 {
@@ -392,13 +392,13 @@ namespace QzDroid.Pages
             {
                 // Tabs were created from Adapter.Fragments in order, so the fragment's index is
                 // also its tab index.
-                int index = Adapter.GetFragment((DcReportFragment)sender);
+                int index = Adapter.GetFragmentIndex((DcReportFragment)sender);
                 if (index == -1)
                 {
                     return;
                 }
 
-                ((Android.App.Activity)Activity).RunOnUiThread(() => {
+                Activity.RunOnUiThread(() => {
                     // TabTitleChanged comes from UpdateList, which may run on a background thread,
                     // so the tab view is changed here on the UI thread.
                     TabLayout.Tab tab = Tab.GetTabAt(index);

@@ -80,7 +80,7 @@ namespace QzDroid.Pages
         {
             try
             {
-                return (ViewGroup)inflater.Inflate(Resource.Layout.Cv0ReportDesktop, null);
+                return inflater.Inflate(Resource.Layout.Cv0ReportDesktop, null);
             } catch(Exception ex)
             {
                 CoreDroid.Log.Message(ex);
@@ -119,7 +119,7 @@ namespace QzDroid.Pages
 
         private void L1sInfo_OnL1sMessage(object sender, L1sMessage e)
         {
-            (this.Activity as Android.App.Activity)?.RunOnUiThread(() =>
+            this.Activity?.RunOnUiThread(() =>
             {
                 try
                 {
@@ -153,12 +153,12 @@ namespace QzDroid.Pages
                 L1sParser.L1sMessage msg = Adapter.GetItem(e.Position);
                 TableLayout layout = dialog.FindViewById<TableLayout>(Resource.Id.tsunamiPopup);
                 int fieldCount = msg.FieldsDefinitionToParse.Count;
-                for (int lp1 = 0; lp1 < fieldCount; lp1++)
+                for (int index = 0; index < fieldCount; index++)
                 {
-                    string key1 = msg.GetFieldDescription1(lp1);
-                    string key2 = msg.GetFieldDescription2(lp1);
-                    string val1 = msg.GetFieldString(lp1);
-                    AddInfoRow(layout, key1 + (key2.Length > 0 ? ("(" + key2 + ")") : ""), val1);
+                    string description1 = msg.GetFieldDescription1(index);
+                    string description2 = msg.GetFieldDescription2(index);
+                    string valueText = msg.GetFieldString(index);
+                    AddInfoRow(layout, description1 + (description2.Length > 0 ? ("(" + description2 + ")") : ""), valueText);
                 }
             } catch (Exception ex)
             {
@@ -167,13 +167,13 @@ namespace QzDroid.Pages
         }
         private void AddInfoRow(TableLayout layout, string name, string value)
         {
-            TableLayout viewEj = (TableLayout)LayoutInflater.Inflate(Resource.Layout.DcReportTableRowItem, layout);
-            TableRow rowEj = (TableRow)viewEj.GetChildAt(viewEj.ChildCount - 1);
+            TableLayout table = (TableLayout)LayoutInflater.Inflate(Resource.Layout.DcReportTableRowItem, layout);
+            TableRow row = (TableRow)table.GetChildAt(table.ChildCount - 1);
 
-            TextView nameEj = (TextView)rowEj.GetChildAt(0);
-            nameEj.Text = name;
-            TextView valueEj = (TextView)rowEj.GetChildAt(1);
-            valueEj.Text = value;
+            TextView nameView = (TextView)row.GetChildAt(0);
+            nameView.Text = name;
+            TextView valueView = (TextView)row.GetChildAt(1);
+            valueView.Text = value;
         }
 
         protected class MyListAdapter : ArrayAdapter<L1sMessage>
@@ -199,13 +199,13 @@ namespace QzDroid.Pages
 
                     string sIndex = "";
 
-                    ulong type = item.GetFieldValue(1);
+                    ulong type = item.GetFieldValue((int)DcReport.IndexMessageType);
                     if(type != 0) {
 
                         switch (type) 
                         {
                             case 0x2b:
-                                sIndex = item.GetFieldString(3);
+                                sIndex = item.GetFieldString((int)DcReport.IndexDisasterCategory);
                                 break;
                             case 0x2c:
                             case 0x2d:
@@ -223,7 +223,7 @@ namespace QzDroid.Pages
                     }
                     SetText(convertView, Resource.Id.received_time, item.Subframe.ReceiveTime.ToString("yyyy/MM/dd HH:mm:ss"));
                     SetText(convertView, Resource.Id.type, item.Subframe.GnssName);
-                    SetText(convertView, Resource.Id.message, item.GetFieldString(1));
+                    SetText(convertView, Resource.Id.message, item.GetFieldString((int)DcReport.IndexMessageType));
                     SetText(convertView, Resource.Id.sIndex, sIndex);
                 } catch (Exception ex)
                 {

@@ -47,9 +47,7 @@ namespace QzDroid.TileProvider
             }
             set
             {
-                TileProviderInfo p = value;
-
-                if (p.MapType != GoogleMap.MapTypeNone)
+                if (value.MapType != GoogleMap.MapTypeNone)
                 {
                     if (Overlay != null)
                     {
@@ -57,7 +55,7 @@ namespace QzDroid.TileProvider
                         Overlay = null;
                     }
 
-                    Map.MapType = p.MapType;
+                    Map.MapType = value.MapType;
                 }
                 else
                 {
@@ -72,12 +70,12 @@ namespace QzDroid.TileProvider
                         Overlay.ClearTileCache();
                     }
 
-                    Map.MapType = p.MapType;
+                    Map.MapType = value.MapType;
                 }
 
-                _SelectedProvider = p;
+                _SelectedProvider = value;
 
-                OnTileProviderChanged?.Invoke(this, p);
+                OnTileProviderChanged?.Invoke(this, value);
             }
         }
 
@@ -298,7 +296,7 @@ namespace QzDroid.TileProvider
             byte[] baseImage = GetTileImage(x2, y2, baseZoom);
             using (Bitmap basetile = BitmapFactory.DecodeByteArray(baseImage, 0, baseImage.Length))
             {
-                double TileWidth = 256 / Scale;
+                double TileWidth = Width / Scale;
                 double LocalX = (x - (x2 * Scale)) * TileWidth;
                 double LocalY = (y - (y2 * Scale)) * TileWidth;
 
@@ -465,9 +463,9 @@ namespace QzDroid.TileProvider
                                     else
                                     {
                                         using (FileStream fs = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read))
-                                        using (BinaryWriter sr = new BinaryWriter(fs))
+                                        using (BinaryWriter writer = new BinaryWriter(fs))
                                         {
-                                            sr.Write(buffer);
+                                            writer.Write(buffer);
                                         }
                                         Tools.WriteLine(string.Format("Donwloading Lv.{0:D2} x:{1} y:{2}...",
                                             tileArea.zoom, x, y));
