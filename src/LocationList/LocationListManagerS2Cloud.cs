@@ -170,7 +170,7 @@ namespace QzDroid.LocationList
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
             HttpResponseMessage response;
-            string aaa;
+            string responseText;
             do
             {
                 await Authenticate();
@@ -178,9 +178,9 @@ namespace QzDroid.LocationList
                 var uri = new Uri(BaseUrl + "/list");
                 response = await client.GetAsync(uri);
             }
-            while (!ParseResponce(response, out aaa));
+            while (!ParseResponce(response, out responseText));
 
-            return JsonSerializer.Deserialize<ItemInfo[]>(aaa);
+            return JsonSerializer.Deserialize<ItemInfo[]>(responseText);
         }
 
         public override async Task<ItemInfoDetail> GetDetailAsync(string id)
@@ -189,7 +189,7 @@ namespace QzDroid.LocationList
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
             HttpResponseMessage response;
-            string aaa;
+            string responseText;
 
             do
             {
@@ -197,9 +197,9 @@ namespace QzDroid.LocationList
                 var uri = new Uri(BaseUrl + "/get?id=" + id);
                 response = await client.GetAsync(uri);
             }
-            while (!ParseResponce(response, out aaa));
+            while (!ParseResponce(response, out responseText));
 
-            var ret = JsonSerializer.Deserialize<ItemInfoDetail>(aaa);
+            var ret = JsonSerializer.Deserialize<ItemInfoDetail>(responseText);
             if (ret == null)
                 throw new FileNotFoundException();
 
@@ -211,7 +211,7 @@ namespace QzDroid.LocationList
             HttpClient client = GetConnection();
 
             HttpResponseMessage response;
-            string aaa;
+            string responseText;
 
             do
             {
@@ -219,7 +219,7 @@ namespace QzDroid.LocationList
                 var uri = new Uri(BaseUrl + "/thumbs/" + imageId);
                 response = await client.GetAsync(uri);
             }
-            while (!ParseResponce(response, out aaa));
+            while (!ParseResponce(response, out responseText));
 
             using (Stream stream = response.Content.ReadAsStreamAsync().Result)
             {
@@ -255,18 +255,18 @@ namespace QzDroid.LocationList
                 client.DefaultRequestHeaders.ConnectionClose = true;
 
                 HttpResponseMessage response;
-                string aaa;
+                string responseText;
                 do
                 {
                     await Authenticate();
 
-                    string apl = update ? "update" : "add";
+                    string action = update ? "update" : "add";
                     var request = new HttpRequestMessage(HttpMethod.Post,
-                        new Uri(BaseUrl + "/" + apl));
+                        new Uri(BaseUrl + "/" + action));
                     request.Content = contents;
                     response = await client.SendAsync(request);
                 }
-                while (!ParseResponce(response, out aaa));
+                while (!ParseResponce(response, out responseText));
             }
         }
 
@@ -277,14 +277,14 @@ namespace QzDroid.LocationList
             foreach (string id in ids)
             {
                 HttpResponseMessage response;
-                string aaa;
+                string responseText;
                 do
                 {
                     await Authenticate();
                     var uri = new Uri(BaseUrl + "/delete?id=" + id);
                     response = await client.GetAsync(uri);
                 }
-                while (!ParseResponce(response, out aaa));
+                while (!ParseResponce(response, out responseText));
             }
         }
 
@@ -368,7 +368,7 @@ namespace QzDroid.LocationList
                 return;
             }
 
-            string aaa;
+            string responseText;
             foreach (string item in items)
             {
                 using (HttpContent content = new StringContent(item,
@@ -378,7 +378,7 @@ namespace QzDroid.LocationList
                     {
                         Uri uri = new Uri(BaseUrl + "/sendqz");
                         HttpResponseMessage response = await client.PostAsync(uri, content);
-                        ParseResponce(response, out aaa);
+                        ParseResponce(response, out responseText);
                     }
                     catch (Exception exp)
                     {
