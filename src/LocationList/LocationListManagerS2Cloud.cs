@@ -329,7 +329,7 @@ namespace QzDroid.LocationList
                 {
                     Context context = MainActivity.Instance;
                     string appVer = string.Format("v{0}-{1}", Tools.GetVersionName(context), Tools.GetBuildVersion(context));
-                    string deviceName = context.GetString(Resource.String.textAppName);
+                    string appName = context.GetString(Resource.String.textAppName);
                     string androidDeviceName = Android.Provider.Settings.Secure.GetString(context.ContentResolver, "bluetooth_name");
 
                     var phAddrs = Tools.GetPhysicalAddresses();
@@ -347,7 +347,7 @@ namespace QzDroid.LocationList
                         { "qty", location.IsLocationAvailable?"1":"0" },
                         { "update", updateTime},
                         { "interval", string.Format("{0}",interval)},
-                        { "ver", deviceName + "-" + appVer + "(Android" + Build.VERSION.Release + ")"},
+                        { "ver", appName + "-" + appVer + "(Android" + Build.VERSION.Release + ")"},
                     }
                             ));
                 }
