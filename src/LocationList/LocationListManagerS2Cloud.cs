@@ -106,7 +106,7 @@ namespace QzDroid.LocationList
         {
             int result = 0;
 
-            var view = ((Activity)MainActivity.Instance).LayoutInflater.Inflate(Resource.Layout.LocationListAuth, null);
+            var view = MainActivity.Instance.LayoutInflater.Inflate(Resource.Layout.LocationListAuth, null);
             EditText editUser = view.FindViewById<EditText>(Resource.Id.editUser);
             EditText editPass = view.FindViewById<EditText>(Resource.Id.editPassword);
             editUser.Text = UserName;
