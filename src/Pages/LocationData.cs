@@ -216,12 +216,12 @@ namespace QzDroid.Pages
 
 		public void UpdateDetail(string ID, LocationListManager.ItemInfoDetail detail)
 		{
-			var data1 = FindDataByID(ID);
-			var data2 = (LocationData)data1.Tag;
+			var item = FindDataByID(ID);
+			var locationData = (LocationData)item.Tag;
 
-			data1.Text1 = detail.Name;
-			data1.Text2 = $"{data2.DateTime.ToLocalTime()}";
-			data2.SetDetail(detail);
+			item.Text1 = detail.Name;
+			item.Text2 = $"{locationData.DateTime.ToLocalTime()}";
+			locationData.SetDetail(detail);
 
 			NotifyDataSetChanged();
 		}
