@@ -105,10 +105,10 @@ namespace QzDroid.Pages
 
         private bool isLocationListSettingChanged()
         {
-            var sw = MainActivity.Settings.GetBoolean("useLocationServer", false);
+            var useLocationServer = MainActivity.Settings.GetBoolean("useLocationServer", false);
             var isCurrentServerPlugin = LocationListManager is LocationListManagerS2Cloud;
 
-            if (isCurrentServerPlugin != sw)
+            if (isCurrentServerPlugin != useLocationServer)
                 return true;
 
             if (isCurrentServerPlugin == false)
@@ -292,7 +292,7 @@ namespace QzDroid.Pages
 
                 var count = this.adapterLocations.Count;
                 var CheckedCount = 0;
-                var ListCheckedKeys = new List<LatLng>();
+                var checkedPositions = new List<LatLng>();
                 Marker lastCheckedMarker = null;
 
                 for (int i = 0; i < count; i++)
@@ -309,7 +309,7 @@ namespace QzDroid.Pages
                     if (selected)
                     {
                         CheckedCount++;
-                        ListCheckedKeys.Add(new LatLng(loc.Latitude, loc.Longitude));
+                        checkedPositions.Add(new LatLng(loc.Latitude, loc.Longitude));
                         lastCheckedMarker = loc.Marker;
                         loc.Marker.ZIndex = 2;
                     }
@@ -319,11 +319,11 @@ namespace QzDroid.Pages
                     }
                 }
 
-                if (ListCheckedKeys.Count > 0)
+                if (checkedPositions.Count > 0)
                 {
                     this.IsTracing = false;
-                    this.JumpToLocation(ListCheckedKeys.ToArray(), MaxZoomLevelToMoveCamera);
-                    if (lastCheckedMarker != null && ListCheckedKeys.Count == 1)
+                    this.JumpToLocation(checkedPositions.ToArray(), MaxZoomLevelToMoveCamera);
+                    if (lastCheckedMarker != null && checkedPositions.Count == 1)
                         lastCheckedMarker.ShowInfoWindow();
                 }
 
@@ -1025,7 +1025,7 @@ namespace QzDroid.Pages
                             loc = (LocationData)data.Tag;
                         }
 
-                        var list = new[]
+                        var columns = new[]
                         {
                             loc.Id,
                             loc.Name,
@@ -1037,7 +1037,7 @@ namespace QzDroid.Pages
                             loc.Description
                         };
 
-                        sw.WriteLine(Tools.CreateDelimiteredString(list, ','));
+                        sw.WriteLine(Tools.CreateDelimiteredString(columns, ','));
                     }
                 }
 
@@ -1192,13 +1192,13 @@ namespace QzDroid.Pages
 
         }
 
-        private void SetDetailRow(string item, object value, int param = 8)
+        private void SetDetailRow(string item, object value, int decimals = 8)
         {
             string sValue = null;
             TableRow Row = null;
 
             if (value is double?)
-                sValue = ((double?)value)?.ToString("F" + param);
+                sValue = ((double?)value)?.ToString("F" + decimals);
             else if (value is int?)
                 sValue = ((int?)value)?.ToString();
             else if (value is string)
