@@ -446,7 +446,7 @@ namespace QzDroid.Pages
                 createData.Latitude = e.Point.Latitude;
                 createData.Longitude = e.Point.Longitude;
                 createData.Altitude = 0;
-                createData.Quality = 0;
+                createData.Quality = (int)QzDroid.Quality.NoFix;
 
                 await LocationListManager.UpdateAsync(createData, false);
                 this.adapterLocations.Add(createData);
@@ -916,7 +916,7 @@ namespace QzDroid.Pages
                 data.Latitude = e.Marker.Position.Latitude;
                 data.Longitude = e.Marker.Position.Longitude;
                 data.Altitude = 0;
-                data.Quality = 0;
+                data.Quality = (int)QzDroid.Quality.NoFix;
 
                 await LocationListManager.UpdateAsync(data, true);
                 this.adapterLocations.UpdateDetail(data.Id, data);
