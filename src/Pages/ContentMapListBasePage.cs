@@ -54,7 +54,7 @@ namespace QzDroid.Pages
 		{
 			try
 			{
-				var view = (View)inflater.Inflate(resId, null);
+				var view = inflater.Inflate(resId, null);
 				view.ViewTreeObserver.AddOnGlobalLayoutListener(this);
 
 				return view;
@@ -415,7 +415,7 @@ namespace QzDroid.Pages
 						if (NewMapViewZoom != -1.0f)
 						{
 							currentMapViewRegionDistance = CalcDistance(Map.Projection.FromScreenLocation(new Point(0, 0)), Map.Projection.FromScreenLocation(new Point(View.Width, View.Height)));
-							currentMapViewRegionDistance *= (float)Math.Pow(0.5, (double)(NewMapViewZoom - Map.CameraPosition.Zoom));
+							currentMapViewRegionDistance *= (float)Math.Pow(0.5, NewMapViewZoom - Map.CameraPosition.Zoom);
 						}
 						if ((NewMapViewZoom != -1.0f) && mapViewRegionDistance < currentMapViewRegionDistance)
 						{
