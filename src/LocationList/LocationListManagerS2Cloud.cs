@@ -106,7 +106,7 @@ namespace QzDroid.LocationList
         {
             int result = 0;
 
-            var view = ((Activity)MainActivity.Instance).LayoutInflater.Inflate(Resource.Layout.LocationListAuth, null);
+            var view = MainActivity.Instance.LayoutInflater.Inflate(Resource.Layout.LocationListAuth, null);
             EditText editUser = view.FindViewById<EditText>(Resource.Id.editUser);
             EditText editPass = view.FindViewById<EditText>(Resource.Id.editPassword);
             editUser.Text = UserName;
@@ -170,7 +170,7 @@ namespace QzDroid.LocationList
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
             HttpResponseMessage response;
-            string aaa;
+            string responseText;
             do
             {
                 await Authenticate();
@@ -178,9 +178,9 @@ namespace QzDroid.LocationList
                 var uri = new Uri(BaseUrl + "/list");
                 response = await client.GetAsync(uri);
             }
-            while (!ParseResponce(response, out aaa));
+            while (!ParseResponce(response, out responseText));
 
-            return JsonSerializer.Deserialize<ItemInfo[]>(aaa);
+            return JsonSerializer.Deserialize<ItemInfo[]>(responseText);
         }
 
         public override async Task<ItemInfoDetail> GetDetailAsync(string id)
@@ -189,7 +189,7 @@ namespace QzDroid.LocationList
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
             HttpResponseMessage response;
-            string aaa;
+            string responseText;
 
             do
             {
@@ -197,9 +197,9 @@ namespace QzDroid.LocationList
                 var uri = new Uri(BaseUrl + "/get?id=" + id);
                 response = await client.GetAsync(uri);
             }
-            while (!ParseResponce(response, out aaa));
+            while (!ParseResponce(response, out responseText));
 
-            var ret = JsonSerializer.Deserialize<ItemInfoDetail>(aaa);
+            var ret = JsonSerializer.Deserialize<ItemInfoDetail>(responseText);
             if (ret == null)
                 throw new FileNotFoundException();
 
@@ -211,7 +211,7 @@ namespace QzDroid.LocationList
             HttpClient client = GetConnection();
 
             HttpResponseMessage response;
-            string aaa;
+            string responseText;
 
             do
             {
@@ -219,7 +219,7 @@ namespace QzDroid.LocationList
                 var uri = new Uri(BaseUrl + "/thumbs/" + imageId);
                 response = await client.GetAsync(uri);
             }
-            while (!ParseResponce(response, out aaa));
+            while (!ParseResponce(response, out responseText));
 
             using (Stream stream = response.Content.ReadAsStreamAsync().Result)
             {
@@ -255,18 +255,18 @@ namespace QzDroid.LocationList
                 client.DefaultRequestHeaders.ConnectionClose = true;
 
                 HttpResponseMessage response;
-                string aaa;
+                string responseText;
                 do
                 {
                     await Authenticate();
 
-                    string apl = update ? "update" : "add";
+                    string action = update ? "update" : "add";
                     var request = new HttpRequestMessage(HttpMethod.Post,
-                        new Uri(BaseUrl + "/" + apl));
+                        new Uri(BaseUrl + "/" + action));
                     request.Content = contents;
                     response = await client.SendAsync(request);
                 }
-                while (!ParseResponce(response, out aaa));
+                while (!ParseResponce(response, out responseText));
             }
         }
 
@@ -277,14 +277,14 @@ namespace QzDroid.LocationList
             foreach (string id in ids)
             {
                 HttpResponseMessage response;
-                string aaa;
+                string responseText;
                 do
                 {
                     await Authenticate();
                     var uri = new Uri(BaseUrl + "/delete?id=" + id);
                     response = await client.GetAsync(uri);
                 }
-                while (!ParseResponce(response, out aaa));
+                while (!ParseResponce(response, out responseText));
             }
         }
 
@@ -329,7 +329,7 @@ namespace QzDroid.LocationList
                 {
                     Context context = MainActivity.Instance;
                     string appVer = string.Format("v{0}-{1}", Tools.GetVersionName(context), Tools.GetBuildVersion(context));
-                    string deviceName = context.GetString(Resource.String.textAppName);
+                    string appName = context.GetString(Resource.String.textAppName);
                     string androidDeviceName = Android.Provider.Settings.Secure.GetString(context.ContentResolver, "bluetooth_name");
 
                     var phAddrs = Tools.GetPhysicalAddresses();
@@ -347,7 +347,7 @@ namespace QzDroid.LocationList
                         { "qty", location.IsLocationAvailable?"1":"0" },
                         { "update", updateTime},
                         { "interval", string.Format("{0}",interval)},
-                        { "ver", deviceName + "-" + appVer + "(Android" + Build.VERSION.Release + ")"},
+                        { "ver", appName + "-" + appVer + "(Android" + Build.VERSION.Release + ")"},
                     }
                             ));
                 }
@@ -368,7 +368,7 @@ namespace QzDroid.LocationList
                 return;
             }
 
-            string aaa;
+            string responseText;
             foreach (string item in items)
             {
                 using (HttpContent content = new StringContent(item,
@@ -378,7 +378,7 @@ namespace QzDroid.LocationList
                     {
                         Uri uri = new Uri(BaseUrl + "/sendqz");
                         HttpResponseMessage response = await client.PostAsync(uri, content);
-                        ParseResponce(response, out aaa);
+                        ParseResponce(response, out responseText);
                     }
                     catch (Exception exp)
                     {
