@@ -11,15 +11,15 @@ namespace QzDroid.L1sParser
 
         static DcEarthquakeIntensity()
         {
-            var list1 = new List<uint>();
-            var list2 = new List<uint>();
+            var intensities = new List<uint>();
+            var areas = new List<uint>();
             for (uint i = 13; i < 45; i += 2 )
             {
-                list1.Add(i);
-                list2.Add(i + 1);
+                intensities.Add(i);
+                areas.Add(i + 1);
             }
-            IndexIntensities = list1.ToArray();
-            IndexAreas = list2.ToArray();
+            IndexIntensities = intensities.ToArray();
+            IndexAreas = areas.ToArray();
 
         }
 

@@ -7,15 +7,15 @@ namespace QzDroid.L1sParser
         public static readonly uint[] IndexRegions;
         static DcMarine()
         {
-            var list1 = new List<uint>();
-            var list2 = new List<uint>();
+            var warningCodes = new List<uint>();
+            var regions = new List<uint>();
             for (uint i = 0; i < 8; i++)
             {
-                list1.Add( 10 + i * 2);
-                list2.Add(11 + i * 2);
+                warningCodes.Add( 10 + i * 2);
+                regions.Add(11 + i * 2);
             }
-            IndexWarningCodes = list1.ToArray();
-            IndexRegions = list2.ToArray();
+            IndexWarningCodes = warningCodes.ToArray();
+            IndexRegions = regions.ToArray();
         }
 
         public DcMarine(L1sMessage message) : base(message)
