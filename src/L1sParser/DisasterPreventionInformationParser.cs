@@ -48,13 +48,13 @@ namespace QzDroid.L1sParser
             if (IsDiff(stored.Report, DcAshFall.IndexWarningCodes[stored.Index], report, DcAshFall.IndexWarningCodes[index]))
                 return true;
 
-            if (IsDiff(stored.Report, 13, report, uint.MaxValue))
+            if (IsDiff(stored.Report, DcAshFall.IndexWarningType, report, uint.MaxValue))
                 return true;
 
-            if (IsDiff(stored.Report, 0x2000A, report, uint.MaxValue))
+            if (IsDiff(stored.Report, DcAshFall.IndexOccurTime, report, uint.MaxValue))
                 return true;
 
-            if (IsDiff(stored.Report, 14, report, uint.MaxValue))
+            if (IsDiff(stored.Report, DcAshFall.IndexVolcanoName, report, uint.MaxValue))
                 return true;
 
             return false;
@@ -79,7 +79,7 @@ namespace QzDroid.L1sParser
             {
                 // 発表開始分
                 int hourLater = info.Report.Code(DcAshFall.IndexWarningHourLaters[info.Index]);
-                DateTime announceTime = info.Report.Date(0x2000A).ToLocalTime().AddHours(hourLater);
+                DateTime announceTime = info.Report.Date(DcAshFall.IndexOccurTime).ToLocalTime().AddHours(hourLater);
 
                 int alertingCode = info.Report.Code(DcAshFall.IndexWarningCodes[info.Index]);
                 string alertingString = info.Report.Value(DcAshFall.IndexWarningCodes[info.Index]);
@@ -105,7 +105,7 @@ namespace QzDroid.L1sParser
                 // 最新の情報表示のための項目更新
                 if (info.Report.AnnounceTime >= areaItem.ReportTime) {
                     forPlace = info.Report.Value(DcAshFall.IndexWarningPlaces[info.Index]);
-                    fromPlace = info.Report.Value(14);
+                    fromPlace = info.Report.Value(DcAshFall.IndexVolcanoName);
 
                     dcPlaceCode = info.Report.Code(DcAshFall.IndexWarningPlaces[info.Index]);
                     areaItem.ReportTime = info.Report.AnnounceTime;
