@@ -172,7 +172,7 @@ namespace QzDroid.L1sParser
             if (base.IsDifferent(stored, report, index)) return true;
 
             // 発表種別の更新（発表時間単位）
-            if (IsDiff(stored.Report, 0x0A, report, uint.MaxValue))
+            if (IsDiff(stored.Report, DcWeather.IndexWarningStatus, report, uint.MaxValue))
                 return true;
 
             return false;
@@ -194,7 +194,7 @@ namespace QzDroid.L1sParser
                 dcPlaceCode = info.Report.Code(DcWeather.IndexWarningPlaces[info.Index]);
                 string time = info.Report.AnnounceTime.ToLocalTime().ToString("yyyy/MM/dd HH:mm") + "発表";
 
-                if (info.Report.Code(0x0A) == 1) { // 警報・注意報の発表
+                if (info.Report.Code(DcWeather.IndexWarningStatus) == 1) { // 警報・注意報の発表
                     published += "・" + info.Report.Value(DcWeather.IndexWarningDisasters[info.Index])
                                 + "(" + time + ")\n";
                 } else { // 警報・注意報の解除
