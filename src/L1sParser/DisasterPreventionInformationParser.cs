@@ -305,7 +305,7 @@ namespace QzDroid.L1sParser
 
         public override bool IsTarget(DcReport report)
         {
-            return (TyphoonNo == report.Code(0x10));
+            return (TyphoonNo == report.Code(DcTyphoon.IndexTyphoonNo));
         }
 
         protected override bool UpdateInfo(DcReport report)
@@ -313,15 +313,15 @@ namespace QzDroid.L1sParser
             bool updated = false;
 
             AnnounceTime = report.AnnounceTime;
-            TyphoonNo = report.Code(0x10);
+            TyphoonNo = report.Code(DcTyphoon.IndexTyphoonNo);
 
-            int report_no = report.Code(0x0F);
+            int report_no = report.Code(DcTyphoon.IndexHoursAfterBaseTime);
 
             int index_to_insert = -1;
             int count = Infos.Count;
             for (int i = 0; i < count; i++) {
                 DcReport stroedReport = Infos[i];
-                int stored_no = stroedReport.Code(0x0F);
+                int stored_no = stroedReport.Code(DcTyphoon.IndexHoursAfterBaseTime);
 
                 // 挿入位置を探す
                 if (report_no > stored_no) {
@@ -331,8 +331,8 @@ namespace QzDroid.L1sParser
                 if (report_no == stored_no) {
                     // 比較
                     updated = updated
-                        | (stroedReport.IsDifferentWith(report, 0x6000A, 0xd))
-                        | (stroedReport.IsDifferentWith(report, 0xf, 0x1d));
+                        | (stroedReport.IsDifferentWith(report, DcTyphoon.IndexBaseTime, DcTyphoon.IndexBaseTimeType))
+                        | (stroedReport.IsDifferentWith(report, DcTyphoon.IndexHoursAfterBaseTime, DcTyphoon.IndexMaxInstantWindSpeed));
 
                     Infos[i] = report;
                     return updated;
@@ -406,21 +406,21 @@ namespace QzDroid.L1sParser
                 int deg = info.Code(0x14);
                 int min = info.Code(0x15);
                 int sec = info.Code(0x16);
-                string typhoonPosition = String.Format("{0}{1}度{2}分{3}秒", info.Value(0x13), deg, min, sec);
+                string typhoonPosition = String.Format("{0}{1}度{2}分{3}秒", info.Value(DcTyphoon.IndexLatitude), deg, min, sec);
 
                 deg = info.Code(0x18);
                 min = info.Code(0x19);
                 sec = info.Code(0x1A);
-                string forcastPosition = String.Format("{0}{1}度{2}分{3}秒", info.Value(0x17), deg, min, sec);
+                string forcastPosition = String.Format("{0}{1}度{2}分{3}秒", info.Value(DcTyphoon.IndexLongitude), deg, min, sec);
 
                 // 接近報告
                 DateTime time = info.BroadcastTime.ToLocalTime();
 
                 string broadcastTime = time.ToString("MM月dd日HH時mm分");
-                int center_pressure = info.Code(0x1B);
-                int max_wind_speed = info.Code(0x1C);
-                int max_momentary_wind_speed = info.Code(0x1D);
-                string movingSpeed = info.Value(0x0D);
+                int center_pressure = info.Code(DcTyphoon.IndexPressure);
+                int max_wind_speed = info.Code(DcTyphoon.IndexMaxWindSpeed);
+                int max_momentary_wind_speed = info.Code(DcTyphoon.IndexMaxInstantWindSpeed);
+                string movingSpeed = info.Value(DcTyphoon.IndexBaseTimeType);
 
                 nearAreaReports += String.Format("・{0}には中心気圧は{1}hPa\n", broadcastTime, center_pressure)
                                 + String.Format("　最大風速は秒速{0}m / 最大瞬間風速は秒速{1}m\n", max_wind_speed, max_momentary_wind_speed)
@@ -431,18 +431,18 @@ namespace QzDroid.L1sParser
                     Label = String.Format(
                         "{0}\n中心気圧：{1}hPa\n最大風速：秒速{2}m\n最大瞬間風速：秒速{3}m",
                         broadcastTime, center_pressure, max_wind_speed, max_momentary_wind_speed),
-                    Location = new LatLng(info.LatLng(0x13), info.LatLng(0x17)),
+                    Location = new LatLng(info.LatLng(DcTyphoon.IndexLatitude), info.LatLng(DcTyphoon.IndexLongitude)),
                 });
 
                 // 最新のレポートを探しておく
                 time = typhoonItem.ReportTime;
                 if (time.Ticks <= info.AnnounceTime.Ticks)
                 {
-                    int bdc_no = info.Code(0x11);
-                    int btc_no = info.Code(0x12);
-                    int namecode = info.Code(0x10);
-                    string name_bdc = info.Value(0x11);
-                    string name_btc = info.Value(0x12);
+                    int bdc_no = info.Code(DcTyphoon.IndexScale);
+                    int btc_no = info.Code(DcTyphoon.IndexIntensity);
+                    int namecode = info.Code(DcTyphoon.IndexTyphoonNo);
+                    string name_bdc = info.Value(DcTyphoon.IndexScale);
+                    string name_btc = info.Value(DcTyphoon.IndexIntensity);
 
                     uniqueCode = namecode;
                     typhoonName = "台風" + namecode + "号";
