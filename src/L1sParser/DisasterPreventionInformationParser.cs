@@ -402,16 +402,16 @@ namespace QzDroid.L1sParser
             // 所定のフィールドを返す
             foreach (DcTyphoon info in Infos)
             {
-                // 中心位置と中心位置の予報をストリング化
+                // 中心位置の緯度と経度をストリング化
                 int deg = info.Code(0x14);
                 int min = info.Code(0x15);
                 int sec = info.Code(0x16);
-                string typhoonPosition = String.Format("{0}{1}度{2}分{3}秒", info.Value(DcTyphoon.IndexLatitude), deg, min, sec);
+                string latitude = String.Format("{0}{1}度{2}分{3}秒", info.Value(DcTyphoon.IndexLatitude), deg, min, sec);
 
                 deg = info.Code(0x18);
                 min = info.Code(0x19);
                 sec = info.Code(0x1A);
-                string forcastPosition = String.Format("{0}{1}度{2}分{3}秒", info.Value(DcTyphoon.IndexLongitude), deg, min, sec);
+                string longitude = String.Format("{0}{1}度{2}分{3}秒", info.Value(DcTyphoon.IndexLongitude), deg, min, sec);
 
                 // 接近報告
                 DateTime time = info.BroadcastTime.ToLocalTime();
@@ -420,11 +420,11 @@ namespace QzDroid.L1sParser
                 int center_pressure = info.Code(DcTyphoon.IndexPressure);
                 int max_wind_speed = info.Code(DcTyphoon.IndexMaxWindSpeed);
                 int max_momentary_wind_speed = info.Code(DcTyphoon.IndexMaxInstantWindSpeed);
-                string movingSpeed = info.Value(DcTyphoon.IndexBaseTimeType);
+                string baseTimeType = info.Value(DcTyphoon.IndexBaseTimeType);
 
                 nearAreaReports += String.Format("・{0}には中心気圧は{1}hPa\n", broadcastTime, center_pressure)
                                 + String.Format("　最大風速は秒速{0}m / 最大瞬間風速は秒速{1}m\n", max_wind_speed, max_momentary_wind_speed)
-                                + "　" + typhoonPosition + " / " + forcastPosition + " (" + movingSpeed + ")\n"
+                                + "　" + latitude + " / " + longitude + " (" + baseTimeType + ")\n"
                                 + String.Format("　({0:yyyy年MM月dd日HH時mm分発表})\n", info.AnnounceTime.ToLocalTime());
                 centerIcons.Add(new DcReportGeoInfo<Marker>
                 {
@@ -438,15 +438,15 @@ namespace QzDroid.L1sParser
                 time = typhoonItem.ReportTime;
                 if (time.Ticks <= info.AnnounceTime.Ticks)
                 {
-                    int bdc_no = info.Code(DcTyphoon.IndexScale);
-                    int btc_no = info.Code(DcTyphoon.IndexIntensity);
-                    int namecode = info.Code(DcTyphoon.IndexTyphoonNo);
-                    string name_bdc = info.Value(DcTyphoon.IndexScale);
-                    string name_btc = info.Value(DcTyphoon.IndexIntensity);
+                    int scale_code = info.Code(DcTyphoon.IndexScale);
+                    int intensity_code = info.Code(DcTyphoon.IndexIntensity);
+                    int typhoon_no = info.Code(DcTyphoon.IndexTyphoonNo);
+                    string scale_name = info.Value(DcTyphoon.IndexScale);
+                    string intensity_name = info.Value(DcTyphoon.IndexIntensity);
 
-                    uniqueCode = namecode;
-                    typhoonName = "台風" + namecode + "号";
-                    typhoonSummary = ((btc_no == 0 ? "" : name_btc) + (bdc_no == 0 ? "" : name_bdc));
+                    uniqueCode = typhoon_no;
+                    typhoonName = "台風" + typhoon_no + "号";
+                    typhoonSummary = ((intensity_code == 0 ? "" : intensity_name) + (scale_code == 0 ? "" : scale_name));
                     typhoonItem.ReportTime = info.AnnounceTime;
                 }
             }
