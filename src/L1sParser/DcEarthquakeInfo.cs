@@ -26,11 +26,11 @@ namespace QzDroid.L1sParser
 		public override bool IsTarget(DcReport report)
 		{
 			var w = report as DcEarthquakeWarning;
-			if (w != null) return OccurTime == w.Date(131085u);
+			if (w != null) return OccurTime == w.Date(DcEarthquakeWarning.IndexOccurTime);
 			var c = report as DcEarthquakeCenter;
-			if (c != null) return OccurTime == c.Date(131085u);
+			if (c != null) return OccurTime == c.Date(DcEarthquakeCenter.IndexOccurTime);
 			var i = report as DcEarthquakeIntensity;
-			if (i != null) return OccurTime == i.Date(131082u);
+			if (i != null) return OccurTime == i.Date(DcEarthquakeIntensity.IndexOccurTime);
 			return false;
 		}
 		#endregion
@@ -52,10 +52,10 @@ namespace QzDroid.L1sParser
 			}
 			if (this.Warning == null)
 			{
-				this.Warning = (DcEarthquakeWarning)report; this.OccurTime = report.Date(131085u);
+				this.Warning = (DcEarthquakeWarning)report; this.OccurTime = report.Date(DcEarthquakeWarning.IndexOccurTime);
 				return true;
 			}
-			bool ret = Warning.IsDifferentWith(report, DcEarthquakeWarning.IndexNotifications[0], 20);
+			bool ret = Warning.IsDifferentWith(report, DcEarthquakeWarning.IndexNotifications[0], DcEarthquakeWarning.IndexIntensityUpper);
 			this.Warning = (DcEarthquakeWarning)report;
 			return ret;
 		}
@@ -69,10 +69,10 @@ namespace QzDroid.L1sParser
 			}
 			if (this.Epicenter == null)
 			{
-				this.Epicenter = (DcEarthquakeCenter)report; this.OccurTime = report.Date(131085u);
+				this.Epicenter = (DcEarthquakeCenter)report; this.OccurTime = report.Date(DcEarthquakeCenter.IndexOccurTime);
 				return true;
 			}
-			bool ret = Epicenter.IsDifferentWith(report, DcEarthquakeCenter.IndexNotifications[0], 23);
+			bool ret = Epicenter.IsDifferentWith(report, DcEarthquakeCenter.IndexNotifications[0], DcEarthquakeCenter.IndexLongitude);
 			this.Epicenter = (DcEarthquakeCenter)report;
 			return ret;
 		}
@@ -86,7 +86,7 @@ namespace QzDroid.L1sParser
 			}
 			if (Intensity == null)
 			{
-				Intensity = (DcEarthquakeIntensity)report; OccurTime = report.Date(131082u);
+				Intensity = (DcEarthquakeIntensity)report; OccurTime = report.Date(DcEarthquakeIntensity.IndexOccurTime);
 				return true;
 			}
 
@@ -121,11 +121,11 @@ namespace QzDroid.L1sParser
 			var markers = new List<DcReportGeoInfo<Marker>>();
 			if (Warning != null)
 			{
-				item.ReportTime = Warning.Date(65540u);
-				hypocenter = Warning.Value(18u);
-				depth = Warning.Value(16u);
-				magnitude = Warning.Value(17u);
-				intensity = Warning.Value(19u) + "～" + Warning.Value(20u);
+				item.ReportTime = Warning.Date(DcReport.IndexAnnounceTime);
+				hypocenter = Warning.Value(DcEarthquakeWarning.IndexEpicenter);
+				depth = Warning.Value(DcEarthquakeWarning.IndexDepth);
+				magnitude = Warning.Value(DcEarthquakeWarning.IndexMagnitude);
+				intensity = Warning.Value(DcEarthquakeWarning.IndexIntensityLower) + "～" + Warning.Value(DcEarthquakeWarning.IndexIntensityUpper);
 				intensity = intensity.Replace("～～", "");
 				if (Intensity != null) markers.Add(new DcReportGeoInfo<Marker> { Label = "震源", Location = PlaceToLatLng.Find(hypocenter) });
 				textInfo = "";
@@ -141,10 +141,10 @@ namespace QzDroid.L1sParser
 			}
 			if (Epicenter != null)
 			{
-				item.ReportTime = Epicenter.Date(65540u);
-				hypocenter = Epicenter.Value(18u);
-				depth = Epicenter.Value(16u);
-				magnitude = Epicenter.Value(17u);
+				item.ReportTime = Epicenter.Date(DcReport.IndexAnnounceTime);
+				hypocenter = Epicenter.Value(DcEarthquakeCenter.IndexEpicenter);
+				depth = Epicenter.Value(DcEarthquakeCenter.IndexDepth);
+				magnitude = Epicenter.Value(DcEarthquakeCenter.IndexMagnitude);
 				textInfo = "";
 				for (int i = 0; i < DcEarthquakeCenter.IndexNotifications.Length; i++)
 				{
@@ -152,11 +152,11 @@ namespace QzDroid.L1sParser
 					textInfo += "・" + Epicenter.Value(DcEarthquakeCenter.IndexNotifications[i]) + "\n";
 				}
 				textInfo = textInfo.TrimEnd('\n');
-				markers.Add(new DcReportGeoInfo<Marker> { Label = "震源", Location = new LatLng(Epicenter.LatLng(19u), Epicenter.LatLng(23u)) });
+				markers.Add(new DcReportGeoInfo<Marker> { Label = "震源", Location = new LatLng(Epicenter.LatLng(DcEarthquakeCenter.IndexLatitude), Epicenter.LatLng(DcEarthquakeCenter.IndexLongitude)) });
 			}
 			if (Intensity != null)
 			{
-				item.ReportTime = Intensity.Date(65540u);
+				item.ReportTime = Intensity.Date(DcReport.IndexAnnounceTime);
 				textArea = "各地の震度は\n ";
 				for (int i = 0; i < DcEarthquakeIntensity.IndexAreas.Length; i++)
 				{
