@@ -22,7 +22,7 @@ namespace QzDroid.L1sParser
 		protected bool IsDiff(DcReport report1, uint index1, DcReport report2, uint index2 = uint.MaxValue)
 		{
 			if (index2 == uint.MaxValue) index2 = index1;
-			if ((index2 & 131072u) > 0)
+			if ((index2 & DcReport.FlagFromDHM) > 0)
 			{
 				for (uint i = 0; i < 3; i++)
 				{
@@ -30,7 +30,7 @@ namespace QzDroid.L1sParser
 				}
 				return false;
 			}
-			if ((index2 & 65536u) > 0)
+			if ((index2 & DcReport.FlagFromMDHM) > 0)
 			{
 				for (uint i = 0; i < 4; i++)
 				{
