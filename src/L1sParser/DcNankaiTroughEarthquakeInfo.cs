@@ -22,15 +22,15 @@ namespace QzDroid.L1sParser
 
 		public override bool IsTarget(DcReport report)
 		{
-			if (report.Code(10u) == 3) return true;
+			if (report.Code(DcNankaiTroughEarthquake.IndexInformationCode) == 3) return true;
 			if (AnnounceTime != report.AnnounceTime) return false;
-			if (report.Code(30u) != TotalPageNum) return false;
+			if (report.Code(DcNankaiTroughEarthquake.IndexTotalPageNum) != TotalPageNum) return false;
 			return true;
 		}
 
 		protected override bool UpdateInfo(DcReport report)
 		{
-			if (report.Code(10u) == 3)
+			if (report.Code(DcNankaiTroughEarthquake.IndexInformationCode) == 3)
 			{
 				Reports = null;
 				TextInfo = null;
@@ -38,11 +38,11 @@ namespace QzDroid.L1sParser
 				AnnounceTime = DateTime.MinValue;
 				return true;
 			}
-			int index = report.Code(29u) - 1;
-			int totalNum = report.Code(30u);
+			int index = report.Code(DcNankaiTroughEarthquake.IndexPageNo) - 1;
+			int totalNum = report.Code(DcNankaiTroughEarthquake.IndexTotalPageNum);
 			if (totalNum <= 0 || index < 0 || index >= totalNum) return false;
 			if (Reports != null && index >= Reports.Length) return false;
-			if (report.Code(8u) == 2)	// 未受信
+			if (report.Code(DcReport.IndexInformationType) == 2)	// 未受信
 			{
 				if (Reports == null) return false;
 				Reports[index] = null;
@@ -55,7 +55,7 @@ namespace QzDroid.L1sParser
 				Reports = new DcNankaiTroughEarthquake[totalNum];
 				TextInfos = new string[totalNum];
 				AnnounceTime = report.AnnounceTime;
-				TotalPageNum = report.Code(30u);
+				TotalPageNum = report.Code(DcNankaiTroughEarthquake.IndexTotalPageNum);
 			}
 			bool update = false;
 			if(Reports[index] == null) update = true;

@@ -25,7 +25,7 @@ namespace QzDroid.L1sParser
 		protected override bool IsDifferent(Info stored, DcReport report, int index)
 		{
 			if (base.IsDifferent(stored, report, index)) return true;
-			if(IsDiff(stored.Report, 10u, report)) return true;
+			if(IsDiff(stored.Report, DcNorthwestPacificTsunami.IndexPotential, report)) return true;
 			if (IsDiff(stored.Report, DcNorthwestPacificTsunami.IndexArrivalTimes[stored.Index], report, DcNorthwestPacificTsunami.IndexArrivalTimes[index])) return true;
 			if (IsDiff(stored.Report, DcNorthwestPacificTsunami.IndexHeights[stored.Index], report, DcNorthwestPacificTsunami.IndexHeights[index])) return true;
 			return false;

@@ -21,7 +21,7 @@ namespace QzDroid.L1sParser
 		}
 
 		protected virtual bool IsDifferent(Info stored, DcReport report, int index) {
-			if (IsDiff(stored.Report, 2, report)) return true;
+			if (IsDiff(stored.Report, DcReport.IndexReportClass, report)) return true;
 			return false;
 		}
 

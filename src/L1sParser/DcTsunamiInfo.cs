@@ -27,7 +27,7 @@ namespace QzDroid.L1sParser
 			if (base.IsDifferent(stored, report, index)) return true;
 			for (int i = 0; i < DcTsunami.IndexNotifications.Length; i++)
 			{ if (IsDiff(stored.Report, DcTsunami.IndexNotifications[i], report)) return true; }
-			if (IsDiff(stored.Report, 13u, report)) return true;
+			if (IsDiff(stored.Report, DcTsunami.IndexWarningCode, report)) return true;
 
 			if (IsDiff(stored.Report, DcTsunami.IndexArrivalTimes[stored.Index], report, DcTsunami.IndexArrivalTimes[index])) return true;
 			if (IsDiff(stored.Report, DcTsunami.IndexHeights[stored.Index], report, DcTsunami.IndexHeights[index])) return true;

@@ -26,9 +26,9 @@ namespace QzDroid.L1sParser
 		protected override bool IsDifferent(Info stored, DcReport report, int index)
 		{
 			if (base.IsDifferent(stored, report, index)) return true;
-			if (IsDiff(stored.Report, 131082u, report)) return true;
-			if (IsDiff(stored.Report, 13u, report)) return true;
-			if (IsDiff(stored.Report, 14u, report)) return true;
+			if (IsDiff(stored.Report, DcVolcano.IndexOccurTime, report)) return true;
+			if (IsDiff(stored.Report, DcVolcano.IndexWarningCode, report)) return true;
+			if (IsDiff(stored.Report, DcVolcano.IndexVolcanoName, report)) return true;
 			return false;
 		}
 
@@ -39,9 +39,9 @@ namespace QzDroid.L1sParser
 			{
 				if (volcanoList == null || volcanoList.Count == 0) continue;
 				string strTime = "不明";
-				if (volcanoList[0].Report.Value(131082u) != "--") strTime = volcanoList[0].Report.Date(131082u).ToLocalTime().ToString("MM月dd日HH時mm分ころ");
-				string strHead = volcanoList[0].Report.Value(14u);
-				string headline = volcanoList[0].Report.Value(13u);
+				if (volcanoList[0].Report.Value(DcVolcano.IndexOccurTime) != "--") strTime = volcanoList[0].Report.Date(DcVolcano.IndexOccurTime).ToLocalTime().ToString("MM月dd日HH時mm分ころ");
+				string strHead = volcanoList[0].Report.Value(DcVolcano.IndexVolcanoName);
+				string headline = volcanoList[0].Report.Value(DcVolcano.IndexWarningCode);
 				string strInfo = "";
 				foreach(var info in volcanoList)
 				{
@@ -53,7 +53,7 @@ namespace QzDroid.L1sParser
 
 				var item = new DcReportListItem();
 				item.ReportTime = volcanoList[0].Report.AnnounceTime;
-				item.UniqueCodes = new int[] { volcanoList[0].Report.Code(14u) };
+				item.UniqueCodes = new int[] { volcanoList[0].Report.Code(DcVolcano.IndexVolcanoName) };
 				item.Texts = new string[] { strTime + "\n" + strHead + "\n", headline + "\n" + strInfo.TrimEnd() + "\n" + item.ReportTimeString };
 				item.Markers = new DcReportGeoInfo<Marker>[] { new DcReportGeoInfo<Marker> { Label = strHead, Location = PlaceToLatLng.Find(strHead) } };
 				list.Add(item);
@@ -71,10 +71,10 @@ namespace QzDroid.L1sParser
 				foreach (var info in infoList)
 				{
 					if (info == null) continue;
-					byte year = (byte)info.Report.Code(131082u);
+					byte year = (byte)info.Report.Code(DcVolcano.IndexOccurTime);
 					byte month = (byte)info.Report.Code(131083u);
 					byte day = (byte)info.Report.Code(131084u);
-					ushort code = (ushort)info.Report.Code(14u);
+					ushort code = (ushort)info.Report.Code(DcVolcano.IndexVolcanoName);
 					ulong u = (((ulong)year) << 32) + (((ulong)month) << 24) + (((ulong)day) << 16) + code;
 					if (vl.ContainsKey(u)) vl[u].Add(info);
 					else vl.Add(u, new List<Info>() { info });
