@@ -71,11 +71,11 @@ namespace QzDroid.L1sParser
 				foreach (var info in infoList)
 				{
 					if (info == null) continue;
-					byte year = (byte)info.Report.Code(DcVolcano.IndexOccurTime);
-					byte month = (byte)info.Report.Code(131083u);
-					byte day = (byte)info.Report.Code(131084u);
+					byte day = (byte)info.Report.Code(DcVolcano.IndexOccurTime);
+					byte hour = (byte)info.Report.Code(131083u);
+					byte minute = (byte)info.Report.Code(131084u);
 					ushort code = (ushort)info.Report.Code(DcVolcano.IndexVolcanoName);
-					ulong u = (((ulong)year) << 32) + (((ulong)month) << 24) + (((ulong)day) << 16) + code;
+					ulong u = (((ulong)day) << 32) + (((ulong)hour) << 24) + (((ulong)minute) << 16) + code;
 					if (vl.ContainsKey(u)) vl[u].Add(info);
 					else vl.Add(u, new List<Info>() { info });
 				}
