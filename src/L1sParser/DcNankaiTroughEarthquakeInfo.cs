@@ -76,8 +76,8 @@ namespace QzDroid.L1sParser
 			int totalSize = DcNankaiTroughEarthquake.IndexTextInfo.Length;
 			uint startIndex = DcNankaiTroughEarthquake.IndexTextInfo[0];
 			uint endIndex = DcNankaiTroughEarthquake.IndexTextInfo[DcNankaiTroughEarthquake.IndexTextInfo.Length - 1];
-			byte[] array = new byte[totalSize * TotalPageNum];
-			byte[] stack = new byte[totalSize];
+			byte[] textBytes = new byte[totalSize * TotalPageNum];
+			byte[] pageBytes = new byte[totalSize];
 			int ii = 0;
 			bool isAllExist = true;
 			for (int i = 0; i < TotalPageNum; i++)
@@ -92,13 +92,13 @@ namespace QzDroid.L1sParser
 				
 				for (uint j = startIndex, k = 0; j <= endIndex; j++, ii++, k++)
 				{
-					array[ii] = (byte)report.Code(j);
-					stack[k] = array[ii];
+					textBytes[ii] = (byte)report.Code(j);
+					pageBytes[k] = textBytes[ii];
 				}
-				TextInfos[i] = Encoding.UTF8.GetString(stack);
+				TextInfos[i] = Encoding.UTF8.GetString(pageBytes);
 			}
 			if (!isAllExist) return null;
-			return Encoding.UTF8.GetString(array);
+			return Encoding.UTF8.GetString(textBytes);
 		}
 
 		#region
