@@ -61,9 +61,7 @@ namespace QzDroid.L1sParser
 			if(Reports[index] == null) update = true;
 			else
 			{
-				var report1 = Reports[index];
-				var report2 = report;
-				if(report1.IsDifferentWith(report2, DcNankaiTroughEarthquake.IndexTextInfo[0], DcNankaiTroughEarthquake.IndexTextInfo[DcNankaiTroughEarthquake.IndexTextInfo.Length - 1])) update = true;
+				if(Reports[index].IsDifferentWith(report, DcNankaiTroughEarthquake.IndexTextInfo[0], DcNankaiTroughEarthquake.IndexTextInfo[DcNankaiTroughEarthquake.IndexTextInfo.Length - 1])) update = true;
 			}
 			Reports[index] = (DcNankaiTroughEarthquake)report;
 			TextInfo = ConvertToString();

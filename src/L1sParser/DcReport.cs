@@ -80,8 +80,7 @@ namespace QzDroid.L1sParser
             double deg = Code(index + 1);
             double min = Code(index + 2);
             double sec = Code(index + 3);
-            double latlng = (deg + (min / 60d) + (sec / 3600d)) * (orientation == 0 ? 1 : -1);
-            return latlng;
+            return (deg + (min / 60d) + (sec / 3600d)) * (orientation == 0 ? 1 : -1);
         }
 
         public bool IsCancelReport

@@ -20,8 +20,7 @@ namespace QzDroid.L1sParser
         {
             get
             {
-                var bt = Date(IndexBaseTime).AddHours(Code(IndexHoursAfterBaseTime));
-                return bt;
+                return Date(IndexBaseTime).AddHours(Code(IndexHoursAfterBaseTime));
             }
         }
 

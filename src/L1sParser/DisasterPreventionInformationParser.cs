@@ -679,7 +679,6 @@ namespace QzDroid.L1sParser
         {
             if (this.FieldsDefinitionToParse == null)
                 throw new ApplicationException("不明なデータ・フォーマットです。");
-            string CodeDefinition = this.FieldsDefinitionToParse[Index].CodeDefinition;
             ulong Value = this.GetFieldValue(Index);
             string StringValue = "";
 
