@@ -36,14 +36,14 @@ namespace QzDroid.L1sParser
                 }
             }
 
-            DcReportInfo info2 = DcReportInfo.Create(report);
-            if (info2 == null)
+            DcReportInfo newInfo = DcReportInfo.Create(report);
+            if (newInfo == null)
             {
                 // a supported report that changes nothing, e.g. a cancel with no stored info
                 if (DummyReportInfos.Exists(i => i.IsSupportReport(report))) return false;
                 throw new NotSupportedException();
             }
-            Infos.Add(info2);
+            Infos.Add(newInfo);
             return true;
         }
 

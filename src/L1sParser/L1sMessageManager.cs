@@ -67,10 +67,10 @@ namespace QzDroid.L1sParser
 
                 if (ClassID != 0x02 || MessageID != 0x13) return;
 
-                BroadcastNavigationDataSubframe BNDS = new(e);
-                if (BNDS.GnssID != 0x05) return;
+                BroadcastNavigationDataSubframe subframe = new(e);
+                if (subframe.GnssID != 0x05) return;
 
-                L1sMessage msg = new(BNDS, Deiniftions);
+                L1sMessage msg = new(subframe, Deiniftions);
                 if(!msg.IsSupportedFormat) return;
 
                 L1sMessageReceived?.Invoke(this, msg);
