@@ -129,17 +129,17 @@ namespace QzLibraries.QzPozL1sLibrary.L1sDefinition {
         using (StreamReader sr = new StreamReader(fs, Encoding.GetEncoding("sjis"))) {
           //行内容を一行ずつ検出していく
           while (sr.Peek() >= 0) {
-            var lines = sr.ReadLine().Split(','); //カンマで分割
+            var columns = sr.ReadLine().Split(','); //カンマで分割
 
             //列がない時は処理しない
-            if (lines.Length <= 0) continue;
+            if (columns.Length <= 0) continue;
             //コメントは処理しない
-            var s = lines[0].Trim();
+            var s = columns[0].Trim();
             if (s.Length > 0 && s[0] == ';') continue;
 
-            if (lines.Length >= 2) {
+            if (columns.Length >= 2) {
               //照合するフィールド名を取得する
-              var s1 = lines[0].Trim();
+              var s1 = columns[0].Trim();
               // The first column must name an already loaded .fld layout, otherwise loading stops
               // with an exception. Later columns are values: a blank one means that field is not
               // compared, and a non-numeric one makes uint.Parse throw.
@@ -148,8 +148,8 @@ namespace QzLibraries.QzPozL1sLibrary.L1sDefinition {
               }
               var flds = Definitions.FieldDefinitions[s1];
               var lst = new List<uint?>();
-              for (int i = 1; i < lines.Length; i++) {
-                s = lines[i].Trim();
+              for (int i = 1; i < columns.Length; i++) {
+                s = columns[i].Trim();
                 if (s.Length == 0) {
                   lst.Add(null);
                 } else {

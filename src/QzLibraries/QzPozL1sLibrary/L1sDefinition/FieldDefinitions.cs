@@ -59,22 +59,22 @@ namespace QzLibraries.QzPozL1sLibrary.L1sDefinition {
       using (FileStream fs = new FileStream(FileName, FileMode.Open,FileAccess.Read,FileShare.ReadWrite)) {
         using(StreamReader sr = new StreamReader(fs,Encoding.GetEncoding("sjis"))) {
           while (sr.Peek() >= 0) {
-            var lines = sr.ReadLine().Split(',');
-            if (lines.Length <= 0) continue;
-            var s = lines[0].Trim();
+            var columns = sr.ReadLine().Split(',');
+            if (columns.Length <= 0) continue;
+            var s = columns[0].Trim();
             if (s.Length > 0 && s[0] == ';') continue;
 
-            if (lines.Length >= 4) {
+            if (columns.Length >= 4) {
               L1sFields f = new L1sFields();
-              f.StartBit = int.Parse(lines[0]);
-              f.BitLength = int.Parse(lines[1]);
-              f.ParamName = lines[2].Trim();
-              f.Description1 = lines[3].Trim();
-              if (lines.Length >= 5) {
-                f.Description2 = lines[4].Trim();
+              f.StartBit = int.Parse(columns[0]);
+              f.BitLength = int.Parse(columns[1]);
+              f.ParamName = columns[2].Trim();
+              f.Description1 = columns[3].Trim();
+              if (columns.Length >= 5) {
+                f.Description2 = columns[4].Trim();
               }
-              if (lines.Length >= 6) {
-                f.CodeDefinition = lines[5].Trim();
+              if (columns.Length >= 6) {
+                f.CodeDefinition = columns[5].Trim();
               }
               Add(f);
             }
