@@ -118,8 +118,8 @@ namespace QzLibraries.QzPozL1sLibrary.L1sDefinition {
     /// 定義ファイルを指定したフォルダーから読込む
     /// </summary>
     /// <param name="DefinitionFolderPath"></param>
-    public L1sMatchDefinitionList(string DefinitionFolderPath, L1sDefinitionManager Difinitions) {
-      this.Definitions = Difinitions;
+    public L1sMatchDefinitionList(string DefinitionFolderPath, L1sDefinitionManager Definitions) {
+      this.Definitions = Definitions;
       foreach (string f in Directory.GetFiles(DefinitionFolderPath, "*.asn")) {
         Load(f);
       }

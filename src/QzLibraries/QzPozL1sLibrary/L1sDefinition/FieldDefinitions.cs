@@ -104,8 +104,8 @@ namespace QzLibraries.QzPozL1sLibrary.L1sDefinition {
   /// throws just as one repeated within a single file does.
   /// </summary>
   public class L1sCodeDefinitionsList : Dictionary<string, L1sCodeDefinition> {
-    public L1sCodeDefinitionsList(string DeinitionFolderPath) {
-      foreach (var f in Directory.GetFiles(DeinitionFolderPath, "*.cod")) {
+    public L1sCodeDefinitionsList(string DefinitionFolderPath) {
+      foreach (var f in Directory.GetFiles(DefinitionFolderPath, "*.cod")) {
         Load(f);
       }
     }
