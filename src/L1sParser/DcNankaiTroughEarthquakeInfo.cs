@@ -22,15 +22,15 @@ namespace QzDroid.L1sParser
 
 		public override bool IsTarget(DcReport report)
 		{
-			if (report.Code(10u) == 3) return true;
+			if (report.Code(DcNankaiTroughEarthquake.IndexInformationCode) == 3) return true;
 			if (AnnounceTime != report.AnnounceTime) return false;
-			if (report.Code(30u) != TotalPageNum) return false;
+			if (report.Code(DcNankaiTroughEarthquake.IndexTotalPageNum) != TotalPageNum) return false;
 			return true;
 		}
 
 		protected override bool UpdateInfo(DcReport report)
 		{
-			if (report.Code(10u) == 3)
+			if (report.Code(DcNankaiTroughEarthquake.IndexInformationCode) == 3)
 			{
 				Reports = null;
 				TextInfo = null;
@@ -38,11 +38,11 @@ namespace QzDroid.L1sParser
 				AnnounceTime = DateTime.MinValue;
 				return true;
 			}
-			int index = report.Code(29u) - 1;
-			int totalNum = report.Code(30u);
+			int index = report.Code(DcNankaiTroughEarthquake.IndexPageNo) - 1;
+			int totalNum = report.Code(DcNankaiTroughEarthquake.IndexTotalPageNum);
 			if (totalNum <= 0 || index < 0 || index >= totalNum) return false;
 			if (Reports != null && index >= Reports.Length) return false;
-			if (report.Code(8u) == 2)	// 未受信
+			if (report.Code(DcReport.IndexInformationType) == 2)	// 未受信
 			{
 				if (Reports == null) return false;
 				Reports[index] = null;
@@ -55,15 +55,13 @@ namespace QzDroid.L1sParser
 				Reports = new DcNankaiTroughEarthquake[totalNum];
 				TextInfos = new string[totalNum];
 				AnnounceTime = report.AnnounceTime;
-				TotalPageNum = report.Code(30u);
+				TotalPageNum = report.Code(DcNankaiTroughEarthquake.IndexTotalPageNum);
 			}
 			bool update = false;
 			if(Reports[index] == null) update = true;
 			else
 			{
-				var report1 = Reports[index];
-				var report2 = report;
-				if(report1.IsDifferentWith(report2, DcNankaiTroughEarthquake.IndexTextInfo[0], DcNankaiTroughEarthquake.IndexTextInfo[DcNankaiTroughEarthquake.IndexTextInfo.Length - 1])) update = true;
+				if(Reports[index].IsDifferentWith(report, DcNankaiTroughEarthquake.IndexTextInfo[0], DcNankaiTroughEarthquake.IndexTextInfo[DcNankaiTroughEarthquake.IndexTextInfo.Length - 1])) update = true;
 			}
 			Reports[index] = (DcNankaiTroughEarthquake)report;
 			TextInfo = ConvertToString();
@@ -76,8 +74,8 @@ namespace QzDroid.L1sParser
 			int totalSize = DcNankaiTroughEarthquake.IndexTextInfo.Length;
 			uint startIndex = DcNankaiTroughEarthquake.IndexTextInfo[0];
 			uint endIndex = DcNankaiTroughEarthquake.IndexTextInfo[DcNankaiTroughEarthquake.IndexTextInfo.Length - 1];
-			byte[] array = new byte[totalSize * TotalPageNum];
-			byte[] stack = new byte[totalSize];
+			byte[] textBytes = new byte[totalSize * TotalPageNum];
+			byte[] pageBytes = new byte[totalSize];
 			int ii = 0;
 			bool isAllExist = true;
 			for (int i = 0; i < TotalPageNum; i++)
@@ -92,13 +90,13 @@ namespace QzDroid.L1sParser
 				
 				for (uint j = startIndex, k = 0; j <= endIndex; j++, ii++, k++)
 				{
-					array[ii] = (byte)report.Code(j);
-					stack[k] = array[ii];
+					textBytes[ii] = (byte)report.Code(j);
+					pageBytes[k] = textBytes[ii];
 				}
-				TextInfos[i] = Encoding.UTF8.GetString(stack);
+				TextInfos[i] = Encoding.UTF8.GetString(pageBytes);
 			}
 			if (!isAllExist) return null;
-			return Encoding.UTF8.GetString(array);
+			return Encoding.UTF8.GetString(textBytes);
 		}
 
 		#region

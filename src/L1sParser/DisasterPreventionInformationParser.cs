@@ -48,13 +48,13 @@ namespace QzDroid.L1sParser
             if (IsDiff(stored.Report, DcAshFall.IndexWarningCodes[stored.Index], report, DcAshFall.IndexWarningCodes[index]))
                 return true;
 
-            if (IsDiff(stored.Report, 13, report, uint.MaxValue))
+            if (IsDiff(stored.Report, DcAshFall.IndexWarningType, report, uint.MaxValue))
                 return true;
 
-            if (IsDiff(stored.Report, 0x2000A, report, uint.MaxValue))
+            if (IsDiff(stored.Report, DcAshFall.IndexOccurTime, report, uint.MaxValue))
                 return true;
 
-            if (IsDiff(stored.Report, 14, report, uint.MaxValue))
+            if (IsDiff(stored.Report, DcAshFall.IndexVolcanoName, report, uint.MaxValue))
                 return true;
 
             return false;
@@ -79,7 +79,7 @@ namespace QzDroid.L1sParser
             {
                 // 発表開始分
                 int hourLater = info.Report.Code(DcAshFall.IndexWarningHourLaters[info.Index]);
-                DateTime announceTime = info.Report.Date(0x2000A).ToLocalTime().AddHours(hourLater);
+                DateTime announceTime = info.Report.Date(DcAshFall.IndexOccurTime).ToLocalTime().AddHours(hourLater);
 
                 int alertingCode = info.Report.Code(DcAshFall.IndexWarningCodes[info.Index]);
                 string alertingString = info.Report.Value(DcAshFall.IndexWarningCodes[info.Index]);
@@ -105,7 +105,7 @@ namespace QzDroid.L1sParser
                 // 最新の情報表示のための項目更新
                 if (info.Report.AnnounceTime >= areaItem.ReportTime) {
                     forPlace = info.Report.Value(DcAshFall.IndexWarningPlaces[info.Index]);
-                    fromPlace = info.Report.Value(14);
+                    fromPlace = info.Report.Value(DcAshFall.IndexVolcanoName);
 
                     dcPlaceCode = info.Report.Code(DcAshFall.IndexWarningPlaces[info.Index]);
                     areaItem.ReportTime = info.Report.AnnounceTime;
@@ -172,7 +172,7 @@ namespace QzDroid.L1sParser
             if (base.IsDifferent(stored, report, index)) return true;
 
             // 発表種別の更新（発表時間単位）
-            if (IsDiff(stored.Report, 0x0A, report, uint.MaxValue))
+            if (IsDiff(stored.Report, DcWeather.IndexWarningStatus, report, uint.MaxValue))
                 return true;
 
             return false;
@@ -194,7 +194,7 @@ namespace QzDroid.L1sParser
                 dcPlaceCode = info.Report.Code(DcWeather.IndexWarningPlaces[info.Index]);
                 string time = info.Report.AnnounceTime.ToLocalTime().ToString("yyyy/MM/dd HH:mm") + "発表";
 
-                if (info.Report.Code(0x0A) == 1) { // 警報・注意報の発表
+                if (info.Report.Code(DcWeather.IndexWarningStatus) == 1) { // 警報・注意報の発表
                     published += "・" + info.Report.Value(DcWeather.IndexWarningDisasters[info.Index])
                                 + "(" + time + ")\n";
                 } else { // 警報・注意報の解除
@@ -305,7 +305,7 @@ namespace QzDroid.L1sParser
 
         public override bool IsTarget(DcReport report)
         {
-            return (TyphoonNo == report.Code(0x10));
+            return (TyphoonNo == report.Code(DcTyphoon.IndexTyphoonNo));
         }
 
         protected override bool UpdateInfo(DcReport report)
@@ -313,15 +313,15 @@ namespace QzDroid.L1sParser
             bool updated = false;
 
             AnnounceTime = report.AnnounceTime;
-            TyphoonNo = report.Code(0x10);
+            TyphoonNo = report.Code(DcTyphoon.IndexTyphoonNo);
 
-            int report_no = report.Code(0x0F);
+            int report_no = report.Code(DcTyphoon.IndexHoursAfterBaseTime);
 
             int index_to_insert = -1;
             int count = Infos.Count;
             for (int i = 0; i < count; i++) {
                 DcReport stroedReport = Infos[i];
-                int stored_no = stroedReport.Code(0x0F);
+                int stored_no = stroedReport.Code(DcTyphoon.IndexHoursAfterBaseTime);
 
                 // 挿入位置を探す
                 if (report_no > stored_no) {
@@ -331,8 +331,8 @@ namespace QzDroid.L1sParser
                 if (report_no == stored_no) {
                     // 比較
                     updated = updated
-                        | (stroedReport.IsDifferentWith(report, 0x6000A, 0xd))
-                        | (stroedReport.IsDifferentWith(report, 0xf, 0x1d));
+                        | (stroedReport.IsDifferentWith(report, DcTyphoon.IndexBaseTime, DcTyphoon.IndexBaseTimeType))
+                        | (stroedReport.IsDifferentWith(report, DcTyphoon.IndexHoursAfterBaseTime, DcTyphoon.IndexMaxInstantWindSpeed));
 
                     Infos[i] = report;
                     return updated;
@@ -402,51 +402,51 @@ namespace QzDroid.L1sParser
             // 所定のフィールドを返す
             foreach (DcTyphoon info in Infos)
             {
-                // 中心位置と中心位置の予報をストリング化
+                // 中心位置の緯度と経度をストリング化
                 int deg = info.Code(0x14);
                 int min = info.Code(0x15);
                 int sec = info.Code(0x16);
-                string typhoonPosition = String.Format("{0}{1}度{2}分{3}秒", info.Value(0x13), deg, min, sec);
+                string latitude = String.Format("{0}{1}度{2}分{3}秒", info.Value(DcTyphoon.IndexLatitude), deg, min, sec);
 
                 deg = info.Code(0x18);
                 min = info.Code(0x19);
                 sec = info.Code(0x1A);
-                string forcastPosition = String.Format("{0}{1}度{2}分{3}秒", info.Value(0x17), deg, min, sec);
+                string longitude = String.Format("{0}{1}度{2}分{3}秒", info.Value(DcTyphoon.IndexLongitude), deg, min, sec);
 
                 // 接近報告
                 DateTime time = info.BroadcastTime.ToLocalTime();
 
                 string broadcastTime = time.ToString("MM月dd日HH時mm分");
-                int center_pressure = info.Code(0x1B);
-                int max_wind_speed = info.Code(0x1C);
-                int max_momentary_wind_speed = info.Code(0x1D);
-                string movingSpeed = info.Value(0x0D);
+                int center_pressure = info.Code(DcTyphoon.IndexPressure);
+                int max_wind_speed = info.Code(DcTyphoon.IndexMaxWindSpeed);
+                int max_momentary_wind_speed = info.Code(DcTyphoon.IndexMaxInstantWindSpeed);
+                string baseTimeType = info.Value(DcTyphoon.IndexBaseTimeType);
 
                 nearAreaReports += String.Format("・{0}には中心気圧は{1}hPa\n", broadcastTime, center_pressure)
                                 + String.Format("　最大風速は秒速{0}m / 最大瞬間風速は秒速{1}m\n", max_wind_speed, max_momentary_wind_speed)
-                                + "　" + typhoonPosition + " / " + forcastPosition + " (" + movingSpeed + ")\n"
+                                + "　" + latitude + " / " + longitude + " (" + baseTimeType + ")\n"
                                 + String.Format("　({0:yyyy年MM月dd日HH時mm分発表})\n", info.AnnounceTime.ToLocalTime());
                 centerIcons.Add(new DcReportGeoInfo<Marker>
                 {
                     Label = String.Format(
                         "{0}\n中心気圧：{1}hPa\n最大風速：秒速{2}m\n最大瞬間風速：秒速{3}m",
                         broadcastTime, center_pressure, max_wind_speed, max_momentary_wind_speed),
-                    Location = new LatLng(info.LatLng(0x13), info.LatLng(0x17)),
+                    Location = new LatLng(info.LatLng(DcTyphoon.IndexLatitude), info.LatLng(DcTyphoon.IndexLongitude)),
                 });
 
                 // 最新のレポートを探しておく
                 time = typhoonItem.ReportTime;
                 if (time.Ticks <= info.AnnounceTime.Ticks)
                 {
-                    int bdc_no = info.Code(0x11);
-                    int btc_no = info.Code(0x12);
-                    int namecode = info.Code(0x10);
-                    string name_bdc = info.Value(0x11);
-                    string name_btc = info.Value(0x12);
+                    int scale_code = info.Code(DcTyphoon.IndexScale);
+                    int intensity_code = info.Code(DcTyphoon.IndexIntensity);
+                    int typhoon_no = info.Code(DcTyphoon.IndexTyphoonNo);
+                    string scale_name = info.Value(DcTyphoon.IndexScale);
+                    string intensity_name = info.Value(DcTyphoon.IndexIntensity);
 
-                    uniqueCode = namecode;
-                    typhoonName = "台風" + namecode + "号";
-                    typhoonSummary = ((btc_no == 0 ? "" : name_btc) + (bdc_no == 0 ? "" : name_bdc));
+                    uniqueCode = typhoon_no;
+                    typhoonName = "台風" + typhoon_no + "号";
+                    typhoonSummary = ((intensity_code == 0 ? "" : intensity_name) + (scale_code == 0 ? "" : scale_name));
                     typhoonItem.ReportTime = info.AnnounceTime;
                 }
             }
@@ -679,7 +679,6 @@ namespace QzDroid.L1sParser
         {
             if (this.FieldsDefinitionToParse == null)
                 throw new ApplicationException("不明なデータ・フォーマットです。");
-            string CodeDefinition = this.FieldsDefinitionToParse[Index].CodeDefinition;
             ulong Value = this.GetFieldValue(Index);
             string StringValue = "";
 
