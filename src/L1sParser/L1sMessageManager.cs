@@ -15,7 +15,7 @@ namespace QzDroid.L1sParser
 
         public string? ConfigError { get; private set; } = null;
 
-        public L1sDefinitionManager Deiniftions { get; private set; } = new L1sDefinitionManager();
+        public L1sDefinitionManager Definitions { get; private set; } = new L1sDefinitionManager();
 
 #pragma warning disable CA2227 // Change to be read-only by removing the property setter.
         public readonly DcReportManager DcReports = new DcReportManager();
@@ -33,7 +33,7 @@ namespace QzDroid.L1sParser
             {
                 await Task.Run(() =>
                 {
-                    Deiniftions.Initialize(Path.Combine(MainActivity.BaseDirectory, "l1s"));
+                    Definitions.Initialize(Path.Combine(MainActivity.BaseDirectory, "l1s"));
                 });
                 L1sMessageManagerReady?.BeginInvoke(this, new EventArgs(), null, null);
                 IsInitialized = 2;
@@ -70,7 +70,7 @@ namespace QzDroid.L1sParser
                 BroadcastNavigationDataSubframe subframe = new(e);
                 if (subframe.GnssID != 0x05) return;
 
-                L1sMessage msg = new(subframe, Deiniftions);
+                L1sMessage msg = new(subframe, Definitions);
                 if(!msg.IsSupportedFormat) return;
 
                 L1sMessageReceived?.Invoke(this, msg);

@@ -6,14 +6,14 @@ using Java.Interop;
 using QzDroid.L1sParser;
 using System;
 
-using Gms_Lcocation = Android.Gms.Location;
+using Gms_Location = Android.Gms.Location;
 
 namespace QzDroid.Sensors
 {
     /// <summary>
     /// GPSもしくはネットワークプロバイダから測位情報を取得する
     /// </summary>
-    public class GpsLocationManager : Gms_Lcocation.LocationCallback, ILocationListener, IOnNmeaMessageListener
+    public class GpsLocationManager : Gms_Location.LocationCallback, ILocationListener, IOnNmeaMessageListener
     {
         #region 変数
 
@@ -25,7 +25,7 @@ namespace QzDroid.Sensors
         /// <summary>
         /// FusedLocationProviderClientを使用しているときインスタンスを参照する
         /// </summary>
-        private Gms_Lcocation.FusedLocationProviderClient? FusedLocationProviderClient;
+        private Gms_Location.FusedLocationProviderClient? FusedLocationProviderClient;
 
         #endregion
 
@@ -88,9 +88,9 @@ namespace QzDroid.Sensors
                 {
                     if (!IsGooglePlayServicesInstalled()) return;
 
-                    FusedLocationProviderClient = Gms_Lcocation.LocationServices.GetFusedLocationProviderClient(context);
-                    var locationRequest = new Gms_Lcocation.LocationRequest()
-                        .SetPriority(Gms_Lcocation.LocationRequest.PriorityHighAccuracy)
+                    FusedLocationProviderClient = Gms_Location.LocationServices.GetFusedLocationProviderClient(context);
+                    var locationRequest = new Gms_Location.LocationRequest()
+                        .SetPriority(Gms_Location.LocationRequest.PriorityHighAccuracy)
                         .SetInterval(5000)
                         .SetFastestInterval(1000);
                     FusedLocationProviderClient.RequestLocationUpdates(locationRequest, this, Looper.MainLooper);
@@ -126,12 +126,12 @@ namespace QzDroid.Sensors
             return false;
         }
 
-        public override void OnLocationAvailability(Gms_Lcocation.LocationAvailability? locationAvailability)
+        public override void OnLocationAvailability(Gms_Location.LocationAvailability? locationAvailability)
         {
             IsLocationAvailable = locationAvailability!.IsLocationAvailable;
         }
 
-        public override void OnLocationResult(Gms_Lcocation.LocationResult? result)
+        public override void OnLocationResult(Gms_Location.LocationResult? result)
         {
             try
             {

@@ -127,7 +127,7 @@ namespace QzDroid.Tests
 				File.WriteAllText(Path.Combine(dir, "l1s_other.fld"), "1,8,Pab,edited\n9,6,Mt,edited\n");
 				using (var app = Started())
 				{
-					Assert.Equal("edited", app.Main.QzNeoLocation.L1sInfo.Deiniftions.FieldDefinitions["l1s_other"][1].Description1);
+					Assert.Equal("edited", app.Main.QzNeoLocation.L1sInfo.Definitions.FieldDefinitions["l1s_other"][1].Description1);
 					Assert.StartsWith("1,8,Pab,edited", File.ReadAllText(Path.Combine(dir, "l1s_other.fld")));
 				}
 				File.WriteAllText(Path.Combine(dir, "dcr_weather.fld"), "x,8,Pab,broken\n");
