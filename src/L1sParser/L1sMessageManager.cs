@@ -76,7 +76,7 @@ namespace QzDroid.L1sParser
                 L1sMessageReceived?.Invoke(this, msg);
 
                 // DC報告をパース
-                ulong id = msg.GetFieldValue(1);
+                ulong id = msg.GetFieldValue((int)DcReport.IndexMessageType);
                 if(id == 43)
                 {
                     OnDcReport(msg);
