@@ -399,8 +399,8 @@ namespace QzDroid.Pages
                 }
 
                 Activity.RunOnUiThread(() => {
-                    // TabTitleChanged comes from UpdateList, which may run on a background thread,
-                    // so the tab view is changed here on the UI thread.
+                    // TabTitleChanged comes from UpdateList, which runs on the UI thread, as the
+                    // tab view change here does.
                     TabLayout.Tab tab = Tab.GetTabAt(index);
 
                     // The custom view is inflated once per tab and reused; later calls only update
